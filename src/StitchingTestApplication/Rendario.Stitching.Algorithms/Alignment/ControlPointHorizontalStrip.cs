@@ -1,0 +1,67 @@
+using System;
+using System.Drawing;
+using Rendario.Stitching.Types;
+
+namespace Rendario.Stitching.Algorithms.Alignment
+{
+    public class ControlPointGeneratorHorizontal : ControlPointGenerator
+    {
+        private int OverlappinStripHeight
+        {
+            get { return (int)(OverlapY * TileSize.Height); }
+        }
+        private int BottomStripY
+        {
+            get { return TileSize.Height - OverlappinStripHeight; }
+        }
+
+        public ControlPointGeneratorHorizontal(Size tileSize, double overlapX, double overlapY)
+            : base(tileSize, overlapX, overlapY)
+        {
+        }
+
+        protected override int GetMaximumPointWidth(int numberOfPoints)
+        {
+            return (TileSize.Width / numberOfPoints);
+        }
+
+        protected override int GetMaximumPointHeight(int numberOfPoints)
+        {
+            return OverlappinStripHeight;
+        }
+
+        protected override Point GetPointOffset(AdjacentPosition side, Size pointSize, int numberOfPoints)
+        {
+            if (pointSize.Height > OverlappinStripHeight)
+            {
+                throw new ArgumentException("Connection point height cannot exceed height of overlapping area");
+            }
+
+            int startPositionX = (int)ControlPointUtils.GetEquidistantStartPosition(TileSize.Width, pointSize.Width, numberOfPoints);
+            switch (side)
+            {
+                case AdjacentPosition.TopSide:
+                    return new Point(startPositionX, GetYOffsetAtTop(pointSize.Height));
+                case AdjacentPosition.BottomSide:
+                    return new Point(startPositionX, GetYOffsetAtBottom(pointSize.Height));
+                default:
+                    throw new ArgumentException("This method is for top-bottom only");
+            }
+        }
+
+        private int GetYOffsetAtTop(int pointHeight)
+        {
+            return (OverlappinStripHeight / 2) - (pointHeight / 2);
+        }
+
+        private int GetYOffsetAtBottom(int pointHeight)
+        {
+            return BottomStripY + (OverlappinStripHeight / 2) - (pointHeight / 2);
+        }
+
+        protected override Point GetPointSpacing(int numberOfPoints, Size pointSize)
+        {
+            return new Point((int)ControlPointUtils.GetEquidistantPointSpacing(TileSize.Width, pointSize.Width, numberOfPoints), 0);
+        }
+    }
+}
