@@ -179,6 +179,26 @@ namespace Rendario.Stitching.Algorithms.Alignment
 			ScoreValidator.Reset();
 		}
 
+		protected override void ProcessSingleTileExecute(Tile tile, params object[] parameters)
+		{
+			if (parameters != null && parameters.Length > 0)
+			{
+				CheckValidityOfTileRegistrations(tile, parameters[0] as NeighborRegistrationCollection);
+			}
+		}
+
+		protected override TileSetIterator ProcessTileSetGetIterator(params object[] parameters)
+		{
+			return TileSet.Tiles.GetRowByRowIterator();
+		}
+
+		protected override bool ProcessTileSetIterationStep(Tile tile, params object[] parameters)
+		{
+			AdjacentPosition[] filter = new AdjacentPosition[] { AdjacentPosition.Top, AdjacentPosition.Left, AdjacentPosition.TopLeft };
+			CheckValidityOfTileRegistrations(tile, TileRegistrations.GetRegistrationsToNeighbors(tile.TileKey, filter));
+			return true;
+		}
+
 		#endregion
 
 		#region Registration Invalidation Routines

@@ -125,7 +125,7 @@ namespace Rendario.Stitching.Algorithms.Common
         /// <param name="overlapX">The overlap X.</param>
         /// <param name="overlapY">The overlap Y.</param>
         /// <returns></returns>
-        public static PointF CalcRelativePosition(Size tileSize, AdjacentPosition neighbor, double overlapX, double overlapY)
+        public static PointF CalcRelativePosition(this Size tileSize, AdjacentPosition neighbor, double overlapX, double overlapY)
         {
             SizeF overlap = CalcOverlappedSize(tileSize, overlapX, overlapY);
             double x = 0.0;
@@ -216,7 +216,7 @@ namespace Rendario.Stitching.Algorithms.Common
         /// </summary>
         /// <param name="imageShift">The image shift.</param>
         /// <returns></returns>
-        public static PointF ToTileShift(PointF imageShift)
+        public static PointF ToTileShift(this PointF imageShift)
         {
             return PointMath.Negate(imageShift);
         }

@@ -1,5 +1,5 @@
-using Rendario.Imaging.RawImage;
-using Rendario.Imaging.RIPL;
+using Rendario.Imaging;
+using static Rendario.Imaging.RIPL;
 using Rendario.Stitching.Algorithms.Blending.Factories;
 using Rendario.Stitching.Algorithms.Common;
 using Rendario.Stitching.Types;
@@ -114,7 +114,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return TileSet.Tiles.GetRowByRowIterator();
         }
 
-        protected override void StitchTileImage(Tile tile, Imaging.RawImage.RawImage tileImage, PointF tileStitchPosition)
+        protected override void StitchTileImage(Tile tile, RawImage tileImage, PointF tileStitchPosition)
         {
             StitchImage(tile, tileImage, tileStitchPosition);
         }
@@ -128,7 +128,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
         private ImagePaster Paster { get; set; }
 
-        private void StitchImage(Tile tile, Imaging.RawImage.RawImage stitchImage, PointF stitchPosition)
+        private void StitchImage(Tile tile, RawImage stitchImage, PointF stitchPosition)
         {
             InitPaster();
             InitMaskCreator();
@@ -139,7 +139,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                 Rectangle affectedCanvasArea = Paster.AffectedAreaInCanvas(blendedTileImage, stitchPosition);
                 Rectangle actualRectInCanvas = Paster.ActualImagePartBeingPasted(blendedTileImage, stitchPosition);
 
-                Imaging.RawImage.RawImage croppedTileImage = blendedTileImage;
+                RawImage croppedTileImage = blendedTileImage;
                 if (Paster.IsClipped(blendedTileImage, stitchPosition))
                 {
                     croppedTileImage = Paster.GetImagePart(blendedTileImage, actualRectInCanvas);
@@ -164,9 +164,9 @@ namespace Rendario.Stitching.Algorithms.Blending
             this.Paster = new ImagePaster(Canvas);
         }
 
-        private Imaging.RawImage.RawImage CreateBlendedTile(Imaging.RawImage.RawImage stitchImage, PointF stitchPosition, Tile tile)
+        private RawImage CreateBlendedTile(RawImage stitchImage, PointF stitchPosition, Tile tile)
         {
-            Imaging.RawImage.RawImage blendedTileImage = stitchImage.Clone();
+            RawImage blendedTileImage = stitchImage.Clone();
 
             BlendTopLeftTransitionIfRequired(tile, stitchPosition, blendedTileImage);
             BlendTopRightTransitionIfRequired(tile, stitchPosition, blendedTileImage);
@@ -176,7 +176,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return blendedTileImage;
         }
 
-        private void BlendTopTransitionIfRequired(Tile tile, PointF stitchPosition, Imaging.RawImage.RawImage blendedTileImage)
+        private void BlendTopTransitionIfRequired(Tile tile, PointF stitchPosition, RawImage blendedTileImage)
         {
             if (TileSet.HasNeighbor(tile, AdjacentPosition.Top))
             {
@@ -184,7 +184,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendLeftTransitionIfRequired(Tile tile, PointF stitchPosition, Imaging.RawImage.RawImage blendedTileImage)
+        private void BlendLeftTransitionIfRequired(Tile tile, PointF stitchPosition, RawImage blendedTileImage)
         {
             if (TileSet.HasNeighbor(tile, AdjacentPosition.Left))
             {
@@ -192,7 +192,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTopRightTransitionIfRequired(Tile tile, PointF stitchPosition, Imaging.RawImage.RawImage blendedTileImage)
+        private void BlendTopRightTransitionIfRequired(Tile tile, PointF stitchPosition, RawImage blendedTileImage)
         {
             if (EnableCornerTilesBlending && TileSet.HasNeighbor(tile, AdjacentPosition.TopRight))
             {
@@ -200,7 +200,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTopLeftTransitionIfRequired(Tile tile, PointF stitchPosition, Imaging.RawImage.RawImage blendedTileImage)
+        private void BlendTopLeftTransitionIfRequired(Tile tile, PointF stitchPosition, RawImage blendedTileImage)
         {
             if (EnableCornerTilesBlending && TileSet.HasNeighbor(tile, AdjacentPosition.TopLeft))
             {
@@ -208,7 +208,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendLeftTransitionIntoTile(PointF stitchPosition, Tile tile, Imaging.RawImage.RawImage tileImage)
+        private void BlendLeftTransitionIntoTile(PointF stitchPosition, Tile tile, RawImage tileImage)
         {
             CanvasBlendingArea blendingArea = GetBlendingArea(tile, stitchPosition, AdjacentPosition.Left);
 
@@ -220,7 +220,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTopTransitionIntoTile(PointF stitchPosition, Tile tile, Imaging.RawImage.RawImage tileImage)
+        private void BlendTopTransitionIntoTile(PointF stitchPosition, Tile tile, RawImage tileImage)
         {
             CanvasBlendingArea blendingArea = GetBlendingArea(tile, stitchPosition, AdjacentPosition.Top);
 
@@ -232,7 +232,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTopLeftTransitionIntoTile(PointF stitchPosition, Tile tile, Imaging.RawImage.RawImage tileImage)
+        private void BlendTopLeftTransitionIntoTile(PointF stitchPosition, Tile tile, RawImage tileImage)
         {
             CanvasBlendingArea blendingArea = GetBlendingArea(tile, stitchPosition, AdjacentPosition.TopLeft);
 
@@ -244,7 +244,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTopRightTransitionIntoTile(PointF stitchPosition, Tile tile, Imaging.RawImage.RawImage tileImage)
+        private void BlendTopRightTransitionIntoTile(PointF stitchPosition, Tile tile, RawImage tileImage)
         {
             CanvasBlendingArea blendingArea = GetBlendingArea(tile, stitchPosition, AdjacentPosition.TopRight);
 
@@ -256,7 +256,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private Imaging.RawImage.RawImage GetBlendingMaskLeft(CanvasBlendingArea blendingArea)
+        private RawImage GetBlendingMaskLeft(CanvasBlendingArea blendingArea)
         {
             var binaryMask = GetBinaryBlendingMaskLeft(blendingArea);
 
@@ -273,7 +273,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return binaryMask;
         }
 
-        private Imaging.RawImage.RawImage GetBlendingMaskTop(CanvasBlendingArea blendingArea)
+        private RawImage GetBlendingMaskTop(CanvasBlendingArea blendingArea)
         {
             var binaryMask = GetBinaryBlendingMaskTop(blendingArea);
 
@@ -290,7 +290,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return binaryMask;
         }
 
-        private Imaging.RawImage.RawImage GetBlendingMaskTopLeft(CanvasBlendingArea blendingArea)
+        private RawImage GetBlendingMaskTopLeft(CanvasBlendingArea blendingArea)
         {
             var binaryMask = GetBinaryBlendingMaskTopLeft(blendingArea);
 
@@ -315,7 +315,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return binaryMask;
         }
 
-        private Imaging.RawImage.RawImage GetBlendingMaskTopRight(CanvasBlendingArea blendingArea)
+        private RawImage GetBlendingMaskTopRight(CanvasBlendingArea blendingArea)
         {
             var binaryMask = GetBinaryBlendingMaskTopRight(blendingArea);
 
@@ -340,7 +340,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return binaryMask;
         }
 
-        private void FlipHorizontally(ref Imaging.RawImage.RawImage mask)
+        private void FlipHorizontally(ref RawImage mask)
         {
             MaskFilters maskFilters = new MaskFilters();
             var flippedMask = maskFilters.FlipHorizontally(mask);
@@ -349,7 +349,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             maskFilters.Dispose();
         }
 
-        private void FlipVertically(ref Imaging.RawImage.RawImage mask)
+        private void FlipVertically(ref RawImage mask)
         {
             MaskFilters maskFilters = new MaskFilters();
             var flippedMask = maskFilters.FlipVertically(mask);
@@ -358,7 +358,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             maskFilters.Dispose();
         }
 
-        private void ToGradualBlendingMask(Imaging.RawImage.RawImage leftTransitionMask)
+        private void ToGradualBlendingMask(RawImage leftTransitionMask)
         {
             MaskFilters maskFilters = new MaskFilters();
             maskFilters.GaussInPlace(leftTransitionMask, GetSigma());
@@ -373,7 +373,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return new CanvasBlendingArea(Paster.GetImageRectangle(tile.ImageSize, stitchPosition), topNeighborCanvasRect, neighborTilePositioning);
         }
 
-        private Imaging.RawImage.RawImage GetBinaryBlendingMaskLeft(CanvasBlendingArea blendingArea)
+        private RawImage GetBinaryBlendingMaskLeft(CanvasBlendingArea blendingArea)
         {
             AdjacentPosition[] antiArtifactCorners = null;
             if (EnableArtifactReduction)
@@ -385,7 +385,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return MaskCreator.CreateLeftMask(blendingArea.Overlap.Size, antiArtifactCorners);
         }
 
-        private Imaging.RawImage.RawImage GetBinaryBlendingMaskTop(CanvasBlendingArea blendingArea)
+        private RawImage GetBinaryBlendingMaskTop(CanvasBlendingArea blendingArea)
         {
             AdjacentPosition[] antiArtifactCorners = null;
             if (EnableArtifactReduction)
@@ -397,12 +397,12 @@ namespace Rendario.Stitching.Algorithms.Blending
             return MaskCreator.CreateTopMask(blendingArea.Overlap.Size, antiArtifactCorners);
         }
 
-        private Imaging.RawImage.RawImage GetBinaryBlendingMaskTopLeft(CanvasBlendingArea blendingArea)
+        private RawImage GetBinaryBlendingMaskTopLeft(CanvasBlendingArea blendingArea)
         {
             return MaskCreator.CreateCornerMask(blendingArea.Overlap.Size, AdjacentPosition.TopLeft);
         }
 
-        private Imaging.RawImage.RawImage GetBinaryBlendingMaskTopRight(CanvasBlendingArea blendingArea)
+        private RawImage GetBinaryBlendingMaskTopRight(CanvasBlendingArea blendingArea)
         {
             return MaskCreator.CreateCornerMask(blendingArea.Overlap.Size, AdjacentPosition.TopRight);
         }
@@ -554,7 +554,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
         #region BlendIntoTile
 
-        private void BlendIntoTile(CanvasBlendingArea blendingArea, Imaging.RawImage.RawImage tileImage, Imaging.RawImage.RawImage maskInOverlap)
+        private void BlendIntoTile(CanvasBlendingArea blendingArea, RawImage tileImage, RawImage maskInOverlap)
         {
             Rectangle actualRectInCanvas = Paster.AffectedAreaInCanvas(blendingArea.Overlap);
 

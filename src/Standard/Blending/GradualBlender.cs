@@ -1,5 +1,5 @@
-using Rendario.Imaging.RawImage;
-using Rendario.Imaging.RIPL;
+using Rendario.Imaging;
+using static Rendario.Imaging.RIPL;
 using Rendario.Stitching.Algorithms.Blending.Factories;
 using Rendario.Stitching.Types;
 using Maps.Common.LargeImage;
@@ -130,7 +130,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return TileSet.Tiles.GetRowByRowIterator();
         }
 
-        protected override void StitchTileImage(Tile tile, Imaging.RawImage.RawImage tileImage, PointF tileStitchPosition)
+        protected override void StitchTileImage(Tile tile, RawImage tileImage, PointF tileStitchPosition)
         {
             if (this.SubTilingEnabled && tileImage.Descriptor.Width > this.SubTileSize)
             {
@@ -146,7 +146,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             get { return "Gradual blender"; }
         }
 
-        private void StitchItSubTiled(Imaging.RawImage.RawImage tileImage, PointF tileStitchPosition)
+        private void StitchItSubTiled(RawImage tileImage, PointF tileStitchPosition)
         {
             using (RIPL ripl = new RIPL())
             {
@@ -175,7 +175,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void StitchImage(Imaging.RawImage.RawImage stitchImage, PointF stitchPosition)
+        private void StitchImage(RawImage stitchImage, PointF stitchPosition)
         {
             using (ImagePaster paster = new ImagePaster(Canvas))
             {
@@ -190,7 +190,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
                     using (var canvasData = Canvas.GetImageData(affectedCanvasArea))
                     {
-                        Imaging.RawImage.RawImage croppedStitchImage = stitchImage;
+                        RawImage croppedStitchImage = stitchImage;
                         if (paster.IsClipped(stitchImage, stitchPosition))
                         {
                             croppedStitchImage = paster.GetImagePart(stitchImage, actualRectInCanvas);
@@ -208,11 +208,11 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
 
-        private void BlendTileDataIntoCanvasData(Imaging.RawImage.RawImage canvasData, Imaging.RawImage.RawImage tileData)
+        private void BlendTileDataIntoCanvasData(RawImage canvasData, RawImage tileData)
         {
-            Imaging.RawImage.RawImage usedPixelsMask = this.MaskImprinter.ExtractUsedPixelsMask(canvasData);
+            RawImage usedPixelsMask = this.MaskImprinter.ExtractUsedPixelsMask(canvasData);
 
-            Imaging.RawImage.RawImage blendingMask = GetBlendingMask(usedPixelsMask);
+            RawImage blendingMask = GetBlendingMask(usedPixelsMask);
             usedPixelsMask.Dispose();
 
             MaskBlender maskBlender = new MaskBlender();
@@ -222,7 +222,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             this.MaskImprinter.ImprintUsedPixels(canvasData);
         }
 
-        private Imaging.RawImage.RawImage GetBlendingMask(Imaging.RawImage.RawImage usedPixelsMask)
+        private RawImage GetBlendingMask(RawImage usedPixelsMask)
         {
             if (EnableBlending)
             {
@@ -232,7 +232,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return CreateHardTransistionMask(usedPixelsMask);
         }
 
-        private Imaging.RawImage.RawImage CreateHardTransistionMask(Imaging.RawImage.RawImage binaryMask)
+        private RawImage CreateHardTransistionMask(RawImage binaryMask)
         {
             return new BinaryMaskThinner()
             {
@@ -242,7 +242,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }.Thin(binaryMask);
         }
 
-        private Imaging.RawImage.RawImage CreateGradualTransitionMask(Imaging.RawImage.RawImage binaryMask)
+        private RawImage CreateGradualTransitionMask(RawImage binaryMask)
         {
             return new GradualMaskThinner()
             {

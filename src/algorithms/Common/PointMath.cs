@@ -15,22 +15,22 @@ namespace Rendario.Stitching.Algorithms.Common
             return new Point(-point.X, -point.Y);
         }
 
-        public static PointF Add(PointF point, PointF pointToAdd)
+        public static PointF Add(this PointF point, PointF pointToAdd)
         {
             return new PointF(point.X + pointToAdd.X, point.Y + pointToAdd.Y);
         }
 
-        public static Point Add(Point point, Point pointToAdd)
+        public static Point Add(this Point point, Point pointToAdd)
         {
             return new Point(point.X + pointToAdd.X, point.Y + pointToAdd.Y);
         }
 
-        public static PointF Subtract(PointF point, PointF pointToSubtract)
+        public static PointF Subtract(this PointF point, PointF pointToSubtract)
         {
             return new PointF(point.X - pointToSubtract.X, point.Y - pointToSubtract.Y);
         }
 
-        public static Point Subtract(Point point, Point pointToSubtract)
+        public static Point Subtract(this Point point, Point pointToSubtract)
         {
             return new Point(point.X - pointToSubtract.X, point.Y - pointToSubtract.Y);
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rendario.Imaging;
-using Rendario.Imaging.RawImage;
+using static Rendario.Imaging.RawImage;
 using System.Runtime.InteropServices;
 
 namespace Rendario.Stitching.Algorithms.Blending

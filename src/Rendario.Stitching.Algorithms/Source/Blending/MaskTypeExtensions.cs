@@ -15,7 +15,7 @@ public static class MaskTypeExtensions
     /// <param name="image">Target image.</param>
     /// <returns>Returns the <see cref="MaskType"/> type of the <paramref name="image"/>.</returns>
     /// <exception cref="NotSupportedException">Thrown if <paramref name="image"/> is not a supported mask format.</exception>
-    public static MaskType FromRawImage(RawImage image)
+    public static MaskType FromRawImage(this RawImage image)
     {
         if (IsBinaryType(image))
         {
@@ -93,7 +93,7 @@ public static class MaskTypeExtensions
     /// <param name="image">Target image.</param>
     /// <param name="supportedTypes">Supported mask formats.</param>
     /// <exception cref="NotSupportedException">Thrown if mask type of <paramref name="image"/> is not found inside <paramref name="supportedTypes"/>.</exception>
-    public static void ThrowIfNot(RawImage image, params MaskType[] supportedTypes)
+    public static void ThrowIfNot(this RawImage image, params MaskType[] supportedTypes)
     {
         var type = FromRawImage(image);
 
@@ -103,17 +103,17 @@ public static class MaskTypeExtensions
         }
     }
 
-    public static bool IsFloatType(RawImage image)
+    public static bool IsFloatType(this RawImage image)
     {
         return image.Descriptor.Encoding == RawImage.Encoding.FLOATING;
     }
 
-    public static bool IsByteType(RawImage image)
+    public static bool IsByteType(this RawImage image)
     {
         return image.Descriptor.Encoding == RawImage.Encoding.UNSIGNED && image.Descriptor.Bits == 8;
     }
 
-    public static bool IsInt16Type(RawImage image)
+    public static bool IsInt16Type(this RawImage image)
     {
         return image.Descriptor.Encoding == RawImage.Encoding.UNSIGNED && image.Descriptor.Bits == 16;
     }

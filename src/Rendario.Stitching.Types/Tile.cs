@@ -1,0 +1,112 @@
+using System.Drawing;
+using System.Linq;
+using Rendario.Imaging;
+
+namespace Rendario.Stitching.Types
+{
+    /// <summary>Row and column of a tile in its tile set.</summary>
+    public readonly record struct TileKey(int Row, int Column)
+    {
+        public AdjacentPosition GetPositioningOfNeighbor(TileKey neighbor)
+        {
+            var offset = (neighbor.Row - Row, neighbor.Column - Column);
+            return AdjacentPositions.GridPositions.FirstOrDefault(position => position.GetGridOffset() == offset);
+        }
+
+        public override string ToString() => $"[{Row},{Column}]";
+    }
+
+    public enum TilePositioningMethod
+    {
+        Undefined,
+        Unaligned,
+        Calculated,
+        Manual,
+        Aligned
+    }
+
+    /// <summary>The positions of a tile on the montage: nominal (unaligned), calculated and manual, and which of them counts.</summary>
+    public class TilePositioningDetails
+    {
+        private PointF unalignedPosition;
+
+        public PointF UnalignedPosition
+        {
+            get { return unalignedPosition; }
+            set
+            {
+                unalignedPosition = value;
+                HasPosition = true;
+            }
+        }
+
+        public PointF CalculatedPosition { get; private set; }
+
+        public PointF ManualPosition { get; private set; }
+
+        public TilePositioningMethod PositioningMethod { get; set; }
+
+        /// <summary>The position the tile is stitched at: the manual or calculated one where that method is chosen, else the unaligned one.</summary>
+        public PointF AlignedPosition => PositioningMethod switch
+        {
+            TilePositioningMethod.Manual => ManualPosition,
+            TilePositioningMethod.Calculated => CalculatedPosition,
+            _ => UnalignedPosition
+        };
+
+        public bool HasPosition { get; private set; }
+
+        public bool IsValidPosition { get; set; }
+
+        public bool IsPinnedPosition { get; set; }
+
+        public bool RequiresManualCorrection { get; set; }
+
+        public double Error { get; set; }
+
+        /// <param name="isValid">true where the position follows from valid registrations, false for a fallback estimate</param>
+        public void SetToCalculated(PointF position, bool isValid)
+        {
+            CalculatedPosition = position;
+            PositioningMethod = TilePositioningMethod.Calculated;
+            IsValidPosition = isValid;
+            HasPosition = true;
+        }
+    }
+
+    /// <summary>One tile of a tile set: its place in the grid, its image and its positions.</summary>
+    public class Tile
+    {
+        public Tile(int row, int column, Size imageSize)
+        {
+            TileKey = new TileKey(row, column);
+            ImageSize = imageSize;
+        }
+
+        public Tile(int row, int column, RawImage image)
+            : this(row, column, image.Size)
+        {
+            Image = image;
+        }
+
+        public TileKey TileKey { get; }
+
+        public int Row => TileKey.Row;
+
+        public int Column => TileKey.Column;
+
+        public RawImage Image { get; }
+
+        public Size ImageSize { get; }
+
+        public TilePositioningDetails PositioningDetails { get; } = new TilePositioningDetails();
+
+        public PointF Position => PositioningDetails.AlignedPosition;
+
+        public bool HasPosition => PositioningDetails.HasPosition;
+
+        public AdjacentPosition GetPositioningOfNeighbor(Tile neighbor) => TileKey.GetPositioningOfNeighbor(neighbor.TileKey);
+
+        public override string ToString() => $"Tile{TileKey}";
+    }
+}

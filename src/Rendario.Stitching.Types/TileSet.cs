@@ -1,0 +1,133 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Rendario.Stitching.Types.TileSetIterators;
+
+namespace Rendario.Stitching.Types
+{
+    /// <summary>
+    ///   A grid of Rows x Columns tiles of one size whose neighbours overlap by the fractions OverlapX and OverlapY;
+    ///   sparse where tiles are missing.
+    /// </summary>
+    public class TileSet
+    {
+        public TileSet(int rows, int columns, Size tileSize, double overlapX, double overlapY)
+        {
+            Rows = rows;
+            Columns = columns;
+            TileSize = tileSize;
+            OverlapX = overlapX;
+            OverlapY = overlapY;
+            Tiles = new TileCollection(0, 0, rows - 1, columns - 1);
+        }
+
+        public int Rows { get; }
+        public int Columns { get; }
+        public Size TileSize { get; }
+        public double OverlapX { get; }
+        public double OverlapY { get; }
+        public TileCollection Tiles { get; }
+
+        public int Count => Tiles.Count;
+        public int MaximumCount => Rows * Columns;
+        public bool IsSparse => Count < MaximumCount;
+        public bool HasUniformTileSizes => Tiles.All(tile => tile.ImageSize == TileSize);
+
+        public Tile TryGetNeighbor(Tile tile, AdjacentPosition position)
+        {
+            var (rows, columns) = position.GetGridOffset();
+            if (rows == 0 && columns == 0)
+            {
+                return null;
+            }
+            return Tiles.Find(new TileKey(tile.Row + rows, tile.Column + columns));
+        }
+
+        public Tile GetNeighbor(Tile tile, AdjacentPosition position)
+        {
+            return TryGetNeighbor(tile, position)
+                ?? throw new ArgumentException($"{tile} has no neighbor at {position}");
+        }
+
+        public bool HasNeighbor(Tile tile, AdjacentPosition position) => TryGetNeighbor(tile, position) != null;
+
+        public NeighborTileCollection GetNeighbors(Tile tile, params AdjacentPosition[] positions)
+        {
+            var neighbors = new NeighborTileCollection(tile);
+            foreach (var position in positions)
+            {
+                Tile neighbor = TryGetNeighbor(tile, position);
+                if (neighbor != null)
+                {
+                    neighbors.Add(position, neighbor);
+                }
+            }
+            return neighbors;
+        }
+
+        public NeighborTileCollection GetAllNeighbors(Tile tile) => GetNeighbors(tile, AdjacentPositions.GridPositions);
+
+        public IEnumerable<Tile> GetRow(int rowIndex) => Tiles.Where(tile => tile.Row == rowIndex);
+
+        public IEnumerable<Tile> GetColumn(int columnIndex) => Tiles.Where(tile => tile.Column == columnIndex);
+    }
+
+    /// <summary>The tiles present within a range of rows and columns; enumerates row by row.</summary>
+    public class TileCollection : IEnumerable<Tile>
+    {
+        private readonly SortedDictionary<TileKey, Tile> tiles =
+            new SortedDictionary<TileKey, Tile>(Comparer<TileKey>.Create((a, b) => a.Row != b.Row ? a.Row.CompareTo(b.Row) : a.Column.CompareTo(b.Column)));
+
+        public TileCollection(int minRowIndex, int minColumnIndex, int maxRowIndex, int maxColumnIndex)
+        {
+            MinimumRowIndex = minRowIndex;
+            MinimumColumnIndex = minColumnIndex;
+            MaximumRowIndex = maxRowIndex;
+            MaximumColumnIndex = maxColumnIndex;
+        }
+
+        public int MinimumRowIndex { get; }
+        public int MinimumColumnIndex { get; }
+        public int MaximumRowIndex { get; }
+        public int MaximumColumnIndex { get; }
+
+        public int Count => tiles.Count;
+
+        public Tile FirstTile => tiles.Values.FirstOrDefault();
+
+        public void Add(Tile tile)
+        {
+            if (tile.Row < MinimumRowIndex || tile.Row > MaximumRowIndex || tile.Column < MinimumColumnIndex || tile.Column > MaximumColumnIndex)
+            {
+                throw new ArgumentOutOfRangeException(nameof(tile), $"{tile} lies outside rows {MinimumRowIndex}..{MaximumRowIndex}, columns {MinimumColumnIndex}..{MaximumColumnIndex}");
+            }
+            tiles.Add(tile.TileKey, tile);
+        }
+
+        public void AddRange(IEnumerable<Tile> tilesToAdd)
+        {
+            foreach (var tile in tilesToAdd.ToList())
+            {
+                Add(tile);
+            }
+        }
+
+        public bool HasTileAt(TileKey key) => tiles.ContainsKey(key);
+
+        internal Tile Find(TileKey key) => tiles.TryGetValue(key, out Tile tile) ? tile : null;
+
+        public TileSetIterator GetRowByRowIterator() => new RowByRowTileSetIterator(this, false);
+
+        public TileSetIterator GetRowByRowIteratorReversed() => new RowByRowTileSetIterator(this, true);
+
+        public TileSetIterator GetColumnByColumnIterator() => new ColumnByColumnTileSetIterator(this, false);
+
+        public TileSetIterator GetColumnByColumnIteratorReversed() => new ColumnByColumnTileSetIterator(this, true);
+
+        public IEnumerator<Tile> GetEnumerator() => tiles.Values.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
