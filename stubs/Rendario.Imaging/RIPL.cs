@@ -360,7 +360,10 @@ namespace Rendario.Imaging
                 return curvature < 0 ? (float)(0.5 * (before - after) / curvature) : 0;
             }
 
-            /// <summary>Normalised cross-correlation of two images of one size: 1 for a perfect match.</summary>
+            /// <summary>
+            ///   How surely two images of one size show the same scene: the lower 95 % confidence bound (by Fisher's z)
+            ///   of their correlation coefficient, near 1 for a perfect match over many pixels, 0 for too few pixels to tell.
+            /// </summary>
             public double QualityOfMatch(RawImage image1, RawImage image2)
             {
                 ThrowIfSizesDiffer(image1, image2);
@@ -378,7 +381,12 @@ namespace Rendario.Imaging
                         aa += da * da;
                         bb += db * db;
                     }
-                return aa > 0 && bb > 0 ? ab / System.Math.Sqrt(aa * bb) : 0;
+                if (aa == 0 || bb == 0 || n <= 3)
+                {
+                    return 0;
+                }
+                double r = System.Math.Clamp(ab / System.Math.Sqrt(aa * bb), -0.999999, 0.999999);
+                return System.Math.Tanh(System.Math.Atanh(r) - 1.96 / System.Math.Sqrt(n - 3));
             }
         }
 
