@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using Rendario.Imaging;
+using Rendario.Stitching.Algorithms.Alignment;
 using Rendario.Stitching.Types;
 using Xunit;
 
@@ -58,6 +59,96 @@ namespace Rendario.Stitching.Algorithms.Tests
                 Assert.True(registration.IsValid, registration.ToString());
                 Assert.Equal(new PointF(tile.X - reference.X, tile.Y - reference.Y), registration.RelativePosition);
             }
+            AssertPositionsMatchCutPlaces(manager.TileSet, cutAt);
+        }
+
+        [Fact]
+        public void AlignTiles_refuses_a_missing_tile_set_and_reports_an_aligner_error()
+        {
+            Assert.Throws<InvalidOperationException>(() => Wiring.ManagerFactory().Create().AlignTiles());
+
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out _);
+            ((BaseRowByRowAligner)manager.Registration).TileImageProvider = null;
+
+            TileSetWorkerResults results = manager.AlignTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Failed, results.ExecutionResult);
+            Assert.Equal(StitchManagerState.Error, manager.State);
+            Assert.Equal("No tile image provider has been assigned.", manager.StatusMessage);
+        }
+
+        [Fact]
+        public void Abort_is_refused_while_idle_and_stops_a_running_alignment()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out _);
+            Assert.Throws<InvalidOperationException>(() => manager.Abort());
+            manager.ProgressChanged += (sender, e) =>
+            {
+                if (manager.State == StitchManagerState.Registering && !manager.Aborted)
+                    manager.Abort();
+            };
+
+            manager.AlignTiles();
+
+            Assert.True(manager.Aborted);
+            Assert.Equal("Tile alignment aborted.", manager.StatusMessage);
+            Assert.True(manager.TileRegistrations.Count < 7);
+        }
+
+        [Fact]
+        public void ReValidateRegistrations_invalidates_a_registration_moved_beyond_the_overlap()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out _);
+            manager.AlignTiles();
+            TileRegistration weak = manager.TileRegistrations.First();
+            weak.RelativePosition = new PointF(weak.RelativePosition.X + 20, weak.RelativePosition.Y);
+
+            manager.ReValidateRegistrations();
+
+            Assert.False(weak.IsValid);
+            Assert.Equal(6, manager.TileRegistrations.Count(r => r.IsValid));
+            Assert.Equal(StitchManagerState.Idle, manager.State);
+            Assert.Equal("Registrations evaluated.", manager.StatusMessage);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void OptimizePositions_restores_a_displaced_tile(bool invalidPositionsOnly)
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out Point[,] cutAt);
+            manager.AlignTiles();
+            Tile displaced = manager.TileSet.Tiles.Last();
+            displaced.PositioningDetails.SetToCalculated(new PointF(0, 0), false);
+
+            TileSetWorkerResults results = manager.OptimizePositions(invalidPositionsOnly);
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
+            Assert.Equal(StitchManagerState.Idle, manager.State);
+            AssertPositionsMatchCutPlaces(manager.TileSet, cutAt);
+        }
+
+        [Fact]
+        public void AlignSingleTile_registers_one_tile_again_and_places_it()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out Point[,] cutAt);
+            manager.AlignTiles();
+            Tile tile = manager.TileSet.Tiles.First(t => t.Row == 1 && t.Column == 1);
+            Assert.True(manager.TileRegistrations.TryGetRegistration(AdjacentPosition.Top, tile.TileKey, out TileRegistration top));
+            top.RelativePosition = new PointF(30, 30);
+            tile.PositioningDetails.SetToCalculated(new PointF(0, 0), false);
+
+            manager.AlignSingleTile(tile, AdjacentPosition.Top, AdjacentPosition.Left);
+
+            Assert.Equal(7, manager.TileRegistrations.Count);
+            Assert.True(manager.TileRegistrations.TryGetRegistration(AdjacentPosition.Top, tile.TileKey, out top));
+            Assert.Equal(new PointF(cutAt[1, 1].X - cutAt[0, 1].X, cutAt[1, 1].Y - cutAt[0, 1].Y), top.RelativePosition);
+            Assert.Equal("Tile alignment successful.", manager.StatusMessage);
             AssertPositionsMatchCutPlaces(manager.TileSet, cutAt);
         }
     }

@@ -1,0 +1,67 @@
+using System.Drawing;
+using System.Threading;
+using Rendario.Imaging;
+using Rendario.Stitching.Algorithms.Alignment;
+using Rendario.Stitching.Types;
+using Xunit;
+
+namespace Rendario.Stitching.Algorithms.Tests
+{
+    public class TileSetWorkerRunnerTests
+    {
+        private static BorderOverlapAligner CreateAligner(RawImage source)
+        {
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(64, 64), 0.25, null, out _);
+            return Wiring.AlignerFactory().Create(tileSet, new TileImageFactory());
+        }
+
+        [Fact]
+        public void Runner_registers_on_its_own_thread_and_reports_start_end_and_results()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            BorderOverlapAligner aligner = CreateAligner(source);
+            using var runner = new TileSetWorkerRunner(aligner);
+            int started = 0, ended = 0, workerThread = 0;
+            runner.WorkerStarted += (s, e) => started++;
+            runner.WorkerEnded += (s, e) => ended++;
+            aligner.ProgressChanged += (s, e) => workerThread = Thread.CurrentThread.ManagedThreadId;
+
+            Assert.True(runner.RunAsync(aligner.RegisterTileSet));
+            TileSetWorkerResults results = runner.WaitForWorkResults(60000);
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
+            Assert.Equal(7, aligner.TileRegistrations.Count);
+            Assert.Equal((1, 1), (started, ended));
+            Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, workerThread);
+            Assert.False(runner.IsRunning);
+        }
+
+        [Fact]
+        public void Runner_aborts_a_running_registration()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            BorderOverlapAligner aligner = CreateAligner(source);
+            using var runner = new TileSetWorkerRunner(aligner);
+            using var paused = new ManualResetEventSlim();
+            using var resume = new ManualResetEventSlim();
+            aligner.ProgressChanged += (s, e) =>
+            {
+                if (!paused.IsSet && e.ProgressPercentage > 0)
+                {
+                    paused.Set();
+                    resume.Wait(10000);
+                }
+            };
+
+            runner.RunAsync(aligner.RegisterTileSet);
+            Assert.True(paused.Wait(30000));
+            runner.AbortAsynchronously();
+            Thread.Sleep(300);
+            resume.Set();
+            TileSetWorkerResults results = runner.WaitForWorkResults(60000);
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Aborted, results.ExecutionResult);
+            Assert.True(aligner.TileRegistrations.Count < 7);
+        }
+    }
+}
