@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using Maps.Common.LargeImage;
+using Microsoft.Extensions.Logging.Abstractions;
+using Rendario.Imaging;
+using Rendario.Stitching.Algorithms.Blending;
+using Rendario.Stitching.Types;
+using Xunit;
+
+namespace Rendario.Stitching.Algorithms.Tests
+{
+    public class BlendingTests
+    {
+        private static readonly Point[,] Offsets =
+        {
+            { new Point(0, 0), new Point(2, -1), new Point(-2, 1) },
+            { new Point(1, 2), new Point(-1, -2), new Point(3, 0) },
+        };
+
+        /// <summary>Tiles cut from the source with their positions set where they were cut, relative to the first tile.</summary>
+        internal static TileSet PositionedTiles(RawImage source, out Point[,] cutAt, Point[,] offsets = null)
+        {
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(64, 64), 0.25, offsets ?? Offsets, out cutAt);
+            foreach (Tile tile in tileSet.Tiles)
+                tile.PositioningDetails.SetToCalculated(new PointF(cutAt[tile.Row, tile.Column].X - cutAt[0, 0].X, cutAt[tile.Row, tile.Column].Y - cutAt[0, 0].Y), true);
+            return tileSet;
+        }
+
+        /// <summary>Checks that the canvas area, placed with its montage origin, shows the source where the tiles were cut.</summary>
+        internal static void AssertShowsSource(RawImage source, ILargeImage canvas, Rectangle area, Point montageAtCanvas, Point firstCut)
+        {
+            using RawImage content = canvas.GetImageData(area);
+            for (int y = 0; y < area.Height; y++)
+                for (int x = 0; x < area.Width; x++)
+                {
+                    int sx = area.X + x - montageAtCanvas.X + firstCut.X, sy = area.Y + y - montageAtCanvas.Y + firstCut.Y;
+                    Assert.True(TestImages.Pixel(source, sx, sy) == TestImages.Pixel(content, x, y), $"canvas ({area.X + x},{area.Y + y})");
+                }
+        }
+
+        private static StitchManager Manager(TileSet tileSet, Size? canvasSize = null)
+        {
+            StitchManager manager = Wiring.ManagerFactory().Create();
+            manager.TileSet = tileSet;
+            manager.Stitching = Wiring.BlenderFactory().Create(canvasSize);
+            return manager;
+        }
+
+        [Fact]
+        public void StitchTiles_pastes_the_tiles_where_they_lie_and_reports_each_tile()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            TileSet tileSet = PositionedTiles(source, out Point[,] cutAt);
+            StitchManager manager = Manager(tileSet);
+            var blended = new List<Tile>();
+            int progressReports = 0;
+            ((SimpleBlender)manager.Stitching).TileBlended += (s, e) => blended.Add(e.Tile);
+            manager.ProgressChanged += (s, e) => progressReports++;
+
+            TileSetWorkerResults results = manager.StitchTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
+            Assert.Equal("Stitching done.", manager.StatusMessage);
+            // tiles lie at (0,0) (50,-1) (94,1) / (1,50) (47,46) (99,48): cropped to the area every edge tile covers
+            Rectangle cropped = Rectangle.FromLTRB(1, 1, 94 + 64, 46 + 64);
+            Assert.Equal(cropped.Size, new Size(manager.Montage.Width, manager.Montage.Height));
+            AssertShowsSource(source, manager.Montage, new Rectangle(0, 0, cropped.Width, cropped.Height), new Point(-cropped.X, -cropped.Y), cutAt[0, 0]);
+            Assert.Equal(6, blended.Count);
+            Assert.True(progressReports >= 12);
+        }
+
+        [Fact]
+        public void StitchTiles_without_cropping_takes_the_full_area_and_a_custom_size_centres_the_montage()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            TileSet tileSet = PositionedTiles(source, out Point[,] cutAt);
+            StitchManager full = Manager(tileSet);
+            ((BaseTileSetBlender)full.Stitching).EnableCropping = false;
+            StitchManager custom = Manager(tileSet, new Size(200, 140));
+
+            full.StitchTiles();
+            custom.StitchTiles();
+
+            var cropped = new Rectangle(1, 1, 157, 109);
+            Rectangle area = Rectangle.FromLTRB(0, -1, 99 + 64, 50 + 64);
+            Assert.Equal(area.Size, new Size(full.Montage.Width, full.Montage.Height));
+            AssertShowsSource(source, full.Montage, new Rectangle(cropped.X, cropped.Y + 1, cropped.Width, cropped.Height), new Point(0, 1), cutAt[0, 0]);
+            Assert.Equal(new Size(200, 140), new Size(custom.Montage.Width, custom.Montage.Height));
+            Point montageAt = new Point(-cropped.X + (200 - cropped.Width) / 2, -cropped.Y + (140 - cropped.Height) / 2);
+            AssertShowsSource(source, custom.Montage, new Rectangle(montageAt.X + cropped.X, montageAt.Y + cropped.Y, cropped.Width, cropped.Height), montageAt, cutAt[0, 0]);
+        }
+
+        [Fact]
+        public void StitchTiles_is_refused_without_canvas_or_canvas_factory()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = Manager(PositionedTiles(source, out _));
+            ((BaseTileSetBlender)manager.Stitching).CanvasProvider = null;
+
+            TileSetWorkerResults results = manager.StitchTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Failed, results.ExecutionResult);
+            Assert.Equal(StitchManagerState.Error, manager.State);
+            Assert.Equal("No canvas has been set to stitch into, nor is there a factory available to create one.", manager.StatusMessage);
+        }
+    }
+}
