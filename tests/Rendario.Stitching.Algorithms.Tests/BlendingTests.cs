@@ -104,5 +104,62 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Equal(StitchManagerState.Error, manager.State);
             Assert.Equal("No canvas has been set to stitch into, nor is there a factory available to create one.", manager.StatusMessage);
         }
+
+        /// <summary>A 1 x 2 set of uniform tiles (values 60 and 120) that overlap by 25 % at their nominal places.</summary>
+        private static TileSet UniformPair(Size tileSize)
+        {
+            var tileSet = new TileSet(1, 2, tileSize, 0.25, 0.25);
+            using var ripl = new RIPL();
+            for (int column = 0; column < 2; column++)
+            {
+                var image = new RawImage(tileSize.Width, tileSize.Height, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.READWRITE);
+                ripl.Basic.SetTo(image, 60 * (column + 1));
+                var tile = new Tile(0, column, image);
+                tile.PositioningDetails.SetToCalculated(new PointF(column * tileSize.Width * 0.75f, 0), true);
+                tileSet.Tiles.Add(tile);
+            }
+            return tileSet;
+        }
+
+        [Theory]
+        [InlineData(true, 60)]
+        [InlineData(false, 120)]
+        public void SimpleBlender_stitch_order_decides_which_tile_covers_the_overlap(bool inversedOrder, int overlapValue)
+        {
+            TileSet tileSet = UniformPair(new Size(64, 32));
+            StitchManager manager = Manager(tileSet);
+            ((SimpleBlender)manager.Stitching).UseInversedTileStitchOrder = inversedOrder;
+
+            manager.StitchTiles();
+
+            using RawImage montage = manager.Montage.GetImageData(new Rectangle(0, 0, 112, 32));
+            Assert.Equal(60, TestImages.Pixel(montage, 10, 10));
+            Assert.Equal(overlapValue, TestImages.Pixel(montage, 55, 10));
+            Assert.Equal(120, TestImages.Pixel(montage, 100, 10));
+        }
+
+        [Fact]
+        public void SimpleBlender_imprints_tile_borders_and_numbers_into_the_montage_only()
+        {
+            TileSet tileSet = UniformPair(new Size(256, 128));
+            StitchManager manager = Manager(tileSet);
+            var blender = (SimpleBlender)manager.Stitching;
+            blender.ImprintTileBorders = true;
+            blender.ImprintTileNumbers = true;
+
+            manager.StitchTiles();
+
+            using RawImage montage = manager.Montage.GetImageData(new Rectangle(0, 0, 448, 128));
+            Assert.Equal(255, TestImages.Pixel(montage, 100, 0));
+            Assert.Equal(255, TestImages.Pixel(montage, 100, 127));
+            Assert.Equal(255, TestImages.Pixel(montage, 255, 50));
+            Assert.Equal(60, TestImages.Pixel(montage, 100, 60));
+            int labelPixels = 0;
+            for (int y = 2; y < 20; y++)
+                for (int x = 2; x < 60; x++)
+                    labelPixels += TestImages.Pixel(montage, x, y) == 255 ? 1 : 0;
+            Assert.True(labelPixels > 10, $"{labelPixels} label pixels");
+            Assert.Equal(60, TestImages.Pixel(tileSet.Tiles.FirstTile.Image, 0, 0));
+        }
     }
 }
