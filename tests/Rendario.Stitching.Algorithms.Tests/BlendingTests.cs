@@ -161,5 +161,35 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.True(labelPixels > 10, $"{labelPixels} label pixels");
             Assert.Equal(60, TestImages.Pixel(tileSet.Tiles.FirstTile.Image, 0, 0));
         }
+
+        [Theory]
+        [InlineData("SimpleGradual")]
+        [InlineData("Gradual")]
+        [InlineData("EnhancedGradual")]
+        public void Gradual_blenders_pass_from_one_tile_to_the_next_across_the_overlap(string kind)
+        {
+            TileSet tileSet = UniformPair(new Size(64, 32));
+            StitchManager manager = Manager(tileSet);
+            manager.Stitching = kind switch
+            {
+                "SimpleGradual" => new SimpleGradualBlender(Wiring.NormalizerFactory(), NullLogger<SimpleGradualBlender>.Instance),
+                "Gradual" => new GradualBlender(Wiring.NormalizerFactory(), NullLogger<GradualBlender>.Instance),
+                _ => new Blending.Factories.EnhancedGradualBlenderFactory(Wiring.NormalizerFactory(), NullLogger<EnhancedGradualBlender>.Instance).Create(null)
+            };
+
+            TileSetWorkerResults results = manager.StitchTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
+            using RawImage montage = manager.Montage.GetImageData(new Rectangle(0, 0, 112, 32));
+            var row = new int[112];
+            for (int x = 0; x < 112; x++)
+                row[x] = TestImages.Pixel(montage, x, 16);
+            Assert.Equal(60, row[5]);
+            Assert.Equal(120, row[106]);
+            Assert.All(row, value => Assert.InRange(value, 60, 120));
+            Assert.Contains(row[48..64], value => value > 60 && value < 120);
+            for (int x = 1; x < 112; x++)
+                Assert.True(row[x] >= row[x - 1], $"montage falls at x {x}: {row[x - 1]} to {row[x]}");
+        }
     }
 }
