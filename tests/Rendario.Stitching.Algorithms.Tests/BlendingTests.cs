@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Maps.Common.LargeImage;
 using Microsoft.Extensions.Logging.Abstractions;
 using Rendario.Imaging;
@@ -190,6 +191,45 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Contains(row[48..64], value => value > 60 && value < 120);
             for (int x = 1; x < 112; x++)
                 Assert.True(row[x] >= row[x - 1], $"montage falls at x {x}: {row[x - 1]} to {row[x]}");
+        }
+
+        [Fact]
+        public void Brightness_normalizer_brings_a_darker_tile_to_its_neighbours_brightness()
+        {
+            using RawImage source = TestImages.Texture(340, 340);
+            var noOffsets = new Point[2, 2];
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 2, new Size(128, 128), 0.25, noOffsets, out Point[,] cutAt);
+            foreach (Tile tile in tileSet.Tiles)
+                tile.PositioningDetails.SetToCalculated(new PointF(96 * tile.Column, 96 * tile.Row), true);
+            Tile darker = tileSet.Tiles.First(t => t.Row == 0 && t.Column == 1);
+            using (var ripl = new RIPL())
+                ripl.Basic.Divide(darker.Image, 1 / 0.7, darker.Image);
+
+            double Brightness(ILargeImage montage, Rectangle area)
+            {
+                using RawImage stitched = montage.GetImageData(area);
+                using RawImage original = TestImages.Cut(source, cutAt[0, 0].X + area.X, cutAt[0, 0].Y + area.Y, area.Width, area.Height);
+                double sumStitched = 0, sumOriginal = 0;
+                for (int y = 0; y < area.Height; y++)
+                    for (int x = 0; x < area.Width; x++)
+                    {
+                        sumStitched += TestImages.Pixel(stitched, x, y);
+                        sumOriginal += TestImages.Pixel(original, x, y);
+                    }
+                return sumStitched / sumOriginal;
+            }
+
+            // the first tile covers the overlap and ends at x 128, where the darker tile shows
+            double StepAcrossSeam(bool normalize)
+            {
+                StitchManager manager = Manager(tileSet);
+                ((BaseTileSetBlender)manager.Stitching).NormalizeBrightness = normalize;
+                manager.StitchTiles();
+                return Brightness(manager.Montage, new Rectangle(128, 30, 8, 50)) / Brightness(manager.Montage, new Rectangle(120, 30, 8, 50));
+            }
+
+            Assert.InRange(StepAcrossSeam(false), 0.65, 0.75);
+            Assert.InRange(StepAcrossSeam(true), 0.95, 1.05);
         }
     }
 }
