@@ -173,12 +173,21 @@ namespace Rendario.Imaging
                 return Recode(image, new RawImage.DescriptorData(image.Descriptor.Width, image.Descriptor.Height, encoding, bits));
             }
 
+            /// <summary>The image in another format; the value ranges are mapped onto each other (0..255 of 8 bits is 0..1 as float, 0..65535 of 16 bits).</summary>
             public RawImage Recode(RawImage image, RawImage.DescriptorData format)
             {
                 var result = new RawImage(new RawImage.DescriptorData(image.Descriptor.Width, image.Descriptor.Height, format.Encoding, format.Bits), RawImage.Access.READWRITE);
-                ForEach(result, (y, x) => image[y, x]);
+                double scale = ValueRange(result.Descriptor) / ValueRange(image.Descriptor);
+                ForEach(result, (y, x) => image[y, x] * scale);
                 return result;
             }
+
+            private static double ValueRange(RawImage.DescriptorData descriptor) => descriptor.Encoding switch
+            {
+                RawImage.Encoding.FLOATING or RawImage.Encoding.COMPLEX => 1.0,
+                RawImage.Encoding.UNSIGNED => (1 << descriptor.Bits) - 1,
+                _ => byte.MaxValue
+            };
 
             public RawImage Recode(RawImage image, Reformat_Layout layout)
             {
