@@ -10,12 +10,6 @@ namespace Rendario.Stitching.Algorithms.Tests
 {
     public class AlignerTests
     {
-        private static readonly Point[,] Offsets =
-        {
-            { new Point(0, 0), new Point(2, -1), new Point(-2, 1) },
-            { new Point(1, 2), new Point(-1, -2), new Point(3, 0) },
-        };
-
         private static BaseRowByRowAligner CreateAligner(string kind) => kind switch
         {
             "Pyramid" => new PyramidAligner(Wiring.ValidatorFactory(), NullLogger<PyramidAligner>.Instance),
@@ -28,7 +22,7 @@ namespace Rendario.Stitching.Algorithms.Tests
         public void Aligner_registers_each_tile_to_its_top_and_left_neighbours(string kind, int tileSize)
         {
             using RawImage source = TestImages.Texture(3 * tileSize + 60, 2 * tileSize + 60);
-            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(tileSize, tileSize), 0.25, Offsets, out Point[,] cutAt);
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(tileSize, tileSize), 0.25, TestImages.Offsets, out Point[,] cutAt);
             BaseRowByRowAligner aligner = CreateAligner(kind);
             aligner.TileSet = tileSet;
             aligner.TileImageProvider = new TileImageFactory();

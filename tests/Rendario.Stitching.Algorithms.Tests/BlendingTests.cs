@@ -13,23 +13,17 @@ namespace Rendario.Stitching.Algorithms.Tests
 {
     public class BlendingTests
     {
-        private static readonly Point[,] Offsets =
-        {
-            { new Point(0, 0), new Point(2, -1), new Point(-2, 1) },
-            { new Point(1, 2), new Point(-1, -2), new Point(3, 0) },
-        };
-
         /// <summary>Tiles cut from the source with their positions set where they were cut, relative to the first tile.</summary>
-        internal static TileSet PositionedTiles(RawImage source, out Point[,] cutAt, Point[,] offsets = null)
+        private static TileSet PositionedTiles(RawImage source, out Point[,] cutAt)
         {
-            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(64, 64), 0.25, offsets ?? Offsets, out cutAt);
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, new Size(64, 64), 0.25, TestImages.Offsets, out cutAt);
             foreach (Tile tile in tileSet.Tiles)
                 tile.PositioningDetails.SetToCalculated(new PointF(cutAt[tile.Row, tile.Column].X - cutAt[0, 0].X, cutAt[tile.Row, tile.Column].Y - cutAt[0, 0].Y), true);
             return tileSet;
         }
 
         /// <summary>Checks that the canvas area, placed with its montage origin, shows the source where the tiles were cut.</summary>
-        internal static void AssertShowsSource(RawImage source, ILargeImage canvas, Rectangle area, Point montageAtCanvas, Point firstCut)
+        private static void AssertShowsSource(RawImage source, ILargeImage canvas, Rectangle area, Point montageAtCanvas, Point firstCut)
         {
             using RawImage content = canvas.GetImageData(area);
             for (int y = 0; y < area.Height; y++)
@@ -197,8 +191,7 @@ namespace Rendario.Stitching.Algorithms.Tests
         public void Brightness_normalizer_brings_a_darker_tile_to_its_neighbours_brightness()
         {
             using RawImage source = TestImages.Texture(340, 340);
-            var noOffsets = new Point[2, 2];
-            TileSet tileSet = TestImages.CutTileSet(source, 2, 2, new Size(128, 128), 0.25, noOffsets, out Point[,] cutAt);
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 2, new Size(128, 128), 0.25, null, out Point[,] cutAt);
             foreach (Tile tile in tileSet.Tiles)
                 tile.PositioningDetails.SetToCalculated(new PointF(96 * tile.Column, 96 * tile.Row), true);
             Tile darker = tileSet.Tiles.First(t => t.Row == 0 && t.Column == 1);

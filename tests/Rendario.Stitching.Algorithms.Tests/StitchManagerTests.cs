@@ -12,15 +12,9 @@ namespace Rendario.Stitching.Algorithms.Tests
     {
         private static readonly Size TileSize = new Size(64, 64);
 
-        private static readonly Point[,] Offsets =
-        {
-            { new Point(0, 0), new Point(2, -1), new Point(-2, 1) },
-            { new Point(1, 2), new Point(-1, -2), new Point(3, 0) },
-        };
-
         private static StitchManager CreateManager(RawImage source, out Point[,] cutAt)
         {
-            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, TileSize, 0.25, Offsets, out cutAt);
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 3, TileSize, 0.25, TestImages.Offsets, out cutAt);
             StitchManager manager = Wiring.ManagerFactory().Create();
             manager.TileSet = tileSet;
             manager.Registration = Wiring.AlignerFactory().Create(tileSet, new TileImageFactory());

@@ -63,8 +63,6 @@ namespace Rendario.Stitching.Algorithms.Tests
             for (int row = 0; row < rows; row++)
                 for (int column = 0; column < columns; column++)
                 {
-                    if (offsets != null && offsets[row, column].X == int.MinValue)
-                        continue;
                     Point offset = offsets == null ? Point.Empty : offsets[row, column];
                     var at = new Point(20 + (int)(column * tileSize.Width * (1 - overlap)) + offset.X,
                                        20 + (int)(row * tileSize.Height * (1 - overlap)) + offset.Y);
@@ -74,7 +72,11 @@ namespace Rendario.Stitching.Algorithms.Tests
             return tileSet;
         }
 
-        /// <summary>Marks a tile as missing in an offsets table for <see cref="CutTileSet"/>.</summary>
-        public static readonly Point Missing = new Point(int.MinValue, 0);
+        /// <summary>Small offsets of the tiles of a 2 x 3 grid from their nominal places.</summary>
+        public static readonly Point[,] Offsets =
+        {
+            { new Point(0, 0), new Point(2, -1), new Point(-2, 1) },
+            { new Point(1, 2), new Point(-1, -2), new Point(3, 0) },
+        };
     }
 }

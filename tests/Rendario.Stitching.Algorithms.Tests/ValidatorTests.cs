@@ -11,11 +11,11 @@ namespace Rendario.Stitching.Algorithms.Tests
     public class ValidatorTests
     {
         /// <summary>A 2 x 3 set of 64 px tiles with 25 % overlap, each registered to its top and left neighbour at the nominal place.</summary>
-        internal static TileSet GridWithRegistrations(out TileRegistrationCollection registrations, int rows = 2, int columns = 3)
+        private static TileSet GridWithRegistrations(out TileRegistrationCollection registrations)
         {
-            var tileSet = new TileSet(rows, columns, new Size(64, 64), 0.25, 0.25);
-            for (int row = 0; row < rows; row++)
-                for (int column = 0; column < columns; column++)
+            var tileSet = new TileSet(2, 3, new Size(64, 64), 0.25, 0.25);
+            for (int row = 0; row < 2; row++)
+                for (int column = 0; column < 3; column++)
                     tileSet.Tiles.Add(new Tile(row, column, new Size(64, 64)));
             registrations = new TileRegistrationCollection();
             foreach (Tile tile in tileSet.Tiles)
