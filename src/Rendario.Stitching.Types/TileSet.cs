@@ -80,18 +80,19 @@ namespace Rendario.Stitching.Types
         private readonly SortedDictionary<TileKey, Tile> tiles =
             new SortedDictionary<TileKey, Tile>(Comparer<TileKey>.Create((a, b) => a.Row != b.Row ? a.Row.CompareTo(b.Row) : a.Column.CompareTo(b.Column)));
 
+        private readonly int maximumRowIndex;
+        private readonly int maximumColumnIndex;
+
         public TileCollection(int minRowIndex, int minColumnIndex, int maxRowIndex, int maxColumnIndex)
         {
             MinimumRowIndex = minRowIndex;
             MinimumColumnIndex = minColumnIndex;
-            MaximumRowIndex = maxRowIndex;
-            MaximumColumnIndex = maxColumnIndex;
+            maximumRowIndex = maxRowIndex;
+            maximumColumnIndex = maxColumnIndex;
         }
 
         public int MinimumRowIndex { get; }
         public int MinimumColumnIndex { get; }
-        public int MaximumRowIndex { get; }
-        public int MaximumColumnIndex { get; }
 
         public int Count => tiles.Count;
 
@@ -99,9 +100,9 @@ namespace Rendario.Stitching.Types
 
         public void Add(Tile tile)
         {
-            if (tile.Row < MinimumRowIndex || tile.Row > MaximumRowIndex || tile.Column < MinimumColumnIndex || tile.Column > MaximumColumnIndex)
+            if (tile.Row < MinimumRowIndex || tile.Row > maximumRowIndex || tile.Column < MinimumColumnIndex || tile.Column > maximumColumnIndex)
             {
-                throw new ArgumentOutOfRangeException(nameof(tile), $"{tile} lies outside rows {MinimumRowIndex}..{MaximumRowIndex}, columns {MinimumColumnIndex}..{MaximumColumnIndex}");
+                throw new ArgumentOutOfRangeException(nameof(tile), $"{tile} lies outside rows {MinimumRowIndex}..{maximumRowIndex}, columns {MinimumColumnIndex}..{maximumColumnIndex}");
             }
             tiles.Add(tile.TileKey, tile);
         }

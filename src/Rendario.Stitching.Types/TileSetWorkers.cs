@@ -14,7 +14,6 @@ namespace Rendario.Stitching.Types
         void Abort();
         void Reset();
         event EventHandler ProcessingStarted;
-        event EventHandler ProcessingEnded;
         event ProgressChangedEventHandler ProgressChanged;
     }
 
