@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 
 namespace Rendario.Stitching.Types
@@ -72,7 +71,8 @@ namespace Rendario.Stitching.Types
         /// <summary>Row and column steps from a tile to its neighbour at the grid position; zero for positions that are no grid neighbour.</summary>
         internal static (int Rows, int Columns) GetGridOffset(this AdjacentPosition position)
         {
-            if (position is AdjacentPosition.None || position.ToString().EndsWith("Center"))
+            if (position is AdjacentPosition.None or AdjacentPosition.TopLeftCenter or AdjacentPosition.TopRightCenter
+                or AdjacentPosition.BottomLeftCenter or AdjacentPosition.BottomRightCenter)
             {
                 return (0, 0);
             }
@@ -93,6 +93,6 @@ namespace Rendario.Stitching.Types
         public static object[] ToUntypedParamsArray(AdjacentPosition[] positions) => positions.Cast<object>().ToArray();
 
         public static AdjacentPosition[] FromUntypedParamsArray(object[] parameters) =>
-            (parameters ?? Array.Empty<object>()).Cast<AdjacentPosition>().ToArray();
+            parameters.Cast<AdjacentPosition>().ToArray();
     }
 }
