@@ -133,7 +133,7 @@ static void WritePgm(string path, RawImage image)
     var pixels = image.GetReadAccess<byte>();
     using var file = File.Create(path);
     byte[] header = System.Text.Encoding.ASCII.GetBytes($"P5\n{width} {height}\n255\n");
-    file.Write(header);
+    file.Write(header, 0, header.Length);
     for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
             file.WriteByte(pixels[y, x]);

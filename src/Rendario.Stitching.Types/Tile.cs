@@ -1,19 +1,60 @@
+using System;
 using System.Drawing;
 using System.Linq;
 using Rendario.Imaging;
 
 namespace Rendario.Stitching.Types
 {
-    /// <summary>Row and column of a tile in its tile set.</summary>
-    public readonly record struct TileKey(int Row, int Column)
+    /// <summary>
+    /// Row and column of a tile in its tile set.
+    /// </summary>
+    public readonly struct TileKey : IEquatable<TileKey>
     {
+        public TileKey(int row, int column)
+        {
+            Row = row;
+            Column = column;
+        }
+
+        public int Row { get; }
+
+        public int Column { get; }
+
         public AdjacentPosition GetPositioningOfNeighbor(TileKey neighbor)
         {
             var offset = (neighbor.Row - Row, neighbor.Column - Column);
             return AdjacentPositions.GridPositions.FirstOrDefault(position => position.GetGridOffset() == offset);
         }
 
-        public override string ToString() => $"[{Row},{Column}]";
+        public bool Equals(TileKey other)
+        {
+            return Row == other.Row && Column == other.Column;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is TileKey other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return Row * 397 ^ Column;
+        }
+
+        public static bool operator ==(TileKey left, TileKey right)
+        {
+            return left.Equals(right);
+        }
+
+        public static bool operator !=(TileKey left, TileKey right)
+        {
+            return !left.Equals(right);
+        }
+
+        public override string ToString()
+        {
+            return $"[{Row},{Column}]";
+        }
     }
 
     public enum TilePositioningMethod

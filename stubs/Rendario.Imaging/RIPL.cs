@@ -268,7 +268,7 @@ namespace Rendario.Imaging
                     double sum = 0;
                     for (int j = 0; j < kh; j++)
                         for (int i = 0; i < kw; i++)
-                            sum += kernel[j, i] * values[System.Math.Clamp(y + j - kh / 2, 0, h - 1), System.Math.Clamp(x + i - kw / 2, 0, w - 1)];
+                            sum += kernel[j, i] * values[RawImage.Clamp(y + j - kh / 2, 0, h - 1), RawImage.Clamp(x + i - kw / 2, 0, w - 1)];
                     return sum;
                 });
                 return result;
@@ -293,11 +293,11 @@ namespace Rendario.Imaging
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
                         for (int i = -radius; i <= radius; i++)
-                            rows[y, x] += kernel[i + radius] * values[y, System.Math.Clamp(x + i, 0, w - 1)];
+                            rows[y, x] += kernel[i + radius] * values[y, RawImage.Clamp(x + i, 0, w - 1)];
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
                         for (int i = -radius; i <= radius; i++)
-                            result[y, x] += kernel[i + radius] * rows[System.Math.Clamp(y + i, 0, h - 1), x];
+                            result[y, x] += kernel[i + radius] * rows[RawImage.Clamp(y + i, 0, h - 1), x];
                 return result;
             }
         }
@@ -394,8 +394,8 @@ namespace Rendario.Imaging
                 {
                     return 0;
                 }
-                double r = System.Math.Clamp(ab / System.Math.Sqrt(aa * bb), -0.999999, 0.999999);
-                return System.Math.Tanh(System.Math.Atanh(r) - 1.96 / System.Math.Sqrt(n - 3));
+                double r = RawImage.Clamp(ab / System.Math.Sqrt(aa * bb), -0.999999, 0.999999);
+                return System.Math.Tanh(Trig.Atanh(r) - 1.96 / System.Math.Sqrt(n - 3));
             }
         }
 

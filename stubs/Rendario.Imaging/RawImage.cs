@@ -147,7 +147,9 @@ namespace Rendario.Imaging
             }
         }
 
-        private static double Clamp(double value, int max) => System.Math.Clamp(System.Math.Round(value, MidpointRounding.AwayFromZero), 0, max);
+        private static double Clamp(double value, int max) => Clamp(System.Math.Round(value, MidpointRounding.AwayFromZero), 0.0, max);
+
+        internal static T Clamp<T>(T value, T min, T max) where T : IComparable<T> => value.CompareTo(min) < 0 ? min : value.CompareTo(max) > 0 ? max : value;
 
         internal unsafe ref MathNet.Numerics.Complex32 ComplexAt(int row, int column)
         {

@@ -182,7 +182,7 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Equal(60, row[5]);
             Assert.Equal(120, row[106]);
             Assert.All(row, value => Assert.InRange(value, 60, 120));
-            Assert.Contains(row[48..64], value => value > 60 && value < 120);
+            Assert.Contains(row.Skip(48).Take(16), value => value > 60 && value < 120);
             for (int x = 1; x < 112; x++)
                 Assert.True(row[x] >= row[x - 1], $"montage falls at x {x}: {row[x - 1]} to {row[x]}");
         }

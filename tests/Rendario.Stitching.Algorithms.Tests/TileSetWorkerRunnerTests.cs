@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using Rendario.Imaging;
@@ -62,6 +64,41 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             Assert.Equal(TileSetWorkerResults.OperationResult.Aborted, results.ExecutionResult);
             Assert.True(aligner.TileRegistrations.Count < 7);
+        }
+
+        [Fact]
+        public void Runner_kills_its_thread_during_a_registration()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            BorderOverlapAligner aligner = CreateAligner(source);
+            using var runner = new TileSetWorkerRunner(aligner);
+            using var paused = new ManualResetEventSlim();
+            using var resume = new ManualResetEventSlim();
+            aligner.ProgressChanged += (s, e) =>
+            {
+                paused.Set();
+                resume.Wait(30000);
+            };
+
+            runner.RunAsync(aligner.RegisterTileSet);
+            Assert.True(paused.Wait(30000));
+            Thread thread = runner.GetRunnerThread();
+            runner.KillRunnerThread();
+
+            Assert.True(thread.Join(10000));
+            Assert.False(runner.IsRunning);
+            Assert.IsType<ThreadAbortException>(runner.WorkerException);
+        }
+
+        [Fact]
+        public void Runner_times_out_waiting_for_a_condition_never_met()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            using var runner = new TileSetWorkerRunner(CreateAligner(source));
+            var watch = Stopwatch.StartNew();
+
+            Assert.Throws<TimeoutException>(() => runner.WaitUntilConditionMet(() => false, 200));
+            Assert.InRange(watch.ElapsedMilliseconds, 190, 5000);
         }
     }
 }
