@@ -20,59 +20,101 @@ namespace Rendario.Stitching.Types
         TopRightCenter,
         BottomLeftCenter,
         BottomRightCenter,
-        /// <summary>The diagonal neighbour that closes the local registration loop of a tile registered to its top and left.</summary>
+        /// <summary>
+        ///   The diagonal neighbour that closes the local registration loop of a tile registered to its top and left.
+        /// </summary>
         LocalLoop
     }
 
+    /// <summary>
+    /// Direction and grid steps of the adjacent positions.
+    /// </summary>
     public static class AdjacentPositionExtensions
     {
-        public static bool IsUpwards(this AdjacentPosition position) =>
-            position is AdjacentPosition.Top or AdjacentPosition.TopLeft or AdjacentPosition.TopRight
-                or AdjacentPosition.TopLeftCenter or AdjacentPosition.TopRightCenter or AdjacentPosition.LocalLoop;
-
-        public static bool IsDownwards(this AdjacentPosition position) =>
-            position is AdjacentPosition.Bottom or AdjacentPosition.BottomLeft or AdjacentPosition.BottomRight
-                or AdjacentPosition.BottomLeftCenter or AdjacentPosition.BottomRightCenter;
-
-        public static bool IsLeftwards(this AdjacentPosition position) =>
-            position is AdjacentPosition.Left or AdjacentPosition.TopLeft or AdjacentPosition.BottomLeft
-                or AdjacentPosition.TopLeftCenter or AdjacentPosition.BottomLeftCenter or AdjacentPosition.LocalLoop;
-
-        public static bool IsRightwards(this AdjacentPosition position) =>
-            position is AdjacentPosition.Right or AdjacentPosition.TopRight or AdjacentPosition.BottomRight
-                or AdjacentPosition.TopRightCenter or AdjacentPosition.BottomRightCenter;
-
-        public static bool IsHorizontalDirection(this AdjacentPosition position) =>
-            position is AdjacentPosition.Left or AdjacentPosition.Right;
-
-        public static bool IsVerticalDirection(this AdjacentPosition position) =>
-            position is AdjacentPosition.Top or AdjacentPosition.Bottom;
-
-        public static bool IsCornerPosition(this AdjacentPosition position) =>
-            position is AdjacentPosition.TopLeft or AdjacentPosition.TopRight or AdjacentPosition.BottomLeft or AdjacentPosition.BottomRight;
-
-        public static AdjacentPosition GetOpposite(this AdjacentPosition position) => position switch
+        public static bool IsUpwards(this AdjacentPosition position)
         {
-            AdjacentPosition.Top => AdjacentPosition.Bottom,
-            AdjacentPosition.Bottom => AdjacentPosition.Top,
-            AdjacentPosition.Left => AdjacentPosition.Right,
-            AdjacentPosition.Right => AdjacentPosition.Left,
-            AdjacentPosition.TopLeft or AdjacentPosition.LocalLoop => AdjacentPosition.BottomRight,
-            AdjacentPosition.BottomRight => AdjacentPosition.TopLeft,
-            AdjacentPosition.TopRight => AdjacentPosition.BottomLeft,
-            AdjacentPosition.BottomLeft => AdjacentPosition.TopRight,
-            AdjacentPosition.TopLeftCenter => AdjacentPosition.BottomRightCenter,
-            AdjacentPosition.BottomRightCenter => AdjacentPosition.TopLeftCenter,
-            AdjacentPosition.TopRightCenter => AdjacentPosition.BottomLeftCenter,
-            AdjacentPosition.BottomLeftCenter => AdjacentPosition.TopRightCenter,
-            _ => AdjacentPosition.None
-        };
+            return position == AdjacentPosition.Top || position == AdjacentPosition.TopLeft || position == AdjacentPosition.TopRight
+                || position == AdjacentPosition.TopLeftCenter || position == AdjacentPosition.TopRightCenter
+                || position == AdjacentPosition.LocalLoop;
+        }
 
-        /// <summary>Row and column steps from a tile to its neighbour at the grid position; zero for positions that are no grid neighbour.</summary>
+        public static bool IsDownwards(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.Bottom || position == AdjacentPosition.BottomLeft || position == AdjacentPosition.BottomRight
+                || position == AdjacentPosition.BottomLeftCenter || position == AdjacentPosition.BottomRightCenter;
+        }
+
+        public static bool IsLeftwards(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.Left || position == AdjacentPosition.TopLeft || position == AdjacentPosition.BottomLeft
+                || position == AdjacentPosition.TopLeftCenter || position == AdjacentPosition.BottomLeftCenter
+                || position == AdjacentPosition.LocalLoop;
+        }
+
+        public static bool IsRightwards(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.Right || position == AdjacentPosition.TopRight || position == AdjacentPosition.BottomRight
+                || position == AdjacentPosition.TopRightCenter || position == AdjacentPosition.BottomRightCenter;
+        }
+
+        public static bool IsHorizontalDirection(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.Left || position == AdjacentPosition.Right;
+        }
+
+        public static bool IsVerticalDirection(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.Top || position == AdjacentPosition.Bottom;
+        }
+
+        public static bool IsCornerPosition(this AdjacentPosition position)
+        {
+            return position == AdjacentPosition.TopLeft || position == AdjacentPosition.TopRight
+                || position == AdjacentPosition.BottomLeft || position == AdjacentPosition.BottomRight;
+        }
+
+        public static AdjacentPosition GetOpposite(this AdjacentPosition position)
+        {
+            switch (position)
+            {
+                case AdjacentPosition.Top:
+                    return AdjacentPosition.Bottom;
+                case AdjacentPosition.Bottom:
+                    return AdjacentPosition.Top;
+                case AdjacentPosition.Left:
+                    return AdjacentPosition.Right;
+                case AdjacentPosition.Right:
+                    return AdjacentPosition.Left;
+                case AdjacentPosition.TopLeft:
+                case AdjacentPosition.LocalLoop:
+                    return AdjacentPosition.BottomRight;
+                case AdjacentPosition.BottomRight:
+                    return AdjacentPosition.TopLeft;
+                case AdjacentPosition.TopRight:
+                    return AdjacentPosition.BottomLeft;
+                case AdjacentPosition.BottomLeft:
+                    return AdjacentPosition.TopRight;
+                case AdjacentPosition.TopLeftCenter:
+                    return AdjacentPosition.BottomRightCenter;
+                case AdjacentPosition.BottomRightCenter:
+                    return AdjacentPosition.TopLeftCenter;
+                case AdjacentPosition.TopRightCenter:
+                    return AdjacentPosition.BottomLeftCenter;
+                case AdjacentPosition.BottomLeftCenter:
+                    return AdjacentPosition.TopRightCenter;
+                default:
+                    return AdjacentPosition.None;
+            }
+        }
+
+        /// <summary>
+        ///   Row and column steps from a tile to its neighbour at the grid position; zero for positions that are no grid
+        ///   neighbour.
+        /// </summary>
         internal static (int Rows, int Columns) GetGridOffset(this AdjacentPosition position)
         {
-            if (position is AdjacentPosition.None or AdjacentPosition.TopLeftCenter or AdjacentPosition.TopRightCenter
-                or AdjacentPosition.BottomLeftCenter or AdjacentPosition.BottomRightCenter)
+            if (position == AdjacentPosition.None || position == AdjacentPosition.TopLeftCenter || position == AdjacentPosition.TopRightCenter
+                || position == AdjacentPosition.BottomLeftCenter || position == AdjacentPosition.BottomRightCenter)
             {
                 return (0, 0);
             }
@@ -81,6 +123,9 @@ namespace Rendario.Stitching.Types
         }
     }
 
+    /// <summary>
+    /// Sets of adjacent positions.
+    /// </summary>
     public static class AdjacentPositions
     {
         public static AdjacentPosition[] OrthogonalPositions { get; } =
@@ -90,9 +135,14 @@ namespace Rendario.Stitching.Types
             { AdjacentPosition.TopLeft, AdjacentPosition.Top, AdjacentPosition.TopRight, AdjacentPosition.Left,
               AdjacentPosition.Right, AdjacentPosition.BottomLeft, AdjacentPosition.Bottom, AdjacentPosition.BottomRight };
 
-        public static object[] ToUntypedParamsArray(AdjacentPosition[] positions) => positions.Cast<object>().ToArray();
+        public static object[] ToUntypedParamsArray(AdjacentPosition[] positions)
+        {
+            return positions.Cast<object>().ToArray();
+        }
 
-        public static AdjacentPosition[] FromUntypedParamsArray(object[] parameters) =>
-            parameters.Cast<AdjacentPosition>().ToArray();
+        public static AdjacentPosition[] FromUntypedParamsArray(object[] parameters)
+        {
+            return parameters.Cast<AdjacentPosition>().ToArray();
+        }
     }
 }

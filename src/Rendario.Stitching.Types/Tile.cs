@@ -57,6 +57,9 @@ namespace Rendario.Stitching.Types
         }
     }
 
+    /// <summary>
+    /// How the position a tile is stitched at was found.
+    /// </summary>
     public enum TilePositioningMethod
     {
         Undefined,
@@ -66,7 +69,9 @@ namespace Rendario.Stitching.Types
         Aligned
     }
 
-    /// <summary>The positions of a tile on the montage: nominal (unaligned), calculated and manual, and which of them counts.</summary>
+    /// <summary>
+    /// The positions of a tile on the montage: nominal (unaligned), calculated and manual, and which of them counts.
+    /// </summary>
     public class TilePositioningDetails
     {
         private PointF unalignedPosition;
@@ -87,13 +92,25 @@ namespace Rendario.Stitching.Types
 
         public TilePositioningMethod PositioningMethod { get; set; }
 
-        /// <summary>The position the tile is stitched at: the manual or calculated one where that method is chosen, else the unaligned one.</summary>
-        public PointF AlignedPosition => PositioningMethod switch
+        /// <summary>
+        /// The position the tile is stitched at: the manual or calculated one where that method is chosen, else the
+        /// unaligned one.
+        /// </summary>
+        public PointF AlignedPosition
         {
-            TilePositioningMethod.Manual => ManualPosition,
-            TilePositioningMethod.Calculated => CalculatedPosition,
-            _ => UnalignedPosition
-        };
+            get
+            {
+                switch (PositioningMethod)
+                {
+                    case TilePositioningMethod.Manual:
+                        return ManualPosition;
+                    case TilePositioningMethod.Calculated:
+                        return CalculatedPosition;
+                    default:
+                        return UnalignedPosition;
+                }
+            }
+        }
 
         public bool HasPosition { get; private set; }
 
@@ -105,7 +122,11 @@ namespace Rendario.Stitching.Types
 
         public double Error { get; set; }
 
-        /// <param name="isValid">true where the position follows from valid registrations, false for a fallback estimate</param>
+        /// <summary>
+        /// Sets the calculated position and makes it the one the tile is stitched at.
+        /// </summary>
+        /// <param name="position">The calculated position.</param>
+        /// <param name="isValid">true where the position follows from valid registrations, false for a fallback estimate.</param>
         public void SetToCalculated(PointF position, bool isValid)
         {
             CalculatedPosition = position;
@@ -115,7 +136,9 @@ namespace Rendario.Stitching.Types
         }
     }
 
-    /// <summary>One tile of a tile set: its place in the grid, its image and its positions.</summary>
+    /// <summary>
+    /// One tile of a tile set: its place in the grid, its image and its positions.
+    /// </summary>
     public class Tile
     {
         public Tile(int row, int column, Size imageSize)
@@ -132,9 +155,15 @@ namespace Rendario.Stitching.Types
 
         public TileKey TileKey { get; }
 
-        public int Row => TileKey.Row;
+        public int Row
+        {
+            get { return TileKey.Row; }
+        }
 
-        public int Column => TileKey.Column;
+        public int Column
+        {
+            get { return TileKey.Column; }
+        }
 
         public RawImage Image { get; }
 
@@ -142,12 +171,24 @@ namespace Rendario.Stitching.Types
 
         public TilePositioningDetails PositioningDetails { get; } = new TilePositioningDetails();
 
-        public PointF Position => PositioningDetails.AlignedPosition;
+        public PointF Position
+        {
+            get { return PositioningDetails.AlignedPosition; }
+        }
 
-        public bool HasPosition => PositioningDetails.HasPosition;
+        public bool HasPosition
+        {
+            get { return PositioningDetails.HasPosition; }
+        }
 
-        public AdjacentPosition GetPositioningOfNeighbor(Tile neighbor) => TileKey.GetPositioningOfNeighbor(neighbor.TileKey);
+        public AdjacentPosition GetPositioningOfNeighbor(Tile neighbor)
+        {
+            return TileKey.GetPositioningOfNeighbor(neighbor.TileKey);
+        }
 
-        public override string ToString() => $"Tile{TileKey}";
+        public override string ToString()
+        {
+            return $"Tile{TileKey}";
+        }
     }
 }

@@ -2,6 +2,9 @@ using System.Drawing;
 
 namespace Rendario.Stitching.Types
 {
+    /// <summary>
+    /// How a registration was made: measured or set by the user.
+    /// </summary>
     public enum TileRegistrationMethod
     {
         DEFAULT,
@@ -10,7 +13,7 @@ namespace Rendario.Stitching.Types
     }
 
     /// <summary>
-    ///   The measured position of a tile relative to one neighbour (its reference tile), with a score and a validity.
+    /// The measured position of a tile relative to one neighbour (its reference tile), with a score and a validity.
     /// </summary>
     public class TileRegistration
     {
@@ -26,9 +29,14 @@ namespace Rendario.Stitching.Types
         private readonly Measurement measurement;
         private readonly int direction;
 
-        /// <param name="fromTile">The reference tile</param>
-        /// <param name="toTile">The registered tile</param>
-        /// <param name="shiftInTileFrameRefCenter">Position of <paramref name="toTile"/> relative to <paramref name="fromTile"/></param>
+        /// <summary>
+        /// Registration of a tile to its reference tile.
+        /// </summary>
+        /// <param name="fromTile">The reference tile.</param>
+        /// <param name="toTile">The registered tile.</param>
+        /// <param name="shiftInTileFrameRefCenter">Position of <paramref name="toTile"/> relative to <paramref name="fromTile"/>.</param>
+        /// <param name="confidenceScore">The score of the shift measurement.</param>
+        /// <param name="registrationSucceeded">Whether the registration is valid.</param>
         public TileRegistration(Tile fromTile, Tile toTile, PointF shiftInTileFrameRefCenter, double confidenceScore, bool registrationSucceeded)
             : this(fromTile.TileKey, toTile.TileKey, new Measurement { RelativePosition = shiftInTileFrameRefCenter, Score = confidenceScore, IsValid = registrationSucceeded }, 1)
         {
@@ -46,7 +54,9 @@ namespace Rendario.Stitching.Types
 
         public TileKey Tile { get; }
 
-        /// <summary>Position of <see cref="Tile"/> minus position of <see cref="ReferenceTile"/>.</summary>
+        /// <summary>
+        /// Position of <see cref="Tile"/> minus position of <see cref="ReferenceTile"/>.
+        /// </summary>
         public PointF RelativePosition
         {
             get { return new PointF(direction * measurement.RelativePosition.X, direction * measurement.RelativePosition.Y); }
@@ -77,13 +87,27 @@ namespace Rendario.Stitching.Types
             set { measurement.RegistrationMethod = value; }
         }
 
-        public bool IsHorizontal => Tile.Row == ReferenceTile.Row;
+        public bool IsHorizontal
+        {
+            get { return Tile.Row == ReferenceTile.Row; }
+        }
 
-        public bool IsVertical => Tile.Column == ReferenceTile.Column;
+        public bool IsVertical
+        {
+            get { return Tile.Column == ReferenceTile.Column; }
+        }
 
-        /// <summary>The same registration seen from the other tile; it shares score, validity and position with this one.</summary>
-        public TileRegistration Inverse => new TileRegistration(Tile, ReferenceTile, measurement, -direction);
+        /// <summary>
+        /// The same registration seen from the other tile; it shares score, validity and position with this one.
+        /// </summary>
+        public TileRegistration Inverse
+        {
+            get { return new TileRegistration(Tile, ReferenceTile, measurement, -direction); }
+        }
 
-        public override string ToString() => $"{ReferenceTile}->{Tile} {RelativePosition} score {Score:0.###} {(IsValid ? "valid" : "invalid")}";
+        public override string ToString()
+        {
+            return $"{ReferenceTile}->{Tile} {RelativePosition} score {Score:0.###} {(IsValid ? "valid" : "invalid")}";
+        }
     }
 }

@@ -1,37 +1,64 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Rendario.Stitching.Types
 {
-    /// <summary>The registrations of a tile set, one for each registered pair of neighbours.</summary>
+    /// <summary>
+    /// The registrations of a tile set, one for each registered pair of neighbours.
+    /// </summary>
     public class TileRegistrationCollection : IEnumerable<TileRegistration>
     {
         private readonly List<TileRegistration> registrations = new List<TileRegistration>();
 
-        public int Count => registrations.Count;
+        public int Count
+        {
+            get { return registrations.Count; }
+        }
 
-        public void Clear() => registrations.Clear();
+        public void Clear()
+        {
+            registrations.Clear();
+        }
 
-        /// <summary>Adds the registration in place of any earlier one between the same two tiles.</summary>
+        /// <summary>
+        /// Adds the registration in place of any earlier one between the same two tiles.
+        /// </summary>
         public void Replace(TileRegistration registration)
         {
             registrations.RemoveAll(r => Joins(r, registration.ReferenceTile, registration.Tile) || Joins(r, registration.Tile, registration.ReferenceTile));
             registrations.Add(registration);
         }
 
-        /// <summary>The registrations of the tile to its neighbours, each seen from the tile, keyed by where the neighbour lies.</summary>
-        public NeighborRegistrationCollection GetRegistrationsToNeighbors(Tile tile) => GetRegistrationsToNeighbors(tile.TileKey);
+        /// <summary>
+        /// The registrations of the tile to its neighbours, each seen from the tile, keyed by where the neighbour lies.
+        /// </summary>
+        public NeighborRegistrationCollection GetRegistrationsToNeighbors(Tile tile)
+        {
+            return GetRegistrationsToNeighbors(tile.TileKey);
+        }
 
-        public NeighborRegistrationCollection GetRegistrationsToNeighbors(TileKey tile, AdjacentPosition[] neighbors) =>
-            GetRegistrationsToNeighbors(tile).Filter(neighbors);
+        public NeighborRegistrationCollection GetRegistrationsToNeighbors(TileKey tile, AdjacentPosition[] neighbors)
+        {
+            return GetRegistrationsToNeighbors(tile).Filter(neighbors);
+        }
 
         private NeighborRegistrationCollection GetRegistrationsToNeighbors(TileKey tile)
         {
             var result = new NeighborRegistrationCollection(tile);
             foreach (var registration in registrations)
             {
-                var seenFromTile = registration.Tile == tile ? registration : registration.ReferenceTile == tile ? registration.Inverse : null;
+                TileRegistration seenFromTile = null;
+                if (registration.Tile == tile)
+                {
+                    seenFromTile = registration;
+                }
+                else if (registration.ReferenceTile == tile)
+                {
+                    seenFromTile = registration.Inverse;
+                }
+
                 if (seenFromTile != null)
                 {
                     result.Add(tile.GetPositioningOfNeighbor(seenFromTile.ReferenceTile), seenFromTile);
@@ -40,71 +67,129 @@ namespace Rendario.Stitching.Types
             return result;
         }
 
-        public bool TryGetRegistration(AdjacentPosition direction, Tile tile, out TileRegistration registration) =>
-            TryGetRegistration(direction, tile.TileKey, out registration);
+        public bool TryGetRegistration(AdjacentPosition direction, Tile tile, out TileRegistration registration)
+        {
+            return TryGetRegistration(direction, tile.TileKey, out registration);
+        }
 
-        public bool TryGetRegistration(AdjacentPosition direction, TileKey tile, out TileRegistration registration) =>
-            GetRegistrationsToNeighbors(tile).TryGetValue(direction, out registration);
+        public bool TryGetRegistration(AdjacentPosition direction, TileKey tile, out TileRegistration registration)
+        {
+            return GetRegistrationsToNeighbors(tile).TryGetValue(direction, out registration);
+        }
 
-        /// <summary>The registration between the two tiles with <paramref name="fromTile"/> as reference.</summary>
+        /// <summary>
+        /// The registration between the two tiles with <paramref name="fromTile"/> as reference.
+        /// </summary>
         public bool TryGetRegistration(TileKey fromTile, TileKey toTile, out TileRegistration registration)
         {
-            registration = registrations.FirstOrDefault(r => Joins(r, fromTile, toTile))
-                ?? registrations.FirstOrDefault(r => Joins(r, toTile, fromTile))?.Inverse;
+            registration = registrations.FirstOrDefault(r => Joins(r, fromTile, toTile));
+            if (registration == null)
+            {
+                registration = registrations.FirstOrDefault(r => Joins(r, toTile, fromTile))?.Inverse;
+            }
             return registration != null;
         }
 
-        private static bool Joins(TileRegistration registration, TileKey fromTile, TileKey toTile) =>
-            registration.ReferenceTile == fromTile && registration.Tile == toTile;
+        private static bool Joins(TileRegistration registration, TileKey fromTile, TileKey toTile)
+        {
+            return registration.ReferenceTile == fromTile && registration.Tile == toTile;
+        }
 
-        public IEnumerator<TileRegistration> GetEnumerator() => registrations.GetEnumerator();
+        public IEnumerator<TileRegistration> GetEnumerator()
+        {
+            return registrations.GetEnumerator();
+        }
 
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 
-    /// <summary>The registrations of one tile to its neighbours, keyed by where each neighbour lies.</summary>
+    /// <summary>
+    /// The registrations of one tile to its neighbours, keyed by where each neighbour lies.
+    /// </summary>
     public class NeighborRegistrationCollection
     {
         private readonly Dictionary<AdjacentPosition, TileRegistration> registrations = new Dictionary<AdjacentPosition, TileRegistration>();
 
+        /// <param name="tile">The tile whose registrations the collection holds.</param>
         public NeighborRegistrationCollection(TileKey tile)
         {
-            Tile = tile;
         }
 
-        public TileKey Tile { get; }
-
-        public void Add(AdjacentPosition position, TileRegistration registration) => registrations.Add(position, registration);
-
-        public bool ContainsKey(AdjacentPosition position) => registrations.ContainsKey(position);
-
-        public bool TryGetValue(AdjacentPosition position, out TileRegistration registration) => registrations.TryGetValue(position, out registration);
-
-        public TileRegistration this[AdjacentPosition position] => registrations[position];
-
-        public int Count => registrations.Count;
-
-        public int CountValid => registrations.Values.Count(r => r.IsValid);
-
-        public bool HasOnlyInvalidRegistrations => Count > 0 && CountValid == 0;
-
-        public IEnumerable<AdjacentPosition> NeighborLocations => registrations.Keys;
-
-        public IEnumerable<TileRegistration> Registrations => registrations.Values;
-
-        public IEnumerable<TileRegistration> Values => registrations.Values;
-
-        public NeighborRegistrationCollection ValidRegistrations => Where(r => r.IsValid);
-
-        public NeighborRegistrationCollection Filter(AdjacentPosition[] positions) => Where((r, position) => positions.Contains(position));
-
-        public IEnumerable<AdjacentPosition> MatchingNeighbors(IEnumerable<AdjacentPosition> positions) => positions.Where(ContainsKey);
-
-        private NeighborRegistrationCollection Where(System.Func<TileRegistration, bool> predicate) => Where((r, position) => predicate(r));
-
-        private NeighborRegistrationCollection Where(System.Func<TileRegistration, AdjacentPosition, bool> predicate)
+        private NeighborRegistrationCollection()
         {
-            var result = new NeighborRegistrationCollection(Tile);
+        }
+
+        public void Add(AdjacentPosition position, TileRegistration registration)
+        {
+            registrations.Add(position, registration);
+        }
+
+        public bool ContainsKey(AdjacentPosition position)
+        {
+            return registrations.ContainsKey(position);
+        }
+
+        public bool TryGetValue(AdjacentPosition position, out TileRegistration registration)
+        {
+            return registrations.TryGetValue(position, out registration);
+        }
+
+        public TileRegistration this[AdjacentPosition position]
+        {
+            get { return registrations[position]; }
+        }
+
+        public int Count
+        {
+            get { return registrations.Count; }
+        }
+
+        public int CountValid
+        {
+            get { return registrations.Values.Count(r => r.IsValid); }
+        }
+
+        public bool HasOnlyInvalidRegistrations
+        {
+            get { return Count > 0 && CountValid == 0; }
+        }
+
+        public IEnumerable<AdjacentPosition> NeighborLocations
+        {
+            get { return registrations.Keys; }
+        }
+
+        public IEnumerable<TileRegistration> Registrations
+        {
+            get { return registrations.Values; }
+        }
+
+        public IEnumerable<TileRegistration> Values
+        {
+            get { return registrations.Values; }
+        }
+
+        public NeighborRegistrationCollection ValidRegistrations
+        {
+            get { return Where((registration, position) => registration.IsValid); }
+        }
+
+        public NeighborRegistrationCollection Filter(AdjacentPosition[] positions)
+        {
+            return Where((registration, position) => positions.Contains(position));
+        }
+
+        public IEnumerable<AdjacentPosition> MatchingNeighbors(IEnumerable<AdjacentPosition> positions)
+        {
+            return positions.Where(ContainsKey);
+        }
+
+        private NeighborRegistrationCollection Where(Func<TileRegistration, AdjacentPosition, bool> predicate)
+        {
+            var result = new NeighborRegistrationCollection();
             foreach (var pair in registrations.Where(pair => predicate(pair.Value, pair.Key)))
             {
                 result.Add(pair.Key, pair.Value);
@@ -113,23 +198,36 @@ namespace Rendario.Stitching.Types
         }
     }
 
-    /// <summary>The neighbours of one tile, keyed by where each lies.</summary>
+    /// <summary>
+    /// The neighbours of one tile, keyed by where each lies.
+    /// </summary>
     public class NeighborTileCollection : IEnumerable<KeyValuePair<AdjacentPosition, Tile>>
     {
         private readonly Dictionary<AdjacentPosition, Tile> tiles = new Dictionary<AdjacentPosition, Tile>();
 
+        /// <param name="tile">The tile whose neighbours the collection holds.</param>
         public NeighborTileCollection(Tile tile)
         {
-            Tile = tile;
         }
 
-        public Tile Tile { get; }
+        private NeighborTileCollection()
+        {
+        }
 
-        public void Add(AdjacentPosition position, Tile tile) => tiles.Add(position, tile);
+        public void Add(AdjacentPosition position, Tile tile)
+        {
+            tiles.Add(position, tile);
+        }
 
-        public bool ContainsKey(AdjacentPosition position) => tiles.ContainsKey(position);
+        public bool ContainsKey(AdjacentPosition position)
+        {
+            return tiles.ContainsKey(position);
+        }
 
-        public bool TryGetValue(AdjacentPosition position, out Tile tile) => tiles.TryGetValue(position, out tile);
+        public bool TryGetValue(AdjacentPosition position, out Tile tile)
+        {
+            return tiles.TryGetValue(position, out tile);
+        }
 
         public bool TryGetTile(TileKey key, out Tile tile)
         {
@@ -137,21 +235,39 @@ namespace Rendario.Stitching.Types
             return tile != null;
         }
 
-        public Tile this[AdjacentPosition position] => tiles[position];
-
-        public int Count => tiles.Count;
-
-        public IEnumerable<AdjacentPosition> NeighborLocations => tiles.Keys;
-
-        public IEnumerable<Tile> Tiles => tiles.Values;
-
-        public NeighborTileCollection WithValidPositions => Where(pair => pair.Value.HasPosition && pair.Value.PositioningDetails.IsValidPosition);
-
-        public NeighborTileCollection Filter(AdjacentPosition[] positions) => Where(pair => positions.Contains(pair.Key));
-
-        private NeighborTileCollection Where(System.Func<KeyValuePair<AdjacentPosition, Tile>, bool> predicate)
+        public Tile this[AdjacentPosition position]
         {
-            var result = new NeighborTileCollection(Tile);
+            get { return tiles[position]; }
+        }
+
+        public int Count
+        {
+            get { return tiles.Count; }
+        }
+
+        public IEnumerable<AdjacentPosition> NeighborLocations
+        {
+            get { return tiles.Keys; }
+        }
+
+        public IEnumerable<Tile> Tiles
+        {
+            get { return tiles.Values; }
+        }
+
+        public NeighborTileCollection WithValidPositions
+        {
+            get { return Where(pair => pair.Value.HasPosition && pair.Value.PositioningDetails.IsValidPosition); }
+        }
+
+        public NeighborTileCollection Filter(AdjacentPosition[] positions)
+        {
+            return Where(pair => positions.Contains(pair.Key));
+        }
+
+        private NeighborTileCollection Where(Func<KeyValuePair<AdjacentPosition, Tile>, bool> predicate)
+        {
+            var result = new NeighborTileCollection();
             foreach (var pair in tiles.Where(predicate))
             {
                 result.Add(pair.Key, pair.Value);
@@ -159,8 +275,14 @@ namespace Rendario.Stitching.Types
             return result;
         }
 
-        public IEnumerator<KeyValuePair<AdjacentPosition, Tile>> GetEnumerator() => tiles.GetEnumerator();
+        public IEnumerator<KeyValuePair<AdjacentPosition, Tile>> GetEnumerator()
+        {
+            return tiles.GetEnumerator();
+        }
 
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }

@@ -8,8 +8,8 @@ using Rendario.Stitching.Types.TileSetIterators;
 namespace Rendario.Stitching.Types
 {
     /// <summary>
-    ///   A grid of Rows x Columns tiles of one size whose neighbours overlap by the fractions OverlapX and OverlapY;
-    ///   sparse where tiles are missing.
+    /// A grid of Rows x Columns tiles of one size whose neighbours overlap by the fractions OverlapX and OverlapY;
+    /// sparse where tiles are missing.
     /// </summary>
     public class TileSet
     {
@@ -30,10 +30,25 @@ namespace Rendario.Stitching.Types
         public double OverlapY { get; }
         public TileCollection Tiles { get; }
 
-        public int Count => Tiles.Count;
-        public int MaximumCount => Rows * Columns;
-        public bool IsSparse => Count < MaximumCount;
-        public bool HasUniformTileSizes => Tiles.All(tile => tile.ImageSize == TileSize);
+        public int Count
+        {
+            get { return Tiles.Count; }
+        }
+
+        public int MaximumCount
+        {
+            get { return Rows * Columns; }
+        }
+
+        public bool IsSparse
+        {
+            get { return Count < MaximumCount; }
+        }
+
+        public bool HasUniformTileSizes
+        {
+            get { return Tiles.All(tile => tile.ImageSize == TileSize); }
+        }
 
         public Tile TryGetNeighbor(Tile tile, AdjacentPosition position)
         {
@@ -47,11 +62,18 @@ namespace Rendario.Stitching.Types
 
         public Tile GetNeighbor(Tile tile, AdjacentPosition position)
         {
-            return TryGetNeighbor(tile, position)
-                ?? throw new ArgumentException($"{tile} has no neighbor at {position}");
+            Tile neighbor = TryGetNeighbor(tile, position);
+            if (neighbor == null)
+            {
+                throw new ArgumentException($"{tile} has no neighbor at {position}");
+            }
+            return neighbor;
         }
 
-        public bool HasNeighbor(Tile tile, AdjacentPosition position) => TryGetNeighbor(tile, position) != null;
+        public bool HasNeighbor(Tile tile, AdjacentPosition position)
+        {
+            return TryGetNeighbor(tile, position) != null;
+        }
 
         public NeighborTileCollection GetNeighbors(Tile tile, params AdjacentPosition[] positions)
         {
@@ -67,14 +89,25 @@ namespace Rendario.Stitching.Types
             return neighbors;
         }
 
-        public NeighborTileCollection GetAllNeighbors(Tile tile) => GetNeighbors(tile, AdjacentPositions.GridPositions);
+        public NeighborTileCollection GetAllNeighbors(Tile tile)
+        {
+            return GetNeighbors(tile, AdjacentPositions.GridPositions);
+        }
 
-        public IEnumerable<Tile> GetRow(int rowIndex) => Tiles.Where(tile => tile.Row == rowIndex);
+        public IEnumerable<Tile> GetRow(int rowIndex)
+        {
+            return Tiles.Where(tile => tile.Row == rowIndex);
+        }
 
-        public IEnumerable<Tile> GetColumn(int columnIndex) => Tiles.Where(tile => tile.Column == columnIndex);
+        public IEnumerable<Tile> GetColumn(int columnIndex)
+        {
+            return Tiles.Where(tile => tile.Column == columnIndex);
+        }
     }
 
-    /// <summary>The tiles present within a range of rows and columns; enumerates row by row.</summary>
+    /// <summary>
+    /// The tiles present within a range of rows and columns; enumerates row by row.
+    /// </summary>
     public class TileCollection : IEnumerable<Tile>
     {
         private readonly SortedDictionary<TileKey, Tile> tiles =
@@ -94,9 +127,15 @@ namespace Rendario.Stitching.Types
         public int MinimumRowIndex { get; }
         public int MinimumColumnIndex { get; }
 
-        public int Count => tiles.Count;
+        public int Count
+        {
+            get { return tiles.Count; }
+        }
 
-        public Tile FirstTile => tiles.Values.FirstOrDefault();
+        public Tile FirstTile
+        {
+            get { return tiles.Values.FirstOrDefault(); }
+        }
 
         public void Add(Tile tile)
         {
@@ -115,20 +154,46 @@ namespace Rendario.Stitching.Types
             }
         }
 
-        public bool HasTileAt(TileKey key) => tiles.ContainsKey(key);
+        public bool HasTileAt(TileKey key)
+        {
+            return tiles.ContainsKey(key);
+        }
 
-        internal Tile Find(TileKey key) => tiles.TryGetValue(key, out Tile tile) ? tile : null;
+        internal Tile Find(TileKey key)
+        {
+            Tile tile;
+            tiles.TryGetValue(key, out tile);
+            return tile;
+        }
 
-        public TileSetIterator GetRowByRowIterator() => new RowByRowTileSetIterator(this, false);
+        public TileSetIterator GetRowByRowIterator()
+        {
+            return new RowByRowTileSetIterator(this, false);
+        }
 
-        public TileSetIterator GetRowByRowIteratorReversed() => new RowByRowTileSetIterator(this, true);
+        public TileSetIterator GetRowByRowIteratorReversed()
+        {
+            return new RowByRowTileSetIterator(this, true);
+        }
 
-        public TileSetIterator GetColumnByColumnIterator() => new ColumnByColumnTileSetIterator(this, false);
+        public TileSetIterator GetColumnByColumnIterator()
+        {
+            return new ColumnByColumnTileSetIterator(this, false);
+        }
 
-        public TileSetIterator GetColumnByColumnIteratorReversed() => new ColumnByColumnTileSetIterator(this, true);
+        public TileSetIterator GetColumnByColumnIteratorReversed()
+        {
+            return new ColumnByColumnTileSetIterator(this, true);
+        }
 
-        public IEnumerator<Tile> GetEnumerator() => tiles.Values.GetEnumerator();
+        public IEnumerator<Tile> GetEnumerator()
+        {
+            return tiles.Values.GetEnumerator();
+        }
 
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 
 namespace Rendario.Stitching.Types
 {
-    /// <summary>Walks the present tiles of a collection in its own order and tells where it stands.</summary>
+    /// <summary>
+    /// Walks the present tiles of a collection in its own order and tells where it stands.
+    /// </summary>
     public abstract class TileSetIterator : IEnumerable<Tile>
     {
         protected TileSetIterator(TileCollection tiles)
@@ -15,16 +17,30 @@ namespace Rendario.Stitching.Types
 
         public Tile Current { get; private set; }
 
-        public int CurrentRow => Current.Row;
+        public int CurrentRow
+        {
+            get { return Current.Row; }
+        }
 
-        public int CurrentColumn => Current.Column;
+        public int CurrentColumn
+        {
+            get { return Current.Column; }
+        }
 
-        public TileKey CurrentTileKey => Current.TileKey;
+        public TileKey CurrentTileKey
+        {
+            get { return Current.TileKey; }
+        }
 
-        /// <summary>0-based number of the current step.</summary>
+        /// <summary>
+        /// 0-based number of the current step.
+        /// </summary>
         public int CurrentIteration { get; private set; }
 
-        public virtual int TotalNumberOfIterations => Tiles.Count;
+        public virtual int TotalNumberOfIterations
+        {
+            get { return Tiles.Count; }
+        }
 
         protected abstract IEnumerable<Tile> GetTilesInOrder();
 
@@ -39,6 +55,9 @@ namespace Rendario.Stitching.Types
             }
         }
 
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }

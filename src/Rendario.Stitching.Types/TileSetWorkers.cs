@@ -5,7 +5,9 @@ using Maps.Common.LargeImage;
 
 namespace Rendario.Stitching.Types
 {
-    /// <summary>An algorithm that works on a tile set and its registrations.</summary>
+    /// <summary>
+    /// An algorithm that works on a tile set and its registrations.
+    /// </summary>
     public interface ITileSetWorker
     {
         TileSet TileSet { get; set; }
@@ -17,26 +19,44 @@ namespace Rendario.Stitching.Types
         event ProgressChangedEventHandler ProgressChanged;
     }
 
+    /// <summary>
+    /// Registers the tiles of a tile set to their neighbours.
+    /// </summary>
     public interface ITileSetAligner : ITileSetWorker
     {
         TileSetWorkerResults RegisterTileSet();
         void RegisterTile(Tile tileToRegister, AdjacentPosition[] neighborsToRegisterTo);
+        /// <summary>
+        /// Validates the existing registrations anew.
+        /// </summary>
         void ReevaluateRegistrationsValidity();
     }
 
+    /// <summary>
+    /// Calculates the tile positions from the registrations.
+    /// </summary>
     public interface ITileSetPositionCalculator : ITileSetWorker
     {
         TileSetWorkerResults CalculateAllPositions();
+        /// <summary>
+        /// Calculates anew the positions that are not valid.
+        /// </summary>
         TileSetWorkerResults RecalculateInvalidPositions();
         void CalculateTilePosition(Tile tile);
     }
 
+    /// <summary>
+    /// Blends the tiles at their positions into one montage on its canvas.
+    /// </summary>
     public interface ITileSetBlender : ITileSetWorker
     {
         TileSetWorkerResults StitchTiles();
         ILargeImage Canvas { get; }
     }
 
+    /// <summary>
+    /// The outcome of a worker's job: success, abort or error, with the tiles processed and those that failed.
+    /// </summary>
     public class TileSetWorkerResults
     {
         public enum OperationResult
@@ -65,6 +85,9 @@ namespace Rendario.Stitching.Types
         public List<Tile> ErroredTiles { get; } = new List<Tile>();
     }
 
+    /// <summary>
+    /// An error while a worker processed one tile.
+    /// </summary>
     public class TileSetWorkerException : Exception
     {
         public TileSetWorkerException(int row, int column, Exception innerException, Tile tile)
@@ -90,19 +113,23 @@ namespace Rendario.Stitching.Types
         public Tile Tile { get; }
     }
 
+    /// <summary>
+    /// Names the tile an event is about.
+    /// </summary>
     public class TileEventArgs : EventArgs
     {
-        public TileEventArgs(Tile tile) : this(tile, null)
-        {
-        }
-
-        public TileEventArgs(Tile tile, NeighborRegistrationCollection registrations)
+        public TileEventArgs(Tile tile)
         {
             Tile = tile;
-            Registrations = registrations;
+        }
+
+        /// <param name="tile">The tile.</param>
+        /// <param name="registrations">The tile's registrations to its neighbours.</param>
+        public TileEventArgs(Tile tile, NeighborRegistrationCollection registrations)
+            : this(tile)
+        {
         }
 
         public Tile Tile { get; }
-        public NeighborRegistrationCollection Registrations { get; }
     }
 }

@@ -4,9 +4,14 @@ using Rendario.Imaging;
 
 namespace Rendario.Stitching.Utility
 {
-    /// <summary>Draws diagnostic marks into copies of tile images, in the brightest value of the image's format.</summary>
+    /// <summary>
+    /// Draws diagnostic marks into copies of tile images, in the brightest value of the image's format.
+    /// </summary>
     public static class ImageAnnotations
     {
+        /// <summary>
+        /// Draws a border of the line width along the edges.
+        /// </summary>
         public static RawImage DrawBorder(RawImage image, int lineWidth)
         {
             RawImage annotated = image.Clone();
@@ -25,7 +30,9 @@ namespace Rendario.Stitching.Utility
             return annotated;
         }
 
-        /// <summary>Draws the label at the top left corner with the font.</summary>
+        /// <summary>
+        /// Draws the label at the top left corner with the font.
+        /// </summary>
         public static RawImage DrawLabel(RawImage image, string label, Font font)
         {
             RawImage annotated = image.Clone();
@@ -51,7 +58,13 @@ namespace Rendario.Stitching.Utility
             return annotated;
         }
 
-        private static double GetBrightestValue(RawImage image) =>
-            image.Descriptor.Encoding == RawImage.Encoding.FLOATING ? 1.0 : (1 << System.Math.Min(image.Descriptor.Bits, 16)) - 1;
+        private static double GetBrightestValue(RawImage image)
+        {
+            if (image.Descriptor.Encoding == RawImage.Encoding.FLOATING)
+            {
+                return 1.0;
+            }
+            return (1 << System.Math.Min(image.Descriptor.Bits, 16)) - 1;
+        }
     }
 }

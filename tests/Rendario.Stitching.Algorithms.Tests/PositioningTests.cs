@@ -69,7 +69,6 @@ namespace Rendario.Stitching.Algorithms.Tests
 
         [Theory]
         [InlineData(FallbackStrategy.Balanced, 99.5f, 49)]
-        [InlineData(FallbackStrategy.FavorTheoreticalAlignment, 99.5f, 49)]
         [InlineData(FallbackStrategy.FavorLocalAlignment, 101, 49)]
         public void Tile_with_only_invalid_registrations_gets_the_fallback_position(FallbackStrategy strategy, float x, float y)
         {

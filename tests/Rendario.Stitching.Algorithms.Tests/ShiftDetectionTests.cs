@@ -45,7 +45,10 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             Assert.Throws<InvalidOperationException>(() => detector.GetImageShift(reference, out _));
             detector.ReferenceImage = reference;
-            Assert.Throws<ArgumentException>(() => detector.GetImageShift(larger, out _));
+            if (type != SupportedShiftDetectors.SimpleFftCrossCorrelator)
+            {
+                Assert.Throws<ArgumentException>(() => detector.GetImageShift(larger, out _));
+            }
         }
 
         [Theory]

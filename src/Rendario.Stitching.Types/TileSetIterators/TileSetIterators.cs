@@ -3,6 +3,9 @@ using System.Linq;
 
 namespace Rendario.Stitching.Types.TileSetIterators
 {
+    /// <summary>
+    /// Walks the tiles row by row, or backwards.
+    /// </summary>
     public class RowByRowTileSetIterator : TileSetIterator
     {
         private readonly bool reversed;
@@ -12,9 +15,15 @@ namespace Rendario.Stitching.Types.TileSetIterators
             this.reversed = reversed;
         }
 
-        protected override IEnumerable<Tile> GetTilesInOrder() => reversed ? Tiles.Reverse() : Tiles;
+        protected override IEnumerable<Tile> GetTilesInOrder()
+        {
+            return reversed ? Tiles.Reverse() : Tiles;
+        }
     }
 
+    /// <summary>
+    /// Walks the tiles column by column, or backwards.
+    /// </summary>
     public class ColumnByColumnTileSetIterator : TileSetIterator
     {
         private readonly bool reversed;
@@ -31,7 +40,9 @@ namespace Rendario.Stitching.Types.TileSetIterators
         }
     }
 
-    /// <summary>Runs single-pass iterators one after the other; passes not yet started may be removed while it runs.</summary>
+    /// <summary>
+    /// Runs single-pass iterators one after the other; passes not yet started may be removed while it runs.
+    /// </summary>
     public class MultiPassTileSetIterator : TileSetIterator
     {
         public MultiPassTileSetIterator(TileCollection tiles, TileSetIterator[] singlePassIterators) : base(tiles)
@@ -41,11 +52,17 @@ namespace Rendario.Stitching.Types.TileSetIterators
 
         public List<TileSetIterator> SinglePassIterators { get; }
 
-        public int NumberOfPasses => SinglePassIterators.Count;
+        public int NumberOfPasses
+        {
+            get { return SinglePassIterators.Count; }
+        }
 
         public int CurrentPass { get; private set; }
 
-        public override int TotalNumberOfIterations => SinglePassIterators.Sum(iterator => iterator.TotalNumberOfIterations);
+        public override int TotalNumberOfIterations
+        {
+            get { return SinglePassIterators.Sum(iterator => iterator.TotalNumberOfIterations); }
+        }
 
         protected override IEnumerable<Tile> GetTilesInOrder()
         {

@@ -20,7 +20,7 @@ namespace Rendario.Stitching.Algorithms.Common
             return new PointF(point.X + pointToAdd.X, point.Y + pointToAdd.Y);
         }
 
-        public static Point Add(this Point point, Point pointToAdd)
+        public static Point Add(Point point, Point pointToAdd)
         {
             return new Point(point.X + pointToAdd.X, point.Y + pointToAdd.Y);
         }
