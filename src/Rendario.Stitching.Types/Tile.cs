@@ -88,7 +88,7 @@ namespace Rendario.Stitching.Types
 
         public PointF CalculatedPosition { get; private set; }
 
-        public PointF ManualPosition { get; private set; }
+        public PointF ManualPosition { get; set; }
 
         public TilePositioningMethod PositioningMethod { get; set; }
 

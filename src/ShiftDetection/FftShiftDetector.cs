@@ -699,6 +699,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
         {
             if (!EnableScoreCalculation)
             {
+                candidates[0].Score = 1;
                 return candidates[0];
             }
 
@@ -809,7 +810,10 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             NullifyImageAndAlsoDisposeIfDiagnosingDisabled(ref calcFftCorrelationImage);
             DisposeAndNullifyOnlyIfCachingAndDiagnosingDisabled(ref calcCrossCorrelationImage);
             DisposeAndNullifyOnlyIfCachingAndDiagnosingDisabled(ref calcPhaseCorrelationImage);
-            maxPeak = PointF.Empty;
+            if (!EnableDiagnostics)
+            {
+                maxPeak = PointF.Empty;
+            }
         }
 
         private void ResetCrossCorrelationCalculations()

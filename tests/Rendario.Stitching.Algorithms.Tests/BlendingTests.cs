@@ -23,7 +23,7 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         /// <summary>Checks that the canvas area, placed with its montage origin, shows the source where the tiles were cut.</summary>
-        private static void AssertShowsSource(RawImage source, ILargeImage canvas, Rectangle area, Point montageAtCanvas, Point firstCut)
+        internal static void AssertShowsSource(RawImage source, ILargeImage canvas, Rectangle area, Point montageAtCanvas, Point firstCut)
         {
             using RawImage content = canvas.GetImageData(area);
             for (int y = 0; y < area.Height; y++)
@@ -134,6 +134,22 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         [Fact]
+        public void Tile_is_stitched_at_its_manual_position_when_that_method_is_chosen()
+        {
+            TileSet tileSet = UniformPair(new Size(64, 32));
+            Tile second = tileSet.Tiles.Last();
+            second.PositioningDetails.ManualPosition = new PointF(32, 0);
+            second.PositioningDetails.PositioningMethod = TilePositioningMethod.Manual;
+            StitchManager manager = Manager(tileSet);
+
+            manager.StitchTiles();
+
+            Assert.Equal(96, manager.Montage.Width);
+            using RawImage montage = manager.Montage.GetImageData(new Rectangle(0, 0, 96, 32));
+            Assert.Equal((60, 60, 120), (TestImages.Pixel(montage, 10, 10), TestImages.Pixel(montage, 60, 10), TestImages.Pixel(montage, 70, 10)));
+        }
+
+        [Fact]
         public void SimpleBlender_imprints_tile_borders_and_numbers_into_the_montage_only()
         {
             TileSet tileSet = UniformPair(new Size(256, 128));
@@ -223,6 +239,34 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             Assert.InRange(StepAcrossSeam(false), 0.65, 0.75);
             Assert.InRange(StepAcrossSeam(true), 0.95, 1.05);
+        }
+
+        [Fact]
+        public void Single_tile_is_stitched_with_normalised_brightness_before_any_tile_set()
+        {
+            TileSet tileSet = UniformPair(new Size(64, 32));
+            SimpleBlender blender = Wiring.BlenderFactory().Create(null);
+            blender.TileSet = tileSet;
+            blender.NormalizeBrightness = true;
+
+            blender.StitchTile(tileSet.Tiles.FirstTile);
+
+            using RawImage montage = blender.Canvas.GetImageData(new Rectangle(0, 0, 112, 32));
+            Assert.Equal((60, 0), (TestImages.Pixel(montage, 10, 10), TestImages.Pixel(montage, 100, 10)));
+        }
+
+        [Fact]
+        public void Normalised_stitching_keeps_the_tile_images_for_the_next_run()
+        {
+            TileSet tileSet = UniformPair(new Size(64, 32));
+            StitchManager manager = Manager(tileSet);
+            ((BaseTileSetBlender)manager.Stitching).NormalizeBrightness = true;
+
+            manager.StitchTiles();
+            TileSetWorkerResults again = Manager(tileSet).StitchTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, again.ExecutionResult);
+            Assert.Equal(60, TestImages.Pixel(tileSet.Tiles.FirstTile.Image, 0, 0));
         }
     }
 }

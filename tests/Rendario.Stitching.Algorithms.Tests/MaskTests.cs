@@ -84,6 +84,19 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         [Fact]
+        public void Combined_masks_add_up_where_the_added_mask_overlaps_at_a_negative_offset()
+        {
+            using var creator = new ReducedArtifactMaskCreator();
+            using RawImage source = ByteMask(10, 8, (x, y) => 100);
+            using RawImage toAdd = ByteMask(10, 8, (x, y) => 50);
+
+            creator.CombineMasks(source, toAdd, new Point(-2, -1));
+
+            Assert.Equal((150.0, 150.0), (Value(source, 0, 0), Value(source, 7, 6)));
+            Assert.Equal((100.0, 100.0), (Value(source, 8, 0), Value(source, 0, 7)));
+        }
+
+        [Fact]
         public void Binary_thinner_shrinks_inner_steps_from_both_sides_and_keeps_the_format()
         {
             using RawImage mask = ByteMask(40, 6, (x, y) => x >= 10 && x < 30 ? (byte)255 : (byte)0);

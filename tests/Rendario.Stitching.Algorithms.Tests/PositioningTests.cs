@@ -100,6 +100,16 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         [Fact]
+        public void Single_column_missing_its_middle_tile_is_two_islands()
+        {
+            var islands = new SparseIslandFinder(Grid(3, 1, out _, (1, 0)));
+
+            islands.FindIslands();
+
+            Assert.Equal(2, islands.Islands.Count);
+        }
+
+        [Fact]
         public void Registration_islands_split_where_no_valid_registration_joins_tiles()
         {
             TileSet tileSet = Grid(2, 3, out TileRegistrationCollection registrations);

@@ -32,6 +32,38 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.True(confidence > 0.5, $"confidence {confidence}");
         }
 
+        [Fact]
+        public void Fft_detector_keeps_the_peak_for_diagnostics()
+        {
+            using RawImage source = TestImages.Texture(160, 160);
+            using RawImage reference = TestImages.Cut(source, 50, 50, 64, 48);
+            using RawImage shifted = TestImages.Cut(source, 45, 53, 64, 48);
+            var detector = new FftShiftDetector(reference) { EnableDiagnostics = true };
+
+            detector.GetImageShift(shifted, out _);
+
+            Assert.NotEqual(PointF.Empty, detector.Diagnostics.MaxPeak);
+        }
+
+        [Fact]
+        public void Fft_detector_without_score_calculation_returns_a_confidence_of_one()
+        {
+            using RawImage source = TestImages.Texture(160, 160);
+            using RawImage reference = TestImages.Cut(source, 50, 50, 64, 48);
+            using RawImage shifted = TestImages.Cut(source, 45, 53, 64, 48);
+            var detector = new FftShiftDetector(reference)
+            {
+                EnableScoreCalculation = false,
+                NumberOfCandidatesToEvaluate = 1,
+                CorrelationMetrics = FftShiftDetector.CorrelationMetricsType.CrossCorrelation
+            };
+
+            PointF shift = detector.GetImageShift(shifted, out double confidence);
+
+            Assert.Equal(new PointF(5, -3), Point.Round(shift));
+            Assert.Equal(1, confidence);
+        }
+
         [Theory]
         [InlineData(SupportedShiftDetectors.EnhancedFftCrossCorrelation)]
         [InlineData(SupportedShiftDetectors.PyramidialSearch)]
@@ -68,6 +100,19 @@ namespace Rendario.Stitching.Algorithms.Tests
             double mismatched = calculator.Calculate(new PointF(3, 3));
 
             Assert.True(matching > mismatched, $"matching {matching}, mismatched {mismatched}");
+        }
+
+        [Fact]
+        public void Mutual_information_of_identical_images_is_half_as_redundancy_and_one_as_symmetric_uncertainty()
+        {
+            using RawImage image = TestImages.Texture(48, 48);
+            var scoring = new MutualInformationScoring { ReferenceImage = image, ShiftedImage = image };
+
+            double redundancy = scoring.Calculate(PointF.Empty);
+            scoring.Normalization = MutualInformationScoring.NormalizationType.SymmerticUncertainty;
+
+            Assert.Equal(0.5, redundancy, 6);
+            Assert.Equal(1, scoring.Calculate(PointF.Empty), 6);
         }
 
         [Fact]

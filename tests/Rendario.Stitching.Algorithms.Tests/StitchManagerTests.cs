@@ -57,6 +57,22 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         [Fact]
+        public void AlignTiles_then_StitchTiles_rebuild_the_source_where_the_tiles_cover_it()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out Point[,] cutAt);
+
+            manager.AlignTiles();
+            TileSetWorkerResults results = manager.StitchTiles();
+
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
+            // tiles lie at (0,0) (50,-1) (94,1) / (1,50) (47,46) (99,48): cropped to the area every edge tile covers
+            Rectangle cropped = Rectangle.FromLTRB(1, 1, 94 + 64, 46 + 64);
+            Assert.Equal(cropped.Size, new Size(manager.Montage.Width, manager.Montage.Height));
+            BlendingTests.AssertShowsSource(source, manager.Montage, new Rectangle(Point.Empty, cropped.Size), new Point(-cropped.X, -cropped.Y), cutAt[0, 0]);
+        }
+
+        [Fact]
         public void AlignTiles_refuses_a_missing_tile_set_and_reports_an_aligner_error()
         {
             Assert.Throws<InvalidOperationException>(() => Wiring.ManagerFactory().Create().AlignTiles());

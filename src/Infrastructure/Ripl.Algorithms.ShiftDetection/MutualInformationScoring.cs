@@ -135,7 +135,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
         {
             double image1Entropy = CalcEntropy(image1, histogram1);
             double image2Entropy = CalcEntropy(image2, histogram2);
-            return 2 * mutualInformation / (image1Entropy + image2Entropy);
+            return mutualInformation / (image1Entropy + image2Entropy);
         }
 
         void GenerateHistograms(RawImage image1, RawImage image2, int numBins)

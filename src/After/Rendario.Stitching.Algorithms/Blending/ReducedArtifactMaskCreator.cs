@@ -102,7 +102,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage destMask;
             RawImage sourceMaskOverlap = Common.ImageCutter.GetOverlap(sourceMask, maskToAdd, offset, out destMask);
             MaskBooleanOperations.BooleanAdd(sourceMaskOverlap, destMask);
-            ImagePaster.PasteInto(sourceMask, sourceMaskOverlap, offset);
+            ImagePaster.PasteInto(sourceMask, sourceMaskOverlap, Common.ImageCutter.GetOverlapRect(sourceMask, maskToAdd, offset).Location);
         }
 
         private RawImage CreateLeftBaseMask(Size size)

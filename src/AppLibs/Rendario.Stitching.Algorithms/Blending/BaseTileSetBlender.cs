@@ -239,7 +239,11 @@ namespace Rendario.Stitching.Algorithms.Blending
 
                 if (this.NormalizeBrightness)
                 {
-                    using (var normalizedImage = this.brightnessNormalizer.NormalizeTile(tile, tileImage, this.CanvasOrigin))
+                    if (this.brightnessNormalizer == null)
+                        this.brightnessNormalizer = this.brightnessNormalizerFactory.Create(this.TileSet, this.TileImageProvider);
+
+                    var normalizedImage = this.brightnessNormalizer.NormalizeTile(tile, tileImage, this.CanvasOrigin);
+                    using (normalizedImage != tileImage ? normalizedImage : null)
                     {
                         this.StitchTileImage(tile, normalizedImage, stitchPosition);
                     }

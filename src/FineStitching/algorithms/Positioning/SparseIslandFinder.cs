@@ -44,7 +44,7 @@ namespace Rendario.Stitching.Algorithms.Positioning
         {
             if (TileSet.IsSparse == false) return true;
             if (TileSet.Count == 1) return true;
-            if (TileSet.Count == TileSet.MaximumCount - 1 && TileSet.Rows > 1) return true;
+            if (TileSet.Count == TileSet.MaximumCount - 1 && TileSet.Rows > 1 && TileSet.Columns > 1) return true;
             return false;
         }
 
