@@ -157,7 +157,12 @@ namespace Rendario.Stitching.Algorithms
             var positionCalculator = initialPositionCalculatorFactory.Create(TileSet);
             positionCalculator.CalculateAllPositions();
             alignmentResults = DoRegistration();
-            CalculatePositions();
+            TileSetWorkerResults positionResults = CalculatePositions();
+            if (alignmentResults.ExecutionResult == TileSetWorkerResults.OperationResult.Success)
+            {
+               alignmentResults.ExecutionResult = positionResults.ExecutionResult;
+               alignmentResults.Exception = positionResults.Exception;
+            }
             SetState(StitchManagerState.Idle, GetResultsMessage(alignmentResults));
          }
          catch (Exception e)
@@ -267,33 +272,51 @@ namespace Rendario.Stitching.Algorithms
       {
          SetState(StitchManagerState.Registering, "Registering tiles...");
          Registration.ProgressChanged += Registration_ProgressChanged;
-         Registration.TileSet = TileSet;
-         Registration.RegisterTile(tile, positions);
-         var alignmentResults = new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Success, 1);
-         Registration.ProgressChanged -= Registration_ProgressChanged;
-         return alignmentResults;
+         try
+         {
+            Registration.TileSet = TileSet;
+            Registration.RegisterTile(tile, positions);
+            var alignmentResults = new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Success, 1);
+            return alignmentResults;
+         }
+         finally
+         {
+            Registration.ProgressChanged -= Registration_ProgressChanged;
+         }
       }
 
       private TileSetWorkerResults CalculatePositions()
       {
          SetState(StitchManagerState.Optimizing, "Optimizing positions...");
          Optimizer.ProgressChanged += Optimizer_ProgressChanged;
-         Optimizer.TileSet = TileSet;
-         Optimizer.TileRegistrations = TileRegistrations;
-         TileSetWorkerResults alignmentResults = Optimizer.CalculateAllPositions();
-         Optimizer.ProgressChanged -= Optimizer_ProgressChanged;
-         return alignmentResults;
+         try
+         {
+            Optimizer.TileSet = TileSet;
+            Optimizer.TileRegistrations = TileRegistrations;
+            TileSetWorkerResults alignmentResults = Optimizer.CalculateAllPositions();
+            return alignmentResults;
+         }
+         finally
+         {
+            Optimizer.ProgressChanged -= Optimizer_ProgressChanged;
+         }
       }
 
       private TileSetWorkerResults RecalculateInvalidPositions()
       {
          SetState(StitchManagerState.Optimizing, "Calculating positions...");
          Optimizer.ProgressChanged += Optimizer_ProgressChanged;
-         Optimizer.TileSet = TileSet;
-         Optimizer.TileRegistrations = TileRegistrations;
-         TileSetWorkerResults alignmentResults = Optimizer.RecalculateInvalidPositions();
-         Optimizer.ProgressChanged -= Optimizer_ProgressChanged;
-         return alignmentResults;
+         try
+         {
+            Optimizer.TileSet = TileSet;
+            Optimizer.TileRegistrations = TileRegistrations;
+            TileSetWorkerResults alignmentResults = Optimizer.RecalculateInvalidPositions();
+            return alignmentResults;
+         }
+         finally
+         {
+            Optimizer.ProgressChanged -= Optimizer_ProgressChanged;
+         }
       }
 
       private void ReevaluateRegistrations()
@@ -331,12 +354,18 @@ namespace Rendario.Stitching.Algorithms
       {
          SetState(StitchManagerState.Registering, "Registering tiles...");
          Registration.ProgressChanged += Registration_ProgressChanged;
-         Registration.TileSet = TileSet;
-         Registration.TileRegistrations = new TileRegistrationCollection();
-         TileRegistrations = Registration.TileRegistrations;
-         TileSetWorkerResults alignmentResults = Registration.RegisterTileSet();
-         Registration.ProgressChanged -= Registration_ProgressChanged;
-         return alignmentResults;
+         try
+         {
+            Registration.TileSet = TileSet;
+            Registration.TileRegistrations = new TileRegistrationCollection();
+            TileRegistrations = Registration.TileRegistrations;
+            TileSetWorkerResults alignmentResults = Registration.RegisterTileSet();
+            return alignmentResults;
+         }
+         finally
+         {
+            Registration.ProgressChanged -= Registration_ProgressChanged;
+         }
       }
 
       private string GetResultsMessage(TileSetWorkerResults alignmentResults)

@@ -441,7 +441,7 @@ namespace Rendario.Stitching.Algorithms
 
                     if (ErrorHandlingMode == ExceptionHandlingMode.ReThrow)
                     {
-                        throw new TileSetWorkerException(currentTile.Row, currentTile.Column, "Error processing tile", results.Exception);
+                        throw new TileSetWorkerException(tileSetIterator.CurrentTileKey.Row, tileSetIterator.CurrentTileKey.Column, "Error processing tile", results.Exception);
                     }
                     if (ErrorHandlingMode == ExceptionHandlingMode.CatchAndStop)
                     {
@@ -832,7 +832,7 @@ namespace Rendario.Stitching.Algorithms
         {
             if (tile == null)
             {
-                throw new System.ArgumentNullException("A tile cannot be null.");
+                throw new System.ArgumentNullException(nameof(tile), "A tile cannot be null.");
             }
         }
 

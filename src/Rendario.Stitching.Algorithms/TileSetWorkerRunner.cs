@@ -108,7 +108,7 @@ namespace Rendario.Stitching.Algorithms
             workThreadCompletedEvent.Reset();
             workerThread.Start();
 
-            WaitHandle.WaitAny(new WaitHandle[] { workHasStartedEvent, workFailedEvent });
+            WaitHandle.WaitAny(new WaitHandle[] { workHasStartedEvent, workFailedEvent, workThreadCompletedEvent });
 
             return workStartSuccessfully;
         }
@@ -164,6 +164,7 @@ namespace Rendario.Stitching.Algorithms
                         workFailedEvent.Set();
                     }
                     finally {
+                        TileSetWorker.ProcessingStarted -= startListener;
                         if (EnableProfiling)
                         {
                             timeProfiler.Stop();
@@ -299,24 +300,26 @@ namespace Rendario.Stitching.Algorithms
 
         public void WaitUntilConditionMet(ConditionCheckDelegate conditionCheckMethod, int timeOutInMs)
         {
-            ManualResetEvent conditionMetEvent = new ManualResetEvent(false);
-
-            Thread conditionChecker = new Thread(
-                () => {
-                    while (!conditionCheckMethod())
-                    {
-                        Thread.Sleep(ConditionCheckPollingInterval);
-                    }
-                    conditionMetEvent.Set();
-                });
-            conditionMetEvent.Reset();
-            conditionChecker.IsBackground = true;
-            conditionChecker.Start();
-
-            if (!conditionMetEvent.WaitOne(timeOutInMs))
+            using (ManualResetEvent conditionMetEvent = new ManualResetEvent(false))
             {
-                conditionChecker.Abort();
-                throw new TimeoutException(String.Format("Condition was not met within {0} ms", timeOutInMs));
+                Thread conditionChecker = new Thread(
+                    () => {
+                        while (!conditionCheckMethod())
+                        {
+                            Thread.Sleep(ConditionCheckPollingInterval);
+                        }
+                        conditionMetEvent.Set();
+                    });
+                conditionMetEvent.Reset();
+                conditionChecker.IsBackground = true;
+                conditionChecker.Start();
+
+                if (!conditionMetEvent.WaitOne(timeOutInMs))
+                {
+                    conditionChecker.Abort();
+                    conditionChecker.Join();
+                    throw new TimeoutException(String.Format("Condition was not met within {0} ms", timeOutInMs));
+                }
             }
         }
 

@@ -108,6 +108,24 @@ namespace Rendario.Stitching.Algorithms.Tests
         }
 
         [Fact]
+        public void AlignTiles_reports_a_position_calculation_aborted_after_a_successful_registration()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            StitchManager manager = CreateManager(source, out _);
+            manager.ProgressChanged += (sender, e) =>
+            {
+                if (manager.State == StitchManagerState.Optimizing && !manager.Aborted)
+                    manager.Abort();
+            };
+
+            TileSetWorkerResults results = manager.AlignTiles();
+
+            Assert.True(manager.Aborted);
+            Assert.Equal(TileSetWorkerResults.OperationResult.Aborted, results.ExecutionResult);
+            Assert.Equal("Tile alignment aborted.", manager.StatusMessage);
+        }
+
+        [Fact]
         public void ReValidateRegistrations_invalidates_a_registration_moved_beyond_the_overlap()
         {
             using RawImage source = TestImages.Texture(300, 220);

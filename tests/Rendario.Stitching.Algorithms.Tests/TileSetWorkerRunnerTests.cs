@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
+using System.Threading.Tasks;
 using Rendario.Imaging;
 using Rendario.Stitching.Algorithms.Alignment;
 using Rendario.Stitching.Types;
@@ -36,6 +37,20 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Equal((1, 1), (started, ended));
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, workerThread);
             Assert.False(runner.IsRunning);
+        }
+
+        [Fact]
+        public void Runner_returns_from_a_job_that_ends_without_starting_the_worker()
+        {
+            using RawImage source = TestImages.Texture(300, 220);
+            using var runner = new TileSetWorkerRunner(CreateAligner(source));
+            var declined = new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Error, 0);
+            bool started = true;
+
+            Assert.True(Task.Run(() => started = runner.RunAsync(() => declined)).Wait(10000));
+
+            Assert.False(started);
+            Assert.Same(declined, runner.WaitForWorkResults(10000));
         }
 
         [Fact]
