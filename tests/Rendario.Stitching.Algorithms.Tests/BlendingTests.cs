@@ -203,13 +203,15 @@ namespace Rendario.Stitching.Algorithms.Tests
                 Assert.True(row[x] >= row[x - 1], $"montage falls at x {x}: {row[x - 1]} to {row[x]}");
         }
 
-        [Fact]
-        public void Brightness_normalizer_brings_a_darker_tile_to_its_neighbours_brightness()
+        [Theory]
+        [InlineData(128, 0.25, 0.95)]
+        [InlineData(48, 0.5, 0.85)] // correction curves along the top and bottom shorter than the smoothing mask; the seam lies mid-tile
+        public void Brightness_normalizer_brings_a_darker_tile_to_its_neighbours_brightness(int width, double overlap, double lowestNormalizedStep)
         {
             using RawImage source = TestImages.Texture(340, 340);
-            TileSet tileSet = TestImages.CutTileSet(source, 2, 2, new Size(128, 128), 0.25, null, out Point[,] cutAt);
+            TileSet tileSet = TestImages.CutTileSet(source, 2, 2, new Size(width, 128), overlap, null, out Point[,] cutAt);
             foreach (Tile tile in tileSet.Tiles)
-                tile.PositioningDetails.SetToCalculated(new PointF(96 * tile.Column, 96 * tile.Row), true);
+                tile.PositioningDetails.SetToCalculated(new PointF(cutAt[tile.Row, tile.Column].X - 20, cutAt[tile.Row, tile.Column].Y - 20), true);
             Tile darker = tileSet.Tiles.First(t => t.Row == 0 && t.Column == 1);
             using (var ripl = new RIPL())
                 ripl.Basic.Divide(darker.Image, 1 / 0.7, darker.Image);
@@ -228,17 +230,17 @@ namespace Rendario.Stitching.Algorithms.Tests
                 return sumStitched / sumOriginal;
             }
 
-            // the first tile covers the overlap and ends at x 128, where the darker tile shows
+            // the first tile covers the overlap and ends at x width, where the darker tile shows
             double StepAcrossSeam(bool normalize)
             {
                 StitchManager manager = Manager(tileSet);
                 ((BaseTileSetBlender)manager.Stitching).NormalizeBrightness = normalize;
                 manager.StitchTiles();
-                return Brightness(manager.Montage, new Rectangle(128, 30, 8, 50)) / Brightness(manager.Montage, new Rectangle(120, 30, 8, 50));
+                return Brightness(manager.Montage, new Rectangle(width, 20, 8, 40)) / Brightness(manager.Montage, new Rectangle(width - 8, 20, 8, 40));
             }
 
             Assert.InRange(StepAcrossSeam(false), 0.65, 0.75);
-            Assert.InRange(StepAcrossSeam(true), 0.95, 1.05);
+            Assert.InRange(StepAcrossSeam(true), lowestNormalizedStep, 1.05);
         }
 
         [Fact]

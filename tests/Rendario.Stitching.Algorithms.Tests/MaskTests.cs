@@ -81,6 +81,14 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Equal((0, 255), (Value(right, 9, 15), Value(right, 10, 15)));
             Assert.Equal((255, 255, 0), (Value(withCorner, 19, 0), Value(withCorner, 19, 4), Value(withCorner, 19, 5)));
             Assert.Throws<ArgumentException>(() => creator.CreateCornerMask(size, AdjacentPosition.Left));
+
+            // a softened top right corner joins the left half's white along the top edge, as the rectangular one does
+            creator.AntiArtifactCornerShape = ReducedArtifactMaskCreator.CornerShape.Triangular;
+            using RawImage triangular = creator.CreateLeftMask(size, AdjacentPosition.TopRight);
+            Assert.Equal((255, 0), (Value(triangular, 11, 4), Value(triangular, 18, 4)));
+            creator.AntiArtifactCornerShape = ReducedArtifactMaskCreator.CornerShape.Circular;
+            using RawImage circular = creator.CreateLeftMask(size, AdjacentPosition.TopRight);
+            Assert.Equal((255, 0), (Value(circular, 11, 0), Value(circular, 18, 0)));
         }
 
         [Fact]

@@ -91,8 +91,10 @@ namespace Rendario.Stitching.Algorithms.Blending
                 RawImage originalImage = outputImage;
                 string label = $"({tile.Row},{tile.Column})";
                 int fontSize = (int)(32 * (tileImage.Descriptor.Width / (float)1024));
-                Font font = new Font("Arial", fontSize);
-                outputImage = ImageAnnotations.DrawLabel(outputImage, label, font);
+                using (Font font = new Font("Arial", fontSize))
+                {
+                    outputImage = ImageAnnotations.DrawLabel(outputImage, label, font);
+                }
                 if (originalImage != tileImage)
                 {
                     originalImage.Dispose();

@@ -222,7 +222,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         {
             if (!SpecificTransitionAreaSize.HasValue)
             {
-                return RecommendedTransitionSize(TileSet.TileSize, TileSet.OverlapX, TileSet.OverlapY);
+                return Math.Max(RecommendedTransitionSize(TileSet.TileSize, TileSet.OverlapX, TileSet.OverlapY), MinimumTransitionSize);
             }
             else
             {

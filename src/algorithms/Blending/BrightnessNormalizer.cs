@@ -91,6 +91,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
                 for (var y = yStart; y < yEnd; y++)
                 {
+                    dataPtr = (byte*)ptr.ToPointer() + y * stride;
                     var left = corrections[AdjacentPosition.Left][y];
                     var right = corrections[AdjacentPosition.Right][y];
                     var dt = 1.0 / (y * y + 1); // distance from top
@@ -675,14 +676,14 @@ namespace Rendario.Stitching.Algorithms.Blending
             for (int i = 0; i < curve.Length; i++)
             {
                 double sum = 0;
-                for (int j = -halfMask; j < halfMask; j++)
+                for (int j = -halfMask; j <= halfMask; j++)
                 {
                     position = i + j;
 
                     if (position < 0)
                         position = 0;
-                    if (position > curve.Length - halfMask - 1)
-                        position = curve.Length - halfMask - 1;
+                    if (position > curve.Length - 1)
+                        position = curve.Length - 1;
 
                     sum += curve[position] * blurMask[j + halfMask];
                 }

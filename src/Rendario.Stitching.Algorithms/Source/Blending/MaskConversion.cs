@@ -9,55 +9,55 @@ internal static class MaskConversion
 {
     public static RawImage ToFormat(RawImage image, RawImage.DescriptorData format)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, format);
     }
 
     public static RawImage ToByteImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 8, RawImage.Encoding.UNSIGNED);
     }
 
     public static RawImage ToFloatImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 32, RawImage.Encoding.FLOATING);
     }
 
     public static RawImage ToBinaryImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 1, RawImage.Encoding.UNSIGNED);
     }
 
     public static RawImage ToInt16Image(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 16, RawImage.Encoding.UNSIGNED);
     }
 
     public static RawImage ByteMaskToBinary(RawImage mask)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Basic.Divide(mask, 255);
     }
 
     public static void ByteMaskToBinaryInPlace(RawImage mask)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         ripl.Basic.Divide(mask, 255, mask);
     }
 
     public static RawImage Int16MaskToBinary(RawImage mask)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Basic.Divide(mask, 65535);
     }
 
     public static void Int16MaskToBinaryInPlace(RawImage mask)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         ripl.Basic.Divide(mask, 65535, mask);
     }
 }

@@ -9,31 +9,31 @@ public static class MaskImageConversion
 {
     public static RawImage ToFormat(RawImage image, RawImage.DescriptorData format)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, format);
     }
 
     public static RawImage ToByteImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 8, RawImage.Encoding.UNSIGNED);
     }
 
     public static RawImage ToFloatImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 32, RawImage.Encoding.FLOATING);
     }
 
     public static RawImage ToBinaryImage(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 1, RawImage.Encoding.UNSIGNED);
     }
 
     public static RawImage ToInt16Image(RawImage image)
     {
-        var ripl = new RIPL();
+        using var ripl = new RIPL();
         return ripl.Conversions.Recode(image, 16, RawImage.Encoding.UNSIGNED);
     }
 }

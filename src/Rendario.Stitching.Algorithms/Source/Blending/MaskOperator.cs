@@ -102,13 +102,10 @@ public static class MaskOperator
         RawImage image2,
         BinaryPixelOperation<T, U> binaryPixelOperation) where T : struct where U : struct
     {
-        var image1Accessor = RawImageLineAccessor<T>.GetReadWriteAccess(image1);
-        var image2Accessor = RawImageLineAccessor<U>.GetReadAccess(image2);
+        using var image1Accessor = RawImageLineAccessor<T>.GetReadWriteAccess(image1);
+        using var image2Accessor = RawImageLineAccessor<U>.GetReadAccess(image2);
 
         OnEachPixel(image1Accessor, image2Accessor, binaryPixelOperation);
-
-        image1Accessor.Dispose();
-        image2Accessor.Dispose();
     }
 
     /// <summary>
@@ -148,15 +145,11 @@ public static class MaskOperator
         RawImage image3,
         TernaryPixelOperation<T, U, V> ternaryPixelOperation) where T : struct where U : struct where V : struct
     {
-        RawImageLineAccessor<T> image1Accessor = RawImageLineAccessor<T>.GetReadWriteAccess(image1);
-        RawImageLineAccessor<U> image2Accessor = RawImageLineAccessor<U>.GetReadAccess(image2);
-        RawImageLineAccessor<V> image3Accessor = RawImageLineAccessor<V>.GetReadAccess(image3);
+        using RawImageLineAccessor<T> image1Accessor = RawImageLineAccessor<T>.GetReadWriteAccess(image1);
+        using RawImageLineAccessor<U> image2Accessor = RawImageLineAccessor<U>.GetReadAccess(image2);
+        using RawImageLineAccessor<V> image3Accessor = RawImageLineAccessor<V>.GetReadAccess(image3);
 
         OnEachPixel(image1Accessor, image2Accessor, image3Accessor, ternaryPixelOperation);
-
-        image1Accessor.Dispose();
-        image2Accessor.Dispose();
-        image3Accessor.Dispose();
     }
 
     private static void ThrowIfImagesNotSameSize<T, U>(IMaskImageLineAccess<T> imageAccessor1,

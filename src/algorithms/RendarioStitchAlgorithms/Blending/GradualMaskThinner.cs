@@ -126,7 +126,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         private void AssureWhiteAgain(RawImage originalMask, ref RawImage gaussianThinned)
         {
-            var maskFilters = new Rendario.Stitching.Algorithms.Blending.MaskFilters();
+            using var maskFilters = new Rendario.Stitching.Algorithms.Blending.MaskFilters();
 
             binaryThinner.ThinningSize = this.ThinningAreaSize;
             var thickenedOriginalMaskBinary = binaryThinner.Thin(originalMask);

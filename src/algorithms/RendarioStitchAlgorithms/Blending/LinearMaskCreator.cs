@@ -57,7 +57,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             {
                 case MaskDirection.Horizontal:
                     {
-                        double delta = 1d * (highValue - lowValue) / (imageWidth - 1);
+                        double delta = 1d * (highValue - lowValue) / Math.Max(imageWidth - 1, 1);
                         for (int x = 0; x < imageWidth; x++)
                         {
                             float description = lowValue + (float)(delta * x);
@@ -67,7 +67,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                     }
                 case MaskDirection.Vertical:
                     {
-                        double delta = 1d * (highValue - lowValue) / (imageHeight - 1);
+                        double delta = 1d * (highValue - lowValue) / Math.Max(imageHeight - 1, 1);
                         for (int y = 0; y < imageHeight; y++)
                         {
                             float description = lowValue + (float)(delta * y);
@@ -88,7 +88,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             {
                 case MaskDirection.Horizontal:
                     {
-                        double delta = 1d * (highValue - lowValue) / (imageWidth - 1);
+                        double delta = 1d * (highValue - lowValue) / Math.Max(imageWidth - 1, 1);
                         for (int x = 0; x < imageWidth; x++)
                         {
                             byte description = (byte)(lowValue + delta * x);
@@ -98,7 +98,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                     }
                 case MaskDirection.Vertical:
                     {
-                        double delta = 1d * (highValue - lowValue) / (imageHeight - 1);
+                        double delta = 1d * (highValue - lowValue) / Math.Max(imageHeight - 1, 1);
                         for (int y = 0; y < imageHeight; y++)
                         {
                             byte description = (byte)(lowValue + delta * y);

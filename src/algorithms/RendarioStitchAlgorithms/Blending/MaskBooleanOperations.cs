@@ -61,7 +61,10 @@ namespace Rendario.Stitching.Algorithms.Blending
         public static void BooleanAdd(RawImage image1, RawImage image2)
         {
             ThrowIfNotSameSize(image1, image2);
-            new RIPL() { Rounding = RIPL.RoundingMode.AUTO }.Basic.Add(image1, image2, image1);
+            using (RIPL ripl = new RIPL() { Rounding = RIPL.RoundingMode.AUTO })
+            {
+                ripl.Basic.Add(image1, image2, image1);
+            }
         }
 
         private static MaskType CheckArgumentsAndGetImageType(RawImage image1, RawImage image2)

@@ -185,7 +185,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             switch (orthognalCorner)
             {
                 case AdjacentPosition.LeftBottom:
-                case AdjacentPosition.LeftTop:
+                case AdjacentPosition.RightTop:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int breakXOnThisLine = (int)(y * slope);
@@ -200,11 +200,11 @@ namespace Rendario.Stitching.Algorithms.Blending
                     }
                     break;
                 case AdjacentPosition.RightBottom:
-                case AdjacentPosition.RightTop:
+                case AdjacentPosition.LeftTop:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int breakXOnThisLine = imageWidth - (int)(y * slope);
-                        if (orthognalCorner == AdjacentPosition.RightTop)
+                        if (orthognalCorner == AdjacentPosition.LeftTop)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnThisLine, 1));
                         }
@@ -246,7 +246,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                     {
                         int translatedY = imageHeight - y - 1;
                         int breakXOnLine = (int)(a * Math.Sqrt(1 - (translatedY * translatedY) / aaPwr));
-                        if (circleQuadrant == AdjacentPosition.LeftTop)
+                        if (circleQuadrant == AdjacentPosition.RightTop)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnLine, 1));
                         }

@@ -42,6 +42,10 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoHorizontalThinning(bitmap, thinned);
             DoVerticalThinning(thinned, thinned);
+            if (bitmap != maskToContract)
+            {
+                bitmap.Dispose();
+            }
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
@@ -62,6 +66,10 @@ namespace Rendario.Stitching.Algorithms.Blending
             ClearScanLineCache();
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoHorizontalThinning(bitmap, thinned);
+            if (bitmap != maskToContract)
+            {
+                bitmap.Dispose();
+            }
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
@@ -75,6 +83,10 @@ namespace Rendario.Stitching.Algorithms.Blending
             ClearScanLineCache();
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoVerticalThinning(bitmap, thinned);
+            if (bitmap != maskToContract)
+            {
+                bitmap.Dispose();
+            }
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
