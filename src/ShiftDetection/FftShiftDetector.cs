@@ -897,6 +897,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
         {
             if (!disposed)
             {
+                EnableDiagnostics = false;
+                EnableCaching = false;
                 CleanupAllResourcesWhenPossible();
             }
 

@@ -73,6 +73,7 @@ namespace Rendario.Stitching.Algorithms.Tests
             Assert.Equal(new PointF(3.5f, 25), statistics.Median);
             Assert.True(statistics.Sigma.X > 1 && statistics.Sigma.Y > 5);
             Assert.Throws<InvalidOperationException>(() => new PointStatistics().Mean);
+            Assert.Equal(PointF.Empty, new PointStatistics(new[] { new PointF(1.1f, 3.3f), new PointF(1.1f, 3.3f) }).Sigma);
         }
 
         [Fact]

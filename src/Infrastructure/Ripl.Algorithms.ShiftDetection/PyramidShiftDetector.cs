@@ -575,8 +575,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             Point best = Point.Round(candidateCurrentlevel);
 
             return new Rectangle(
-                PyramidScaler * best.X - (int)RefineSearchToScalerRatio * PyramidScaler,
-                PyramidScaler * best.Y - (int)RefineSearchToScalerRatio * PyramidScaler,
+                PyramidScaler * best.X - (int)Math.Round(RefineSearchToScalerRatio * PyramidScaler),
+                PyramidScaler * best.Y - (int)Math.Round(RefineSearchToScalerRatio * PyramidScaler),
                 2 * (int)Math.Round(RefineSearchToScalerRatio * PyramidScaler),
                 2 * (int)Math.Round(RefineSearchToScalerRatio * PyramidScaler));
         }

@@ -85,7 +85,9 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         public void Reset()
         {
+            ripl?.Dispose();
             ripl = null;
+            ria?.Dispose();
             ria = null;
             referenceImage = null;
             shiftMeasurer = null;

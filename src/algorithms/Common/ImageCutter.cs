@@ -104,8 +104,8 @@ namespace Rendario.Stitching.Algorithms.Common
 
         public RawImage GetWithoutBorders(int borderWidth, int borderHeight)
         {
-            ThrowIfWidthOutOfRange(borderWidth * 2, nameof(borderWidth) + "*2");
-            ThrowIfHeightOutOfRange(borderHeight * 2, nameof(borderHeight) + "*2");
+            ThrowIfWidthOutOfRange(borderWidth * 2 + 1, nameof(borderWidth) + "*2");
+            ThrowIfHeightOutOfRange(borderHeight * 2 + 1, nameof(borderHeight) + "*2");
 
             Rectangle cutRect = new Rectangle(borderWidth,
                 borderHeight,

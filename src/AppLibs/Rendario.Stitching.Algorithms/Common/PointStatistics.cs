@@ -227,7 +227,7 @@ namespace Rendario.Stitching.Algorithms.Common
             // Calculate the sigma of all values
             double sigmaX = ((1.0 * this.sumSquaresX) / numberOfPoints) - (Math.Pow(meanX, 2.0));
             double sigmaY = ((1.0 * this.sumSquaresY) / numberOfPoints) - (Math.Pow(meanY, 2.0));
-            this.sigma = new PointF((float)Math.Sqrt(sigmaX), (float)Math.Sqrt(sigmaY));
+            this.sigma = new PointF((float)Math.Sqrt(Math.Max(sigmaX, 0.0)), (float)Math.Sqrt(Math.Max(sigmaY, 0.0)));
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
 			double sigmaX = 1.0 * sumSquares.X / n - Pow2(average.X);
 			double sigmaY = 1.0 * sumSquares.Y / n - Pow2(average.Y);
 
-			return new PointF((float)Math.Sqrt(sigmaX), (float)Math.Sqrt(sigmaY));
+			return new PointF((float)Math.Sqrt(Math.Max(sigmaX, 0.0)), (float)Math.Sqrt(Math.Max(sigmaY, 0.0)));
 		}
 
 		private static PointF CalcMedianShift(ConnectionCollection connections)

@@ -31,7 +31,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
         protected abstract Point GetPointOffset(AdjacentPosition stripPosition,
             Size pointSize, int numberOfPoints);
 
-        protected abstract Point GetPointSpacing(int numberOfPoints, Size pointSize);
+        protected abstract PointF GetPointSpacing(int numberOfPoints, Size pointSize);
 
 
         // =========================================

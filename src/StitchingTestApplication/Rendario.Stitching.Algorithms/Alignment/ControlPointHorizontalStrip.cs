@@ -59,9 +59,9 @@ namespace Rendario.Stitching.Algorithms.Alignment
             return BottomStripY + (OverlappinStripHeight / 2) - (pointHeight / 2);
         }
 
-        protected override Point GetPointSpacing(int numberOfPoints, Size pointSize)
+        protected override PointF GetPointSpacing(int numberOfPoints, Size pointSize)
         {
-            return new Point((int)ControlPointUtils.GetEquidistantPointSpacing(TileSize.Width, pointSize.Width, numberOfPoints), 0);
+            return new PointF((float)ControlPointUtils.GetEquidistantPointSpacing(TileSize.Width, pointSize.Width, numberOfPoints), 0);
         }
     }
 }

@@ -63,10 +63,10 @@ namespace Rendario.Stitching.Algorithms.Alignment
             return RightStripX + ((OverlappingStripWidth / 2) - (pointWidth / 2));
         }
 
-        protected override Point GetPointSpacing(int numberOfPoints, Size pointSize)
+        protected override PointF GetPointSpacing(int numberOfPoints, Size pointSize)
         {
             double pointSpacingY = ControlPointUtils.GetEquidistantPointSpacing(TileSize.Height, pointSize.Height, numberOfPoints);
-            return new Point(0, (int)pointSpacingY);
+            return new PointF(0, (float)pointSpacingY);
         }
     }
 }
