@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
-using System.Threading.Tasks;
 using Rendario.Imaging;
 using Rendario.Stitching.Algorithms.Alignment;
 using Rendario.Stitching.Types;
@@ -46,8 +45,10 @@ namespace Rendario.Stitching.Algorithms.Tests
             using var runner = new TileSetWorkerRunner(CreateAligner(source));
             var declined = new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Error, 0);
             bool started = true;
+            var caller = new Thread(() => started = runner.RunAsync(() => declined)) { IsBackground = true };
+            caller.Start();
 
-            Assert.True(Task.Run(() => started = runner.RunAsync(() => declined)).Wait(10000));
+            Assert.True(caller.Join(10000));
 
             Assert.False(started);
             Assert.Same(declined, runner.WaitForWorkResults(10000));
