@@ -300,26 +300,25 @@ namespace Rendario.Stitching.Algorithms
 
         public void WaitUntilConditionMet(ConditionCheckDelegate conditionCheckMethod, int timeOutInMs)
         {
-            using (ManualResetEvent conditionMetEvent = new ManualResetEvent(false))
-            {
-                Thread conditionChecker = new Thread(
-                    () => {
-                        while (!conditionCheckMethod())
-                        {
-                            Thread.Sleep(ConditionCheckPollingInterval);
-                        }
-                        conditionMetEvent.Set();
-                    });
-                conditionMetEvent.Reset();
-                conditionChecker.IsBackground = true;
-                conditionChecker.Start();
+            using ManualResetEvent conditionMetEvent = new ManualResetEvent(false);
 
-                if (!conditionMetEvent.WaitOne(timeOutInMs))
-                {
-                    conditionChecker.Abort();
-                    conditionChecker.Join();
-                    throw new TimeoutException(String.Format("Condition was not met within {0} ms", timeOutInMs));
-                }
+            Thread conditionChecker = new Thread(
+                () => {
+                    while (!conditionCheckMethod())
+                    {
+                        Thread.Sleep(ConditionCheckPollingInterval);
+                    }
+                    conditionMetEvent.Set();
+                });
+            conditionMetEvent.Reset();
+            conditionChecker.IsBackground = true;
+            conditionChecker.Start();
+
+            if (!conditionMetEvent.WaitOne(timeOutInMs))
+            {
+                conditionChecker.Abort();
+                conditionChecker.Join();
+                throw new TimeoutException(String.Format("Condition was not met within {0} ms", timeOutInMs));
             }
         }
 

@@ -897,8 +897,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
         {
             if (!disposed)
             {
-                EnableDiagnostics = false;
-                EnableCaching = false;
+                Diagnostics = null;
+                enableCaching = false;
                 CleanupAllResourcesWhenPossible();
             }
 

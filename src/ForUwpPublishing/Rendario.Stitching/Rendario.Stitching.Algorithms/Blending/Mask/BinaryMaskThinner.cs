@@ -42,10 +42,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoHorizontalThinning(bitmap, thinned);
             DoVerticalThinning(thinned, thinned);
-            if (bitmap != maskToContract)
-            {
-                bitmap.Dispose();
-            }
+            DisposeIfConverted(maskToContract, bitmap);
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
@@ -66,10 +63,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             ClearScanLineCache();
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoHorizontalThinning(bitmap, thinned);
-            if (bitmap != maskToContract)
-            {
-                bitmap.Dispose();
-            }
+            DisposeIfConverted(maskToContract, bitmap);
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
@@ -83,10 +77,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             ClearScanLineCache();
             RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
             DoVerticalThinning(bitmap, thinned);
-            if (bitmap != maskToContract)
-            {
-                bitmap.Dispose();
-            }
+            DisposeIfConverted(maskToContract, bitmap);
 
             thinned = AssureOriginalFormat(maskToContract, thinned);
             return thinned;
@@ -127,6 +118,14 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
 
             return bitmap;
+        }
+
+        static void DisposeIfConverted(RawImage maskToContract, RawImage bitmap)
+        {
+            if (bitmap != maskToContract)
+            {
+                bitmap.Dispose();
+            }
         }
 
         void ClearScanLineCache()
