@@ -27,18 +27,18 @@ if (!Directory.Exists(args[0]))
 {
     return Fail(2, $"tile folder '{args[0]}' not found");
 }
-var names = Directory.GetFiles(args[0], "tile_r*_c*.pgm")
+var tileFiles = Directory.GetFiles(args[0], "tile_r*_c*.pgm")
     .Select(path => (path, match: Regex.Match(Path.GetFileName(path), @"^tile_r(\d+)_c(\d+)\.pgm$")))
     .Where(file => file.match.Success)
     .Select(file => (file.path, row: int.Parse(file.match.Groups[1].Value), column: int.Parse(file.match.Groups[2].Value)))
     .ToList();
-if (names.Count == 0)
+if (tileFiles.Count == 0)
 {
     return Fail(3, $"no tiles named tile_r<row>_c<column>.pgm in '{args[0]}'");
 }
 
 var tiles = new System.Collections.Generic.List<Tile>();
-foreach (var (path, row, column) in names)
+foreach (var (path, row, column) in tileFiles)
 {
     try
     {

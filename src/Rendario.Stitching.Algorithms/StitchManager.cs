@@ -118,22 +118,22 @@ namespace Rendario.Stitching.Algorithms
          logger.LogInformation($"{nameof(StitchTiles)}");
          ThrowIfTileSetNull();
          ThrowIfRegistrationsNull();
-         var alignmentResults = new TileSetWorkerResults();
+         var stitchingResults = new TileSetWorkerResults();
          try
          {
             SetState(StitchManagerState.Stitching, "Stitching tiles...");
             Stitching.ProgressChanged += Stitching_ProgressChanged;
             Stitching.TileSet = TileSet;
             Stitching.TileRegistrations = TileRegistrations;
-            alignmentResults = Stitching.StitchTiles();
+            stitchingResults = Stitching.StitchTiles();
             Montage = Stitching.Canvas;
             SetState(StitchManagerState.Idle, "Stitching done.");
          }
          catch (Exception e)
          {
-            alignmentResults ??= new TileSetWorkerResults();
-            alignmentResults.Exception = e;
-            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
+            stitchingResults ??= new TileSetWorkerResults();
+            stitchingResults.Exception = e;
+            stitchingResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
             logger.LogError(e, $"{nameof(StitchTiles)}, {{message}}", "Error blending tile");
             LastException = e;
             SetState(StitchManagerState.Error, RecursiveExceptionMessage.BuildMessage(e, 2));
@@ -143,7 +143,7 @@ namespace Rendario.Stitching.Algorithms
             Stitching.ProgressChanged -= Stitching_ProgressChanged;
          }
 
-         return alignmentResults;
+         return stitchingResults;
       }
 
       public TileSetWorkerResults AlignTiles()
@@ -276,8 +276,7 @@ namespace Rendario.Stitching.Algorithms
          {
             Registration.TileSet = TileSet;
             Registration.RegisterTile(tile, positions);
-            var alignmentResults = new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Success, 1);
-            return alignmentResults;
+            return new TileSetWorkerResults(TileSetWorkerResults.OperationResult.Success, 1);
          }
          finally
          {
@@ -293,8 +292,7 @@ namespace Rendario.Stitching.Algorithms
          {
             Optimizer.TileSet = TileSet;
             Optimizer.TileRegistrations = TileRegistrations;
-            TileSetWorkerResults alignmentResults = Optimizer.CalculateAllPositions();
-            return alignmentResults;
+            return Optimizer.CalculateAllPositions();
          }
          finally
          {
@@ -310,8 +308,7 @@ namespace Rendario.Stitching.Algorithms
          {
             Optimizer.TileSet = TileSet;
             Optimizer.TileRegistrations = TileRegistrations;
-            TileSetWorkerResults alignmentResults = Optimizer.RecalculateInvalidPositions();
-            return alignmentResults;
+            return Optimizer.RecalculateInvalidPositions();
          }
          finally
          {
@@ -359,8 +356,7 @@ namespace Rendario.Stitching.Algorithms
             Registration.TileSet = TileSet;
             Registration.TileRegistrations = new TileRegistrationCollection();
             TileRegistrations = Registration.TileRegistrations;
-            TileSetWorkerResults alignmentResults = Registration.RegisterTileSet();
-            return alignmentResults;
+            return Registration.RegisterTileSet();
          }
          finally
          {
@@ -370,15 +366,13 @@ namespace Rendario.Stitching.Algorithms
 
       private string GetResultsMessage(TileSetWorkerResults alignmentResults)
       {
-         string message = alignmentResults.ExecutionResult switch
+         return alignmentResults.ExecutionResult switch
          {
             TileSetWorkerResults.OperationResult.Aborted => "Tile alignment aborted.",
             TileSetWorkerResults.OperationResult.Failed => "Tile alignment failed.",
             TileSetWorkerResults.OperationResult.Success =>"Tile alignment successful.",
             _ => "Tile alignment finished with unknown results"
          };
-
-         return message;
       }
 
       private void ThrowIfTileSetNull()

@@ -248,7 +248,7 @@ namespace Rendario.Stitching.Algorithms
 
 
         protected TileSetWorker(ILogger<TileSetWorker> logger)
-            : this((TileSet)null, logger)
+            : this(null, logger)
         {}
 
 

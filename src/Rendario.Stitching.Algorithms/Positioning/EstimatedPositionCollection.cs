@@ -34,8 +34,7 @@ namespace Rendario.Stitching.Algorithms.Positioning
 
 		public PointF CalcWeightedPosition()
 		{
-			int nUsed;
-			return CalcWeightedPosition(out nUsed);
+			return CalcWeightedPosition(out _);
 		}
 
 		public bool CanCalculateWeightedPositions()

@@ -245,10 +245,10 @@ namespace Rendario.Stitching.Algorithms.Positioning
 
 			foreach (AdjacentPosition position in neighbors.NeighborLocations)
 			{
-				Tile nghbr = neighbors[position];
-				if (TileTracker.IsMarked(nghbr))
+				Tile neighbor = neighbors[position];
+				if (TileTracker.IsMarked(neighbor))
 				{
-					markedNeighbors.Add(position, nghbr);
+					markedNeighbors.Add(position, neighbor);
 				}
 			}
 
@@ -375,12 +375,12 @@ namespace Rendario.Stitching.Algorithms.Positioning
 
 		private void UnpinAllNonManualTiles()
 		{
-			foreach (var tt in TileSet.Tiles)
+			foreach (var tile in TileSet.Tiles)
 			{
 				// Allow manual anchors to stay.
-				if (tt.PositioningDetails.IsPinnedPosition && tt.PositioningDetails.PositioningMethod != TilePositioningMethod.Manual)
+				if (tile.PositioningDetails.IsPinnedPosition && tile.PositioningDetails.PositioningMethod != TilePositioningMethod.Manual)
 				{
-					tt.PositioningDetails.IsPinnedPosition = false;
+					tile.PositioningDetails.IsPinnedPosition = false;
 				}
 			}
 		}
