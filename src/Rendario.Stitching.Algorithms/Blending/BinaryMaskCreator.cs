@@ -47,7 +47,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateHalfStepMask(int imageWidth, int imageHeight, MaskDirection direction, MaskType maskImageType)
         {
-            RawImage mask = CreateHalfStepMask(imageWidth, imageHeight, direction, (byte)0, (byte)255);
+            RawImage mask = CreateHalfStepMask(imageWidth, imageHeight, direction, 0, 255);
             if (maskImageType == MaskType.Byte)
             {
                 return mask;
@@ -236,7 +236,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         {
             RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.Integer, 8, RawImage.Access.Write);
             double a = imageWidth;
-            double aaPwr = imageHeight * imageHeight;
+            double heightSquared = imageHeight * imageHeight;
 
             switch (circleQuadrant)
             {
@@ -245,7 +245,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int translatedY = imageHeight - y - 1;
-                        int breakXOnLine = (int)(a * Math.Sqrt(1 - (translatedY * translatedY) / aaPwr));
+                        int breakXOnLine = (int)(a * Math.Sqrt(1 - (translatedY * translatedY) / heightSquared));
                         if (circleQuadrant == AdjacentPosition.RightTop)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnLine, 1));
@@ -260,7 +260,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                 case AdjacentPosition.LeftBottom:
                     for (int y = 0; y < imageHeight; y++)
                     {
-                        int breakXOnLine = (int)(a * Math.Sqrt(1 - (y * y) / aaPwr));
+                        int breakXOnLine = (int)(a * Math.Sqrt(1 - (y * y) / heightSquared));
                         if (circleQuadrant == AdjacentPosition.RightBottom)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnLine, 1));

@@ -239,17 +239,17 @@ namespace Rendario.Stitching.Algorithms.Blending
 
             Task.WaitAll(new List<Task>
             {
-                Task.Run(() => curveT = GetTileBrightessCurve(tile, AdjacentPosition.Top, topTL, topTR)),
-                Task.Run(() => curveNT = GetTileBrightessCurve(tileT, AdjacentPosition.Bottom, topTL, topTR)),
+                Task.Run(() => curveT = GetTileBrightnessCurve(tile, AdjacentPosition.Top, topTL, topTR)),
+                Task.Run(() => curveNT = GetTileBrightnessCurve(tileT, AdjacentPosition.Bottom, topTL, topTR)),
 
-                Task.Run(() => curveR = GetTileBrightessCurve(tile, AdjacentPosition.Right, rightTR, rightBR)),
-                Task.Run(() => curveNR = GetTileBrightessCurve(tileR, AdjacentPosition.Left, rightTR, rightBR)),
+                Task.Run(() => curveR = GetTileBrightnessCurve(tile, AdjacentPosition.Right, rightTR, rightBR)),
+                Task.Run(() => curveNR = GetTileBrightnessCurve(tileR, AdjacentPosition.Left, rightTR, rightBR)),
 
-                Task.Run(() => curveB = GetTileBrightessCurve(tile, AdjacentPosition.Bottom, bottomBL, bottomBR)),
-                Task.Run(() => curveNB = GetTileBrightessCurve(tileB, AdjacentPosition.Top, bottomBL, bottomBR)),
+                Task.Run(() => curveB = GetTileBrightnessCurve(tile, AdjacentPosition.Bottom, bottomBL, bottomBR)),
+                Task.Run(() => curveNB = GetTileBrightnessCurve(tileB, AdjacentPosition.Top, bottomBL, bottomBR)),
 
-                Task.Run(() => curveL = GetTileBrightessCurve(tile, AdjacentPosition.Left, leftTL, leftBL)),
-                Task.Run(() => curveNL = GetTileBrightessCurve(tileL, AdjacentPosition.Right, leftTL, leftBL))
+                Task.Run(() => curveL = GetTileBrightnessCurve(tile, AdjacentPosition.Left, leftTL, leftBL)),
+                Task.Run(() => curveNL = GetTileBrightnessCurve(tileL, AdjacentPosition.Right, leftTL, leftBL))
             }.ToArray());
 
 
@@ -262,16 +262,16 @@ namespace Rendario.Stitching.Algorithms.Blending
                 averageCornerBL = AverageEndPoints(tileL, tile, tileBL, tileB, cornerBL);
             }
 
-            corrections[AdjacentPosition.Top] = CalculareCorrectionCurve(tile, stitchPosition,
+            corrections[AdjacentPosition.Top] = CalculateCorrectionCurve(tile, stitchPosition,
                 curveT, curveNT, topTL, topTR,
                 averageCornerTL, averageCornerTR, AdjacentPosition.Top);
-            corrections[AdjacentPosition.Right] = CalculareCorrectionCurve(tile, stitchPosition,
+            corrections[AdjacentPosition.Right] = CalculateCorrectionCurve(tile, stitchPosition,
                 curveR, curveNR, rightTR, rightBR,
                 averageCornerTR, averageCornerBR, AdjacentPosition.Right);
-            corrections[AdjacentPosition.Bottom] = CalculareCorrectionCurve(tile, stitchPosition,
+            corrections[AdjacentPosition.Bottom] = CalculateCorrectionCurve(tile, stitchPosition,
                 curveB, curveNB, bottomBL, bottomBR,
                 averageCornerBL, averageCornerBR, AdjacentPosition.Bottom);
-            corrections[AdjacentPosition.Left] = CalculareCorrectionCurve(tile, stitchPosition,
+            corrections[AdjacentPosition.Left] = CalculateCorrectionCurve(tile, stitchPosition,
                 curveL, curveNL, leftTL, leftBL,
                 averageCornerTL, averageCornerBL, AdjacentPosition.Left);
 
@@ -302,7 +302,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         /// <summary>
         /// Calculates correction curve for current tile. It is based on average between tile curve and neighboring tile curve.
         /// </summary>
-        private double[] CalculareCorrectionCurve(Tile tile, Point tilePosition,
+        private double[] CalculateCorrectionCurve(Tile tile, Point tilePosition,
             double[] tileCurve, double[] tileNeighCurve,
             Rectangle startArea, Rectangle endArea,
             double? startAverage, double? endAverage,
@@ -395,17 +395,17 @@ namespace Rendario.Stitching.Algorithms.Blending
             return correctionCurve;
         }
 
-        private double[] GetTileBrightessCurve(Tile tile, AdjacentPosition position,
+        private double[] GetTileBrightnessCurve(Tile tile, AdjacentPosition position,
             Rectangle startArea, Rectangle endArea)
         {
             if (tile == null)
                 return null;
 
             var cacheKey = GetCacheKey(tile, position);
-            return curveCache.GetOrAdd(cacheKey, (key) => GetTileBrightessCurve(tile, startArea, endArea));
+            return curveCache.GetOrAdd(cacheKey, (key) => GetTileBrightnessCurve(tile, startArea, endArea));
         }
 
-        private double[] GetTileBrightessCurve(Tile tile, Rectangle startArea, Rectangle endArea)
+        private double[] GetTileBrightnessCurve(Tile tile, Rectangle startArea, Rectangle endArea)
         {
             using (var tileImageReference = TileImageProvider.GetImage(tile))
             {
@@ -471,10 +471,10 @@ namespace Rendario.Stitching.Algorithms.Blending
                     return cachedValue;
             }
 
-            return GetTileBrightessByArea(tile, area);
+            return GetTileBrightnessByArea(tile, area);
         }
 
-        private double? GetTileBrightessByArea(Tile tile, Rectangle area)
+        private double? GetTileBrightnessByArea(Tile tile, Rectangle area)
         {
             if (tile == null)
                 return null;
@@ -698,11 +698,11 @@ namespace Rendario.Stitching.Algorithms.Blending
         /// <summary>
         /// Creates single line gausian blur mask.
         /// </summary>
-        private double[] GaussianBlurOneDim(int lenght, double weight)
+        private double[] GaussianBlurOneDim(int length, double weight)
         {
-            double[] kernel = new double[lenght];
+            double[] kernel = new double[length];
             double sum = 0;
-            var half = (lenght - 1) / 2;
+            var half = (length - 1) / 2;
             double expVal = 0.0;
             var sigSQRtwo = 1.0 / (2.0 * Math.PI * weight * weight);
 
@@ -713,7 +713,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                 sum += kernel[x + half];
             }
 
-            for (int x = 0; x < lenght; x++)
+            for (int x = 0; x < length; x++)
             {
                 kernel[x] = (kernel[x]) * 1.0 / sum;
             }
@@ -747,10 +747,10 @@ namespace Rendario.Stitching.Algorithms.Blending
 
         private Point GetStitchPosition(Tile tile)
         {
-            var tfP = tile.PositioningDetails.AlignedPosition;
+            var position = tile.PositioningDetails.AlignedPosition;
             if (CanvasOrigin != Point.Empty)
-                tfP += new SizeF(CanvasOrigin);
-            return new Point((int)tfP.X, (int)tfP.Y);
+                position += new SizeF(CanvasOrigin);
+            return new Point((int)position.X, (int)position.Y);
         }
 
         /// <summary>

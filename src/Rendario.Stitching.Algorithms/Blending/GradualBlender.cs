@@ -229,10 +229,10 @@ namespace Rendario.Stitching.Algorithms.Blending
                 return CreateGradualTransitionMask(usedPixelsMask);
             }
 
-            return CreateHardTransistionMask(usedPixelsMask);
+            return CreateHardTransitionMask(usedPixelsMask);
         }
 
-        private RawImage CreateHardTransistionMask(RawImage binaryMask)
+        private RawImage CreateHardTransitionMask(RawImage binaryMask)
         {
             return new BinaryMaskThinner()
             {

@@ -45,7 +45,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
             var contracted = DoBinaryThinning(maskToGaussianThin);
 
-            DoGaussianBlurr(contracted);
+            DoGaussianBlur(contracted);
 
             ConstrainBlurringToTransitionArea(maskToGaussianThin, ref contracted);
 
@@ -92,7 +92,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             return binaryThinner.Thin(maskToContract);
         }
 
-        private void DoGaussianBlurr(RawImage maskImage)
+        private void DoGaussianBlur(RawImage maskImage)
         {
             int sigma = GetSigma();
             using (var ripl = new Rendario.Imaging.RIPL())

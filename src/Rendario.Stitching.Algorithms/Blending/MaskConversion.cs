@@ -1,4 +1,5 @@
 using Rendario.Imaging;
+using System;
 
 namespace Rendario.Stitching.Algorithms.Blending;
 
@@ -52,12 +53,12 @@ internal static class MaskConversion
     public static RawImage Int16MaskToBinary(RawImage mask)
     {
         using var ripl = new RIPL();
-        return ripl.Basic.Divide(mask, 65535);
+        return ripl.Basic.Divide(mask, UInt16.MaxValue);
     }
 
     public static void Int16MaskToBinaryInPlace(RawImage mask)
     {
         using var ripl = new RIPL();
-        ripl.Basic.Divide(mask, 65535, mask);
+        ripl.Basic.Divide(mask, UInt16.MaxValue, mask);
     }
 }
