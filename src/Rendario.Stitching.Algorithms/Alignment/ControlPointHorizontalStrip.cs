@@ -6,13 +6,13 @@ namespace Rendario.Stitching.Algorithms.Alignment
 {
     public class ControlPointGeneratorHorizontal : ControlPointGenerator
     {
-        private int OverlappinStripHeight
+        private int OverlappingStripHeight
         {
             get { return (int)(OverlapY * TileSize.Height); }
         }
         private int BottomStripY
         {
-            get { return TileSize.Height - OverlappinStripHeight; }
+            get { return TileSize.Height - OverlappingStripHeight; }
         }
 
         public ControlPointGeneratorHorizontal(Size tileSize, double overlapX, double overlapY)
@@ -27,12 +27,12 @@ namespace Rendario.Stitching.Algorithms.Alignment
 
         protected override int GetMaximumPointHeight(int numberOfPoints)
         {
-            return OverlappinStripHeight;
+            return OverlappingStripHeight;
         }
 
         protected override Point GetPointOffset(AdjacentPosition side, Size pointSize, int numberOfPoints)
         {
-            if (pointSize.Height > OverlappinStripHeight)
+            if (pointSize.Height > OverlappingStripHeight)
             {
                 throw new ArgumentException("Connection point height cannot exceed height of overlapping area");
             }
@@ -51,12 +51,12 @@ namespace Rendario.Stitching.Algorithms.Alignment
 
         private int GetYOffsetAtTop(int pointHeight)
         {
-            return (OverlappinStripHeight / 2) - (pointHeight / 2);
+            return (OverlappingStripHeight / 2) - (pointHeight / 2);
         }
 
         private int GetYOffsetAtBottom(int pointHeight)
         {
-            return BottomStripY + (OverlappinStripHeight / 2) - (pointHeight / 2);
+            return BottomStripY + (OverlappingStripHeight / 2) - (pointHeight / 2);
         }
 
         protected override PointF GetPointSpacing(int numberOfPoints, Size pointSize)

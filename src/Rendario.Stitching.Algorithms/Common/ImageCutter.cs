@@ -249,19 +249,19 @@ namespace Rendario.Stitching.Algorithms.Common
             ThrowIfSizeOutOfRange(cornerWidth, cornerHeight, nameof(cornerWidth), nameof(cornerHeight));
         }
 
-        private void ThrowIfSizeOutOfRange(int width, int height, string widthName, string heigthName)
+        private void ThrowIfSizeOutOfRange(int width, int height, string widthName, string heightName)
         {
             if (width < 1)
                 throw new ArgumentOutOfRangeException(widthName, string.Format(ExceptionMessageSizeTooSmall, widthName));
 
             if (height < 1)
-                throw new ArgumentOutOfRangeException(heigthName, string.Format(ExceptionMessageSizeTooSmall, heigthName));
+                throw new ArgumentOutOfRangeException(heightName, string.Format(ExceptionMessageSizeTooSmall, heightName));
 
             if (width > imageWidth)
                 throw new ArgumentOutOfRangeException(widthName, string.Format(ExceptionMessageSizeTooBig, widthName));
 
             if (height > imageHeight)
-                throw new ArgumentOutOfRangeException(heigthName, string.Format(ExceptionMessageSizeTooBig, heigthName));
+                throw new ArgumentOutOfRangeException(heightName, string.Format(ExceptionMessageSizeTooBig, heightName));
         }
 
         private void ThrowIfRectangleOutOfRange(Rectangle rectangle)

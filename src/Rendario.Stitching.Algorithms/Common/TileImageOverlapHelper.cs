@@ -337,13 +337,13 @@ namespace Rendario.Stitching.Algorithms.Common
                 throw new ArgumentException(ExceptionMessageNoNonOverlappedRegion);
             }
 
-            int widthToSubstract = (int)this.GetWidthByOverlap(overlapX);
-            int heightToSubstract = (int)this.GetHeightByOverlap(overlapY);
+            int widthToSubtract = (int)this.GetWidthByOverlap(overlapX);
+            int heightToSubtract = (int)this.GetHeightByOverlap(overlapY);
 
-            int remainingWidth = this.TileSize.Width - (2 * widthToSubstract);
-            int remainingHeight = this.TileSize.Height - (2 * heightToSubstract);
+            int remainingWidth = this.TileSize.Width - (2 * widthToSubtract);
+            int remainingHeight = this.TileSize.Height - (2 * heightToSubtract);
 
-            Rectangle nonOverlappedArea = new Rectangle(widthToSubstract + offset.X, heightToSubstract + offset.Y, remainingWidth, remainingHeight);
+            Rectangle nonOverlappedArea = new Rectangle(widthToSubtract + offset.X, heightToSubtract + offset.Y, remainingWidth, remainingHeight);
 
             return this.GetIntersection(nonOverlappedArea);
         }

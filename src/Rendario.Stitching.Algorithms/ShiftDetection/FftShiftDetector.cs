@@ -43,7 +43,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
         {
             get { return ripl ?? (ripl = new RIPL()); }
         }
-        private const double PositionTollerance = 0.01;
+        private const double PositionTolerance = 0.01;
 
         [Category("Performance")]
         [Description("Switch to enable or disable caching. Improves performance in situations where the same image is re-used, but costs additional memory.")]
@@ -338,8 +338,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         private bool IsSamePosition(ShiftCandidate candidateA, ShiftCandidate candidateB)
         {
-            return Math.Abs(candidateA.Shift.X - candidateB.Shift.X) < PositionTollerance &&
-                   Math.Abs(candidateA.Shift.Y - candidateB.Shift.Y) < PositionTollerance;
+            return Math.Abs(candidateA.Shift.X - candidateB.Shift.X) < PositionTolerance &&
+                   Math.Abs(candidateA.Shift.Y - candidateB.Shift.Y) < PositionTolerance;
         }
 
         private List<ShiftCandidate> FindCandidatesViaCrossCorrelation()
@@ -525,38 +525,38 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             switch (WrapAroundProtection)
             {
                 case WrapAroundProtectionType.BothDirections:
-                    return PaddOutBothDirections(image);
+                    return PadOutBothDirections(image);
                 case WrapAroundProtectionType.Horizontal:
-                    return PaddOutHorizontally(image);
+                    return PadOutHorizontally(image);
                 case WrapAroundProtectionType.Vertical:
-                    return PaddOutVertically(image);
+                    return PadOutVertically(image);
                 case WrapAroundProtectionType.SmallestDimension:
                     if (IsSquareShapedImage(image))
                     {
-                        return PaddOutBothDirections(image);
+                        return PadOutBothDirections(image);
                     }
                     else
                     {
-                        return SmallestDimensionIsHorizontal(image) ? PaddOutHorizontally(image) : PaddOutVertically(image);
+                        return SmallestDimensionIsHorizontal(image) ? PadOutHorizontally(image) : PadOutVertically(image);
                     }
                 default:
                     throw new InvalidOperationException("error in code");
             }
         }
 
-        private RawImage PaddOutBothDirections(RawImage image)
+        private RawImage PadOutBothDirections(RawImage image)
         {
             Rectangle extendRectangle = new Rectangle(0, 0, image.Descriptor.Width * 2, image.Descriptor.Height * 2);
             return Ripl.Basic.Extend(image, extendRectangle, RIPL.BoundaryCondition.Zero, 0.0f);
         }
 
-        private RawImage PaddOutHorizontally(RawImage image)
+        private RawImage PadOutHorizontally(RawImage image)
         {
             Rectangle extendRectangle = new Rectangle(0, 0, image.Descriptor.Width * 2, image.Descriptor.Height);
             return Ripl.Basic.Extend(image, extendRectangle, RIPL.BoundaryCondition.Zero, 0.0f);
         }
 
-        private RawImage PaddOutVertically(RawImage image)
+        private RawImage PadOutVertically(RawImage image)
         {
             Rectangle extendRectangle = new Rectangle(0, 0, image.Descriptor.Width, image.Descriptor.Height * 2);
             return Ripl.Basic.Extend(image, extendRectangle, RIPL.BoundaryCondition.Zero, 0.0f);

@@ -202,7 +202,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             {
                 if (histogram[i] != 0)
                 {
-                    double p = ((double)histogram[i]) / ((double)numPixels);
+                    double p = (double)histogram[i] / numPixels;
                     entropy += -p * LogBase2(p);
                 }
             }
@@ -220,7 +220,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
                 {
                     if (jointHistogram[i, j] != 0)
                     {
-                        double p = ((double)jointHistogram[i, j]) / ((double)numPixels);
+                        double p = (double)jointHistogram[i, j] / numPixels;
                         entropy += -p * LogBase2(p);
                     }
                 }

@@ -458,7 +458,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             // re-evaluate scores using the orginal image
             foreach (ShiftCandidate candidate in finalCandidates)
             {
-                candidate.Score = CalculateScoreUsingOrignalImage(candidate.Position);
+                candidate.Score = CalculateScoreUsingOriginalImage(candidate.Position);
             }
         }
 
@@ -604,7 +604,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             return result;
         }
 
-        double CalculateScoreUsingOrignalImage(PointF shift)
+        double CalculateScoreUsingOriginalImage(PointF shift)
         {
             bool originalBlurState = ScoreCalculator.PreGaussianBlurEnabled;
             ScoreCalculator.PreGaussianBlurEnabled = true;

@@ -235,7 +235,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         private void CreateCorrelationImage(Rectangle searchArea)
         {
-            this.correlationImage = new double[(int)searchArea.Width, (int)searchArea.Height];
+            this.correlationImage = new double[searchArea.Width, searchArea.Height];
             for (int offsetY = 0; offsetY < searchArea.Height; offsetY++)
             {
                 for (int offsetX = 0; offsetX < searchArea.Width; offsetX++)
