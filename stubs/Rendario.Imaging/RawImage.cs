@@ -11,14 +11,14 @@ namespace Rendario.Imaging
     {
         public enum Encoding
         {
-            UNSIGNED = 0, Integer = UNSIGNED, Intensity = UNSIGNED, NONE = UNSIGNED, Bit = UNSIGNED,
-            FLOATING = 1, Float = FLOATING, Real = FLOATING, LITTLEENDIAN = FLOATING,
+            UNSIGNED = 0,
+            FLOATING = 1,
             RGB = 2,
             ARGB = 3,
             COMPLEX = 4
         }
 
-        public enum Access { Read, WRITEONLY, Write = WRITEONLY, READWRITE, ReadWrite = READWRITE }
+        public enum Access { READONLY, WRITEONLY, READWRITE }
 
         public struct DescriptorData
         {

@@ -21,12 +21,12 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateEmptyMask(Size size, MaskType maskImageType)
         {
-            RawImage empty = new RawImage(size.Width, size.Height, maskImageType.GetEncoding(), maskImageType.GetBitDepth(), RawImage.Access.Write);
+            RawImage empty = new RawImage(size.Width, size.Height, maskImageType.GetEncoding(), maskImageType.GetBitDepth(), RawImage.Access.WRITEONLY);
             return empty;
         }
         public RawImage CreateEmptyMask(int width, int height, MaskType maskImageType)
         {
-            RawImage empty = new RawImage(width, height, maskImageType.GetEncoding(), maskImageType.GetBitDepth(), RawImage.Access.Write);
+            RawImage empty = new RawImage(width, height, maskImageType.GetEncoding(), maskImageType.GetBitDepth(), RawImage.Access.WRITEONLY);
             return empty;
         }
         public RawImage CreateFilledMask(Size size, MaskType maskImageType)
@@ -35,7 +35,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateFilledMask(int width, int height, MaskType maskImageType)
         {
-            RawImage empty = new RawImage(width, height, RawImage.Encoding.Integer, 8, RawImage.Access.Write);
+            RawImage empty = new RawImage(width, height, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.WRITEONLY);
             Ripl.Basic.SetTo(empty, 255);
             RawImage old = empty;
             empty = ConvertImage(empty, maskImageType);
@@ -61,7 +61,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateHalfStepMask(int imageWidth, int imageHeight, MaskDirection direction, float lowValue, float highValue)
         {
-            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.Float, 32, RawImage.Access.Write);
+            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.FLOATING, 32, RawImage.Access.WRITEONLY);
             switch (direction)
             {
                 case MaskDirection.Horizontal:
@@ -80,7 +80,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateHalfStepMask(int imageWidth, int imageHeight, MaskDirection direction, byte lowValue, byte highValue)
         {
-            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.Integer, 8, RawImage.Access.Write);
+            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.WRITEONLY);
             switch (direction)
             {
                 case MaskDirection.Horizontal:
@@ -180,7 +180,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateTriangleMask(int imageWidth, int imageHeight, AdjacentPosition orthognalCorner, MaskType imageType)
         {
-            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.Integer, 8, RawImage.Access.Write);
+            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.WRITEONLY);
             double slope = 1.0 * imageWidth / imageHeight;
             switch (orthognalCorner)
             {
@@ -234,7 +234,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         }
         public RawImage CreateCircularCornerMask(int imageWidth, int imageHeight, AdjacentPosition circleQuadrant, MaskType imageType)
         {
-            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.Integer, 8, RawImage.Access.Write);
+            RawImage mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.WRITEONLY);
             double a = imageWidth;
             double heightSquared = imageHeight * imageHeight;
 
@@ -289,11 +289,11 @@ namespace Rendario.Stitching.Algorithms.Blending
                 case MaskType.Byte:
                     return image;
                 case MaskType.Binary:
-                    return Ripl.Conversions.Recode(image, 1, RawImage.Encoding.Integer);
+                    return Ripl.Conversions.Recode(image, 1, RawImage.Encoding.UNSIGNED);
                 case MaskType.Int16:
-                    return Ripl.Conversions.Recode(image, 16, RawImage.Encoding.Integer);
+                    return Ripl.Conversions.Recode(image, 16, RawImage.Encoding.UNSIGNED);
                 case MaskType.Float:
-                    return Ripl.Conversions.Recode(image, 32, RawImage.Encoding.Float);
+                    return Ripl.Conversions.Recode(image, 32, RawImage.Encoding.FLOATING);
                 default:
                     throw new NotSupportedException("MaskType not supported by this method");
             }

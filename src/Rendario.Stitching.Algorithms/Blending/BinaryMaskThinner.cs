@@ -39,7 +39,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage bitmap = AssureGrayscale8Bit(maskToContract);
 
             ClearScanLineCache();
-            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
+            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.WRITEONLY);
             DoHorizontalThinning(bitmap, thinned);
             DoVerticalThinning(thinned, thinned);
             DisposeIfConverted(maskToContract, bitmap);
@@ -61,7 +61,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage bitmap = AssureGrayscale8Bit(maskToContract);
 
             ClearScanLineCache();
-            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
+            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.WRITEONLY);
             DoHorizontalThinning(bitmap, thinned);
             DisposeIfConverted(maskToContract, bitmap);
 
@@ -75,7 +75,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             RawImage bitmap = AssureGrayscale8Bit(maskToContract);
 
             ClearScanLineCache();
-            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.Write);
+            RawImage thinned = new RawImage(bitmap.Descriptor, RawImage.Access.WRITEONLY);
             DoVerticalThinning(bitmap, thinned);
             DisposeIfConverted(maskToContract, bitmap);
 

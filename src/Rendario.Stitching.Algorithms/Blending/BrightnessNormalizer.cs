@@ -51,7 +51,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             {
                 ClearOldEntriesInCurveCache(tile);
 
-                var correctedImage = tileImage.Clone(RawImage.Access.ReadWrite);
+                var correctedImage = tileImage.Clone(RawImage.Access.READWRITE);
                 var corrections = CalculateCorrections(tile, correctedImage);
 
                 if (corrections == null)

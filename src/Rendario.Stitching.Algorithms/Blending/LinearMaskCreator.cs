@@ -30,7 +30,7 @@ namespace Rendario.Stitching.Algorithms.Blending
                 case MaskType.Binary:
                     {
                         var byteMask = CreateLinearMask(imageWidth, imageHeight, direction, byte.MinValue, byte.MaxValue);
-                        mask = Ripl.Conversions.Recode(byteMask, 1, RawImage.Encoding.NONE);
+                        mask = Ripl.Conversions.Recode(byteMask, 1, RawImage.Encoding.UNSIGNED);
                         byteMask.Dispose();
                         break;
                     }
@@ -52,7 +52,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         public RawImage CreateLinearMask(int imageWidth, int imageHeight, MaskDirection direction,
             float lowValue, float highValue)
         {
-            var mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.LITTLEENDIAN, 32, RawImage.Access.READWRITE);
+            var mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.FLOATING, 32, RawImage.Access.READWRITE);
             switch (direction)
             {
                 case MaskDirection.Horizontal:
@@ -83,7 +83,7 @@ namespace Rendario.Stitching.Algorithms.Blending
         public RawImage CreateLinearMask(int imageWidth, int imageHeight, MaskDirection direction,
             byte lowValue, byte highValue)
         {
-            var mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.NONE, 8, RawImage.Access.READWRITE);
+            var mask = new RawImage(imageWidth, imageHeight, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.READWRITE);
             switch (direction)
             {
                 case MaskDirection.Horizontal:

@@ -105,7 +105,7 @@ namespace Rendario.Stitching.Algorithms.Blending
 
         private RawImage CreateBlendedTile(RawImage stitchImage, PointF stitchPosition, Tile tile)
         {
-            RawImage blendedTile = stitchImage.Clone(RawImage.Access.ReadWrite);
+            RawImage blendedTile = stitchImage.Clone(RawImage.Access.READWRITE);
             if (TileSet.HasNeighbor(tile, AdjacentPosition.Left))
             {
                 BlendTransitionIntoTile(stitchPosition, tile, AdjacentPosition.Left, blendedTile);

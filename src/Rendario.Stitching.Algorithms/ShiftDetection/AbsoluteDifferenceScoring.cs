@@ -8,8 +8,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
     {
         protected override double CalculateScore(RawImage matchingPartReferenceImage, RawImage matchingPartShiftedImage)
         {
-            RawImage referenceImage = Ripl.Conversions.Recode(matchingPartReferenceImage, 32, RawImage.Encoding.Real);
-            RawImage shiftedImage   = Ripl.Conversions.Recode(matchingPartShiftedImage,   32, RawImage.Encoding.Real);
+            RawImage referenceImage = Ripl.Conversions.Recode(matchingPartReferenceImage, 32, RawImage.Encoding.FLOATING);
+            RawImage shiftedImage   = Ripl.Conversions.Recode(matchingPartShiftedImage,   32, RawImage.Encoding.FLOATING);
             RawImage difference     = Ripl.Basic.Subtract(referenceImage, shiftedImage);
             referenceImage.Dispose();
             shiftedImage.Dispose();

@@ -344,7 +344,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         private List<ShiftCandidate> FindCandidatesViaCrossCorrelation()
         {
-            RawImage tempCorrelationImg = calcFftCorrelationImage.Clone(RawImage.Access.Read);
+            RawImage tempCorrelationImg = calcFftCorrelationImage.Clone(RawImage.Access.READONLY);
 
             calcCrossCorrelationImage = CalculateCrossCorrelationImage(ref calcFftCorrelationImage);
             List<ShiftCandidate> candidates = GetCandidates(calcCrossCorrelationImage);
@@ -480,7 +480,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         private RawImage PreprocessImage(RawImage image)
         {
-            RawImage result = Ripl.Conversions.Recode(image, 32, RawImage.Encoding.Float);
+            RawImage result = Ripl.Conversions.Recode(image, 32, RawImage.Encoding.FLOATING);
 
             if (EnableNoiseSuppression)
             {

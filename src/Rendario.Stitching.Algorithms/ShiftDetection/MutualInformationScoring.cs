@@ -67,8 +67,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         double CalculateMetric(RawImage inImage1, RawImage inImage2)
         {
-            var image1 = Ripl.Conversions.Recode(inImage1,  8, RawImage.Encoding.Intensity);
-            var image2 = Ripl.Conversions.Recode(inImage2, 8, RawImage.Encoding.Intensity);
+            var image1 = Ripl.Conversions.Recode(inImage1,  8, RawImage.Encoding.UNSIGNED);
+            var image2 = Ripl.Conversions.Recode(inImage2, 8, RawImage.Encoding.UNSIGNED);
 
             double result = CalcMutualInformation(image1, image2, NumberOfBins);
 

@@ -122,7 +122,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
             {
                 case RawImage.Encoding.RGB:
                 case RawImage.Encoding.ARGB:
-                    converted = Ripl.Conversions.Recode(image, 16, RawImage.Encoding.Intensity);
+                    converted = Ripl.Conversions.Recode(image, 16, RawImage.Encoding.UNSIGNED);
                     break;
             }
             return converted;

@@ -185,7 +185,7 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         private void BlurrInPlace(ref RawImage image)
         {
-            if (image.Descriptor.Encoding == RawImage.Encoding.Float)
+            if (image.Descriptor.Encoding == RawImage.Encoding.FLOATING)
             {
                 Ripl.Filters.Gauss(image, PreGaussianBlurSigma, image);
             }

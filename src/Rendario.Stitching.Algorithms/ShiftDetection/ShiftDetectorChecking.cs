@@ -37,9 +37,8 @@ namespace Rendario.Stitching.Algorithms.ShiftDetection
 
         public static void ThrowIfUnsupportedEncoding(RawImage.Encoding encoding)
         {
-            if ((encoding != RawImage.Encoding.Bit) &&
-                (encoding != RawImage.Encoding.Integer) &&
-                (encoding != RawImage.Encoding.Float))
+            if ((encoding != RawImage.Encoding.UNSIGNED) &&
+                (encoding != RawImage.Encoding.FLOATING))
             {
                 throw new NotSupportedException(string.Format("The format {0} is not supported.", encoding));
             }
