@@ -133,7 +133,7 @@ namespace Rendario.Stitching.Algorithms
          {
             stitchingResults ??= new TileSetWorkerResults();
             stitchingResults.Exception = e;
-            stitchingResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
+            stitchingResults.ExecutionResult = TileSetWorkerResults.OperationResult.Error;
             logger.LogError(e, $"{nameof(StitchTiles)}, {{message}}", "Error blending tile");
             LastException = e;
             SetState(StitchManagerState.Error, RecursiveExceptionMessage.BuildMessage(e, 2));
@@ -169,7 +169,7 @@ namespace Rendario.Stitching.Algorithms
          {
             alignmentResults ??= new TileSetWorkerResults();
             alignmentResults.Exception = e;
-            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
+            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Error;
             logger.LogError(e, $"{nameof(AlignTiles)}, {{message}}", "Error aligning tiles");
             LastException = e;
             SetState(StitchManagerState.Error, RecursiveExceptionMessage.BuildMessage(e, 2));
@@ -223,7 +223,7 @@ namespace Rendario.Stitching.Algorithms
          {
             alignmentResults ??= new TileSetWorkerResults();
             alignmentResults.Exception = e;
-            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
+            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Error;
             logger.LogError(e, $"{nameof(OptimizePositions)}, {{message}}", "Error optimizing positions");
             LastException = e;
             SetState(StitchManagerState.Error, RecursiveExceptionMessage.BuildMessage(e, 2));
@@ -259,7 +259,7 @@ namespace Rendario.Stitching.Algorithms
          {
             alignmentResults ??= new TileSetWorkerResults();
             alignmentResults.Exception = e;
-            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
+            alignmentResults.ExecutionResult = TileSetWorkerResults.OperationResult.Error;
             logger.LogError(e, $"{nameof(AlignSingleTile)}, {{message}}", "Error aligning tile");
             LastException = e;
             SetState(StitchManagerState.Error, RecursiveExceptionMessage.BuildMessage(e, 2));
@@ -369,7 +369,7 @@ namespace Rendario.Stitching.Algorithms
          return alignmentResults.ExecutionResult switch
          {
             TileSetWorkerResults.OperationResult.Aborted => "Tile alignment aborted.",
-            TileSetWorkerResults.OperationResult.Failed => "Tile alignment failed.",
+            TileSetWorkerResults.OperationResult.Error => "Tile alignment failed.",
             TileSetWorkerResults.OperationResult.Success =>"Tile alignment successful.",
             _ => "Tile alignment finished with unknown results"
          };

@@ -3,19 +3,19 @@ using System.Linq;
 namespace Rendario.Stitching.Types
 {
     /// <summary>
-    ///   Where a neighbouring tile lies as seen from a tile. Names that the code uses for one place share one value.
+    ///   Where a neighbouring tile lies as seen from a tile.
     /// </summary>
     public enum AdjacentPosition
     {
         None = 0,
-        Top, TopSide = Top, Above = Top,
-        Bottom, BottomSide = Bottom,
-        Left, LeftSide = Left,
-        Right, RightSide = Right,
-        TopLeft, LeftTop = TopLeft,
-        TopRight, RightTop = TopRight,
-        BottomLeft, LeftBottom = BottomLeft,
-        BottomRight, RightBottom = BottomRight,
+        Top,
+        Bottom,
+        Left,
+        Right,
+        TopLeft,
+        TopRight,
+        BottomLeft,
+        BottomRight,
         TopLeftCenter,
         TopRightCenter,
         BottomLeftCenter,

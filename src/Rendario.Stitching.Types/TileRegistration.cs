@@ -8,8 +8,7 @@ namespace Rendario.Stitching.Types
     public enum TileRegistrationMethod
     {
         DEFAULT,
-        ManualRegistration,
-        UserDefined = ManualRegistration
+        ManualRegistration
     }
 
     /// <summary>

@@ -62,10 +62,8 @@ namespace Rendario.Stitching.Types
         public enum OperationResult
         {
             Success,
-            Ok = Success,
             Aborted,
-            Error,
-            Failed = Error
+            Error
         }
 
         public TileSetWorkerResults()

@@ -95,7 +95,7 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             TileSetWorkerResults results = manager.StitchTiles();
 
-            Assert.Equal(TileSetWorkerResults.OperationResult.Failed, results.ExecutionResult);
+            Assert.Equal(TileSetWorkerResults.OperationResult.Error, results.ExecutionResult);
             Assert.Equal(StitchManagerState.Error, manager.State);
             Assert.Equal("No canvas has been set to stitch into, nor is there a factory available to create one.", manager.StatusMessage);
         }

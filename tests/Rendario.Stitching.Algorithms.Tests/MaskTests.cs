@@ -37,7 +37,7 @@ namespace Rendario.Stitching.Algorithms.Tests
         {
             using var binaryCreator = new BinaryMaskCreator();
             using RawImage filled = binaryCreator.CreateFilledMask(8, 6, type);
-            using RawImage triangle = binaryCreator.CreateTriangleMask(20, 20, AdjacentPosition.LeftBottom, type);
+            using RawImage triangle = binaryCreator.CreateTriangleMask(20, 20, AdjacentPosition.BottomLeft, type);
 
             Assert.Equal(type, filled.FromRawImage());
             Assert.Equal(white, Value(filled, 7, 5));

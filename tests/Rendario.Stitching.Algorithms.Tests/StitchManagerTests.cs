@@ -83,7 +83,7 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             TileSetWorkerResults results = manager.AlignTiles();
 
-            Assert.Equal(TileSetWorkerResults.OperationResult.Failed, results.ExecutionResult);
+            Assert.Equal(TileSetWorkerResults.OperationResult.Error, results.ExecutionResult);
             Assert.Equal(StitchManagerState.Error, manager.State);
             Assert.Equal("No tile image provider has been assigned.", manager.StatusMessage);
         }

@@ -100,7 +100,7 @@ namespace Rendario.Stitching.Algorithms.Tests
 
             TileSetWorkerResults results = validator.ValidateAll();
 
-            Assert.Equal(TileSetWorkerResults.OperationResult.Ok, results.ExecutionResult);
+            Assert.Equal(TileSetWorkerResults.OperationResult.Success, results.ExecutionResult);
             Assert.Equal(new[] { "[0,1]->[0,2]", "[1,1]->[1,2]" }, Invalid(registrations).OrderBy(s => s).ToArray());
         }
 

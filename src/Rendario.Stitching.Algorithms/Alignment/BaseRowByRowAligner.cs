@@ -238,13 +238,13 @@ namespace Rendario.Stitching.Algorithms.Alignment
         {
             var neighbors = new System.Collections.Generic.List<AdjacentPosition>();
 
-            if (TileSet.HasNeighbor(tile, AdjacentPosition.TopSide))
+            if (TileSet.HasNeighbor(tile, AdjacentPosition.Top))
             {
-                neighbors.Add(AdjacentPosition.TopSide);
+                neighbors.Add(AdjacentPosition.Top);
             }
-            if (TileSet.HasNeighbor(tile, AdjacentPosition.LeftSide))
+            if (TileSet.HasNeighbor(tile, AdjacentPosition.Left))
             {
-                neighbors.Add(AdjacentPosition.LeftSide);
+                neighbors.Add(AdjacentPosition.Left);
             }
 
             return neighbors.ToArray();

@@ -139,7 +139,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
 				{
 					RunStateSafeTileOperation(CheckValidityOfAllRegistrations);
 
-					results.ExecutionResult = TileSetWorkerResults.OperationResult.Ok;
+					results.ExecutionResult = TileSetWorkerResults.OperationResult.Success;
 					results.NumberOfProcessedTiles = TileSet.Count;
 				}
 				catch (Exception e)
@@ -207,7 +207,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
 		{
 			foreach (TileRegistration registrationPair in registrations)
 			{
-				if (registrationPair.RegistrationMethod != TileRegistrationMethod.UserDefined)
+				if (registrationPair.RegistrationMethod != TileRegistrationMethod.ManualRegistration)
 				{
 					registrationPair.IsValid = false;
 					registrationPair.ValidationMessage = string.Empty;

@@ -40,9 +40,9 @@ namespace Rendario.Stitching.Algorithms.Alignment
             int startPositionX = (int)ControlPointUtils.GetEquidistantStartPosition(TileSize.Width, pointSize.Width, numberOfPoints);
             switch (side)
             {
-                case AdjacentPosition.TopSide:
+                case AdjacentPosition.Top:
                     return new Point(startPositionX, GetYOffsetAtTop(pointSize.Height));
-                case AdjacentPosition.BottomSide:
+                case AdjacentPosition.Bottom:
                     return new Point(startPositionX, GetYOffsetAtBottom(pointSize.Height));
                 default:
                     throw new ArgumentException("This method is for top-bottom only");

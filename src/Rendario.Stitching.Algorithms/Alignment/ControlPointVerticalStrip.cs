@@ -44,9 +44,9 @@ namespace Rendario.Stitching.Algorithms.Alignment
 
             switch(side)
             {
-                case AdjacentPosition.LeftSide:
+                case AdjacentPosition.Left:
                     return new Point(GetXOffsetAtLeftSide(pointSize.Width), startPositionY);
-                case AdjacentPosition.RightSide:
+                case AdjacentPosition.Right:
                     return new Point(GetXOffsetAtRightSide(pointSize.Width), startPositionY);
                 default:
                     throw new ArgumentException("This method is for left-right only");

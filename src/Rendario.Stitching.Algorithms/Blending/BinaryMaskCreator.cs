@@ -172,7 +172,7 @@ namespace Rendario.Stitching.Algorithms.Blending
             }
         }
         /// <summary>
-        /// The orthogonalCorner specifies the corner (e.g. LeftBottom) of the image where the orthogonal triangle should be placed. 
+        /// The orthogonalCorner specifies the corner (e.g. BottomLeft) of the image where the orthogonal triangle should be placed. 
         /// </summary>
         public RawImage CreateTriangleMask(Size size, AdjacentPosition orthognalCorner, MaskType imageType)
         {
@@ -184,12 +184,12 @@ namespace Rendario.Stitching.Algorithms.Blending
             double slope = 1.0 * imageWidth / imageHeight;
             switch (orthognalCorner)
             {
-                case AdjacentPosition.LeftBottom:
-                case AdjacentPosition.RightTop:
+                case AdjacentPosition.BottomLeft:
+                case AdjacentPosition.TopRight:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int breakXOnThisLine = (int)(y * slope);
-                        if (orthognalCorner == AdjacentPosition.LeftBottom)
+                        if (orthognalCorner == AdjacentPosition.BottomLeft)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnThisLine, 1));
                         }
@@ -199,12 +199,12 @@ namespace Rendario.Stitching.Algorithms.Blending
                         }
                     }
                     break;
-                case AdjacentPosition.RightBottom:
-                case AdjacentPosition.LeftTop:
+                case AdjacentPosition.BottomRight:
+                case AdjacentPosition.TopLeft:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int breakXOnThisLine = imageWidth - (int)(y * slope);
-                        if (orthognalCorner == AdjacentPosition.LeftTop)
+                        if (orthognalCorner == AdjacentPosition.TopLeft)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnThisLine, 1));
                         }
@@ -240,13 +240,13 @@ namespace Rendario.Stitching.Algorithms.Blending
 
             switch (circleQuadrant)
             {
-                case AdjacentPosition.RightTop:
-                case AdjacentPosition.LeftTop:
+                case AdjacentPosition.TopRight:
+                case AdjacentPosition.TopLeft:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int translatedY = imageHeight - y - 1;
                         int breakXOnLine = (int)(a * Math.Sqrt(1 - (translatedY * translatedY) / heightSquared));
-                        if (circleQuadrant == AdjacentPosition.RightTop)
+                        if (circleQuadrant == AdjacentPosition.TopRight)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnLine, 1));
                         }
@@ -256,12 +256,12 @@ namespace Rendario.Stitching.Algorithms.Blending
                         }
                     }
                     break;
-                case AdjacentPosition.RightBottom:
-                case AdjacentPosition.LeftBottom:
+                case AdjacentPosition.BottomRight:
+                case AdjacentPosition.BottomLeft:
                     for (int y = 0; y < imageHeight; y++)
                     {
                         int breakXOnLine = (int)(a * Math.Sqrt(1 - (y * y) / heightSquared));
-                        if (circleQuadrant == AdjacentPosition.RightBottom)
+                        if (circleQuadrant == AdjacentPosition.BottomRight)
                         {
                             Ripl.Basic.SetTo(mask, 255, new Rectangle(0, y, breakXOnLine, 1));
                         }

@@ -483,7 +483,7 @@ namespace Rendario.Stitching.Algorithms.Positioning
 		private bool CouldBeFirstTileOfIsland(Tile tile)
 		{
 			//if a tile has no neighbors as either left or above then it just might be the first tile in a sparse island
-			return !TileSet.HasNeighbor(tile, AdjacentPosition.Left) && !TileSet.HasNeighbor(tile, AdjacentPosition.Above);
+			return !TileSet.HasNeighbor(tile, AdjacentPosition.Left) && !TileSet.HasNeighbor(tile, AdjacentPosition.Top);
 		}
 
 		#region Position Calculation
@@ -533,7 +533,7 @@ namespace Rendario.Stitching.Algorithms.Positioning
 				case FallbackStrategy.FavorTheoreticalAlignment:
 					if (!estimator.TryTheoreticalOverlapToValidNeighbors(out position))
 					{
-						if (!estimator.TryTheoreticalOverlapToSpecificNeighbors(out position, AdjacentPosition.Left, AdjacentPosition.Above))
+						if (!estimator.TryTheoreticalOverlapToSpecificNeighbors(out position, AdjacentPosition.Left, AdjacentPosition.Top))
 						{
 							position = tile.PositioningDetails.UnalignedPosition;
 						}
