@@ -162,11 +162,6 @@ namespace Rendario.Stitching.Types
             get { return registrations.Keys; }
         }
 
-        public IEnumerable<TileRegistration> Registrations
-        {
-            get { return registrations.Values; }
-        }
-
         public IEnumerable<TileRegistration> Values
         {
             get { return registrations.Values; }

@@ -74,7 +74,7 @@ namespace Rendario.Stitching.Algorithms.Tests
         {
             TileSet tileSet = Grid(2, 3, out TileRegistrationCollection registrations);
             Tile tile = At(tileSet, 1, 2);
-            foreach (TileRegistration registration in registrations.GetRegistrationsToNeighbors(tile).Registrations)
+            foreach (TileRegistration registration in registrations.GetRegistrationsToNeighbors(tile).Values)
                 registration.IsValid = false;
 
             MultiPass(tileSet, registrations, strategy).CalculateAllPositions();

@@ -221,7 +221,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
 			AssignDataToHelper(MaximumShiftValidator);
 			AssignDataToHelper(RegistrationConflictValidator);
 
-			ResetRegistrationValidity(registrations.Registrations);
+			ResetRegistrationValidity(registrations.Values);
 
 			ScoreValidator.Validate(tile, registrations);
 			RegistrationConflictValidator.Validate(tile, registrations);
