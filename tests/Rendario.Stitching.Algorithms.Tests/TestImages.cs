@@ -15,8 +15,7 @@ namespace Rendario.Stitching.Algorithms.Tests
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     values[y, x] = random.NextDouble();
-            for (int pass = 0; pass < 1; pass++)
-                values = Blur(values, 1);
+            values = Blur(values, 1);
             double min = double.MaxValue, max = double.MinValue;
             foreach (double v in values) { min = Math.Min(min, v); max = Math.Max(max, v); }
             var image = new RawImage(width, height, RawImage.Encoding.UNSIGNED, 8, RawImage.Access.READWRITE);
