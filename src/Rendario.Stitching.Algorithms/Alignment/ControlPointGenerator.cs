@@ -43,8 +43,7 @@ namespace Rendario.Stitching.Algorithms.Alignment
             Point pointOffset = GetPointOffset(sideToGeneratePointsFor, pointSize, numberOfPoints);
             PointF pointSpacing = GetPointSpacing(numberOfPoints, pointSize);
 
-            var result = CreatePoints(numberOfPoints, pointSize, pointSpacing, pointOffset);
-            return result;
+            return CreatePoints(numberOfPoints, pointSize, pointSpacing, pointOffset);
         }
 
         public Size GetPointSize(int numberOfPoints)
